@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace Skidbladnir
+{
+    internal static class TrailerVec
+    {
+        public static Vector3 Flat(this Vector3 v)
+        {
+            v.y = 0f;
+            return v.sqrMagnitude > 1e-6f ? v.normalized : Vector3.forward;
+        }
+    }
+}
