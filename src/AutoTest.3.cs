@@ -18,7 +18,7 @@ namespace Skidbladnir
                 UnityEngine.Object.Destroy(_aimer);
                 _aimer = null;
             }
-            if (A.Stage != SagaTower.Stage.DeckRebuilt) { A.SetStage(SagaTower.Stage.DeckRebuilt); }
+            if (A.Stage != 3) { A.SetStage(3); }
             ShowPlayer(player, true);
             yield return Tp(player, A.World(new Vector3(0f, 40.8f, -15f)), false);
             _az2 = BestBearing(d => A.transform.position + Vector3.up * 44.5f, new[] { 34f }, new[] { 40.5f }, _az1 + 90f);
@@ -39,7 +39,7 @@ namespace Skidbladnir
         private IEnumerator FireSetup(Player player)
         {
             if (_elder != null) { ZNetScene.instance.Destroy(_elder.gameObject); _elder = null; }
-            A.SetStage(SagaTower.Stage.BallistaMounting);
+            A.SetStage(3);
             yield return new WaitForSeconds(1f);
             ZeppelinFlight zep = A.Zeppelin;
             if (zep == null) { yield break; }
@@ -58,7 +58,7 @@ namespace Skidbladnir
         private IEnumerator FlightStormSetup(Player player)
         {
             if (_elder != null) { ZNetScene.instance.Destroy(_elder.gameObject); _elder = null; }
-            A.SetStage(SagaTower.Stage.ElderLanded);
+            A.SetStage(5);
             yield return WaitFor(() => A.Zeppelin != null && A.Zeppelin.Operational, 20f);
             _zepFly = A.Zeppelin;
             SetEnv("Mistlands_thunder", 0f);
@@ -101,8 +101,8 @@ namespace Skidbladnir
             ZeppelinBombing zb = _zepFly != null ? _zepFly.GetComponent<ZeppelinBombing>() : null;
             if (zb != null)
             {
-                zb.Request(ZeppelinBombing.Sta.BomSig, player);
-                zb.Request(ZeppelinBombing.Sta.BomDrop, player);
+                zb.Request(0, player);
+                zb.Request(1, player);
             }
             yield return null;
         }
@@ -185,6 +185,10 @@ namespace Skidbladnir
             public float Fov;
             public bool Collide;
             public Cam(Vector3 pos, Vector3 look, float fov = 50f, bool collide = true) { Pos = pos; Look = look; Fov = fov; Collide = collide; }
+            // the trailer's shots set it up by name: LookAt is Look, OrbitK the shot's orbit share
+            public Cam() : this(Vector3.zero, Vector3.forward) { }
+            public Vector3 LookAt { get => Look; set => Look = value; }
+            public float OrbitK;
         }
         private class TShot
         {

@@ -327,6 +327,8 @@ internal partial class AutoTest : MonoBehaviour
         Finish();
     }
 
+    private IEnumerator Steps(Player player) { yield break; } // the autotest issue writes it
+
     private IEnumerator Tour(Player player)
     {
         yield return WaitFor(() => SkidWorld.SitesReady, 300f);

@@ -673,6 +673,8 @@ internal partial class IvaldiLook : MonoBehaviour
         }
     }
 
+    private GameObject MakeSuit(string suitPrefab, bool dropHeadgear, out string how) { how = "not made yet"; return null; } // the Ivaldi issue writes it
+
     private GameObject MakeHood(out string how)
     {
         var copy = CopySuit(HoodSuit, "ivaldi_hood");

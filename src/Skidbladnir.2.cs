@@ -232,7 +232,7 @@ namespace Skidbladnir
             Log.LogInfo($"{ModName} {Version} loaded");
         }
 
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(Guid);
     }
 
     internal static class Prefabs

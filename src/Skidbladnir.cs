@@ -227,7 +227,7 @@ namespace Skidbladnir
                     var anchor = NearestTower(args);
                     if (anchor == null) return;
                     if (anchor.Square) { args.Context.AddString($"Already square (yaw {anchor.transform.eulerAngles.y:F0})."); return; }
-                    var r = anchor.Align(includePlayers: args.Length > 1 && args[1].ToLowerInvariant() == "all");
+                    var r = anchor.Align(all: args.Length > 1 && args[1].ToLowerInvariant() == "all");
                     var msg = $"Tower turned from {r.OldYaw:F1}° to {r.NewYaw:F0}°: zeppelin {r.Zeppelin}, Ivaldi {r.Ivaldi}, editable tower pieces {r.TowerPieces}, your pieces {r.BuiltPieces}.";
                     args.Context.AddString(msg);
                     SkidbladnirPlugin.Log.LogInfo(msg);

@@ -46,6 +46,7 @@ namespace Skidbladnir
 
         private float _yaw;
         private float _bank;
+        public float RollAngle => _bank;
         private float _visualTick;
         private BallistaMount[] _mounts;
 

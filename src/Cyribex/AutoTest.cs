@@ -121,6 +121,45 @@ internal partial class AutoTest : MonoBehaviour
         object IEnumerator.Current => agb;
     }
 
+    private IEnumerator Lookup(Player player) => new ct(0) { agd = this };
+
+    private sealed partial class ct
+    {
+        private int aga;
+        private object agb;
+        private bb agc;
+        public AutoTest agd;
+        private IEnumerable age;
+        private int agf;
+        private IEnumerator agg;
+
+        public ct(int state)
+        {
+            aga = state;
+        }
+
+        void IDisposable.Dispose()
+        {
+            if (aga == -3 || aga == 2)
+                agh();
+            agc = default(bb);
+            age = null;
+            agg = null;
+            aga = -2;
+        }
+    }
+
+    // The lookup's filter on the game's prefabs.
+    private sealed class ab
+    {
+        public static readonly ab kb = new ab();
+
+        internal bool px(GameObject prefab) => prefab != null;
+    }
+
+    private IEnumerator PoseCompare(Player player, GameObject visual, IvaldiNpc iv, IvaldiLook look, Vector3 home, Vector3 face, float s)
+        => new dc(0) { ahu = this, player = player, visual = visual, iv = iv, look = look, home = home, face = face, s = s };
+
     // Photographs the player holding the reference weapons beside Ivaldi, then,
     // when the sweep is on, walks Ivaldi through a set of arm poses.
     private sealed class dc : IEnumerator<object>, IDisposable, IEnumerator
@@ -416,6 +455,11 @@ internal partial class AutoTest : MonoBehaviour
 
         object IEnumerator.Current => current;
     }
+
+    private IEnumerator Refs(Player player) => new de(0) { ais = this, player = player };
+
+    // the autotest modes issue writes it
+    private static Bounds Compose(ZoneSystem.ZoneLocation location, GameObject prefab, StringBuilder text, string layoutDir) => new Bounds();
 
     // Dumps the layout of every Mistlands / dvergr location, then spawns the
     // ones to be photographed on flat ground and shoots each from several angles.

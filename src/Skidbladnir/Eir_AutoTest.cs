@@ -28,30 +28,6 @@ partial class AutoTest : MonoBehaviour
             if (item != null && !p.IsItemEquiped(item)) p.EquipItem(item, false);
         }
     }
-    private List<TShot> QuestShots(Player player)
-    {
-        float deck = 40.5f;
-        List<TShot> shots = new();
-        shots.Add(new TShot { Name = "1_mist_tower", From = 0f, To = 8.55f, Setup = () => DawnSetup(player), Camera = (an, at) => ShotDawn(an, at) });
-        shots.Add(new TShot { Name = "2a_arrive", From = 8.55f, To = 12.55f, Setup = () => ArriveSetup(player), Each = (_, t) => ShotArrive(t), Camera = (an, t) => ArriveCam(an, t) });
-        shots.Add(new TShot { Name = "2b_meet", From = 12.55f, To = 16.55f, Setup = () => MeetSetup(player), Each = (u, _) => { TurnIvaldi(player, u); player.StartEmote("point", true); }, Camera = (an, t) => MeetCam(an, t) });
-        shots.AddRange(Beasts(player, 16.55f));
-        shots.Add(new TShot { Name = "4a_hull", From = 24.55f, To = 26.55f, Setup = () => HullSetup(player), Camera = (an, at) => ShotHull(an, at) });
-        shots.Add(new TShot { Name = "4b_forge", From = 26.55f, To = 28.55f, Setup = () => ForgeSetup(player), Camera = (an, at) => ShotForge(an, at) });
-        var mineCues = Cues((30.7f, () => BlockHold = true), (31.3f, () => BlockHold = false), (31.6f, () => DodgeOnce = true), (32.2f, () => BlockHold = true));
-        var ashCues = Cues((36.7f, () => BlockHold = true), (37.25f, () => BlockHold = false), (37.4f, () => DodgeOnce = true), (38f, () => BlockHold = true));
-        shots.Add(new TShot { Name = "4c_mine_out", From = 28.55f, To = 30.55f, Setup = () => MineOutsideSetup(player), Each = mineCues, Camera = (an, t) => ShotMineOut(an, t) });
-        shots.Add(new TShot { Name = "4d_mine_in", From = 30.55f, To = 32.55f, Setup = () => MineInsideSetup(player), Each = (_, t) => DrawSword(player), Camera = (an, t) => ShotMineIn(an, t) });
-        shots.Add(new TShot { Name = "4e_ash", From = 32.55f, To = 34.55f, Setup = () => AshSetup(player), Each = ashCues, Camera = (an, t) => ShotAsh(an, t) });
-        shots.Add(new TShot { Name = "4f_sulfur", From = 34.55f, To = 36.55f, Setup = () => SulfurSetup(player), Each = (_, t) => Swing(player), Camera = (an, t) => ShotSulfur(an, t) });
-        shots.Add(new TShot { Name = "4g_charred", From = 36.55f, To = 38.55f, Setup = () => CharredSetup(player), Each = (_, t) => Swing(player), Camera = (an, t) => ShotCharred(an, t) });
-        shots.Add(new TShot { Name = "4h_return", From = 38.55f, To = 40.55f, Setup = () => ReturnSetup(player), Each = (u, t) => { if (u < 0.96f) player.StartEmote("point", true); }, Camera = (an, t) => ShotReturn(an, t) });
-        shots.Add(new TShot { Name = "5a_elder", From = 40.55f, To = 44.55f, Setup = () => ElderSetup(player), Each = (u, t) => { if ((bool)_elder) Face(player, _elder); if (u > 0.12f) player.StartEmote("point", true); }, Camera = (an, t) => ShotElder(an, t) });
-        shots.Add(new TShot { Name = "5b_harness", From = 44.55f, To = 48.55f, Setup = () => HarnessSetup(player), Camera = (an, at) => ShotHarness(an, at) });
-        var storm = Shots(player).First(s => s.Name == "5_storm");
-        storm.Name = "6_storm"; shots.Add(storm);
-        return shots;
-    }
     private static Action<float, float> Cues(params (float at, Action act)[] cues)
     { var done = new bool[cues.Length]; return (_, t) => { for (int i = 0; i < cues.Length; i++) if (!done[i] && t >= cues[i].at) { done[i] = true; try { cues[i].act(); } catch { } } }; }
     // ============================================================================ setups

@@ -765,3 +765,6 @@ internal class TowerAnchor : MonoBehaviour
 
     public string StageText => Stage switch { 0 => Loc.L("$skid_hint_skin"), 1 => Loc.L("$skid_hint_teeth"), 2 => Loc.L("$skid_hint_stone"), 3 => Loc.L("$skid_hint_drifters"), 4 => Loc.L("$skid_hint_onemore"), _ => Loc.L("$skid_hint_flies") };
 }
+
+/// <summary>What Ivaldi is given beside the hull's bill, as Deliver's kind.</summary>
+internal enum DeliveryKind { Hooks = 0, Toxin = 1 }

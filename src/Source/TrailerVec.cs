@@ -9,5 +9,8 @@ namespace Skidbladnir
             v.y = 0f;
             return v.sqrMagnitude > 1e-6f ? v.normalized : Vector3.forward;
         }
+
+        // a yaw-only rotation looking along the flattened vector
+        public static Quaternion Flat2(this Vector3 v) => Quaternion.LookRotation(Flat(v));
     }
 }

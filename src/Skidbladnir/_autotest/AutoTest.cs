@@ -10,7 +10,7 @@ namespace Skidbladnir;
 internal partial class AutoTest : MonoBehaviour
 {
     // waymarks in the dvergr guard towers: how many get one, the layout tools, and reading one
-    private IEnumerator WaymarkTest(Player player)
+    private IEnumerator WaymarkSteps(Player player)
     {
         List<ZoneSystem.LocationInstance> towers = ZoneSystem.instance.GetLocationList().Where(Waymark.IsOutpost).ToList();
         int marked = towers.Count(l => Waymark.Roll(l.m_position) < SkidbladnirPlugin.WaymarkChance.Value);

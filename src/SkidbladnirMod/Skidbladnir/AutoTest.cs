@@ -17,7 +17,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using UnityEngine.Serialization;
-using static Skidbladnir.SkidSense;
 
 namespace Skidbladnir;
 

@@ -15,7 +15,7 @@ internal partial class AutoTest : MonoBehaviour
      * and photograph him: under a sun picked for his front, his grip, every head kind, the tool on
      * his back, a close shot and the ship.
      */
-    IEnumerator Run(Player player)
+    IEnumerator IvaldiTour(Player player)
     {
         yield return WaitFor(() => SkidWorld.SitesReady, 300f);
         if (SkidWorld.Sites.Count == 0)
