@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using SoftReferenceableAssets;
 using UnityEngine;
 
-public static class Content
+public static partial class Content
 {
     public static readonly List<GameObject> Prefabs = new List<GameObject>();
     public static readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
@@ -25,8 +25,18 @@ public static class Content
         s_holder = holder.transform;
         ObjectDB = Part("ObjectDB", s_holder).AddComponent<ObjectDB>();
         MakePlayer();
+        MakeTower();
+        MakeShip();
+        MakeLocations();
+        MakeItems();
         return s_holder;
     }
+
+    // each part of the set, in its own file
+    static partial void MakeTower();
+    static partial void MakeShip();
+    static partial void MakeLocations();
+    static partial void MakeItems();
 
     // ---------------------------------------------------------------- helpers ---
 
@@ -51,7 +61,7 @@ public static class Content
     }
 
     /// <summary>A networked prefab, registered with the scene.</summary>
-    private static GameObject Prefab(string name, string layer)
+    public static GameObject Prefab(string name, string layer)
     {
         var go = Part(name, s_holder, default, layer);
         go.AddComponent<ZNetView>();
