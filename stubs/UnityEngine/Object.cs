@@ -17,7 +17,11 @@ namespace UnityEngine
         [SerializeField] private string _name = "";
         internal bool _destroyed;
 
-        public string name { get => _name; set => _name = value ?? ""; }
+        public string name
+        {
+            get => this is Component c && c._gameObject is not null ? c._gameObject.name : _name;
+            set { if (this is Component c && c._gameObject is not null) c._gameObject.name = value; else _name = value ?? ""; }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().Name})";

@@ -24,11 +24,11 @@ public static partial class Content
         Object.DontDestroyOnLoad(holder);
         s_holder = holder.transform;
         ObjectDB = Part("ObjectDB", s_holder).AddComponent<ObjectDB>();
+        MakeItems();
         MakePlayer();
         MakeTower();
         MakeShip();
         MakeLocations();
-        MakeItems();
         return s_holder;
     }
 

@@ -141,6 +141,14 @@ public class Localization
         ["item_chain"] = "Chain",
         ["item_linenthread"] = "Linen thread",
         ["item_carapace"] = "Carapace",
+        ["item_hook"] = "Hook",
+        ["item_wood"] = "Wood",
+        ["item_spear_chitin"] = "Abyssal harpoon",
+        ["item_pickaxeantler"] = "Antler pickaxe",
+        ["item_pickaxebronze"] = "Bronze pickaxe",
+        ["item_pickaxeiron"] = "Iron pickaxe",
+        ["item_pickaxeblackmetal"] = "Black metal pickaxe",
+        ["piece_woodfloor"] = "Wood floor",
     };
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private string m_language = "";
