@@ -18,7 +18,7 @@ Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Skidbladnir.dll"
 GameHost.Boot(Path.Combine(game, "saves"));
 GameHost.Run(3f);
 GameHost.StartWorld();
-GameHost.Run(1f);
+GameHost.Run(10f); // the world loads
 
 string line;
 while (!Application.quitRequested && (line = Console.ReadLine()) != null)
