@@ -135,6 +135,7 @@ namespace Skidbladnir
         private static GameObject Create(ZNetScene scene)
         {
             Missing.Clear();
+            _scene = scene;
             var marble = scene.m_prefabs
                 .Where(p => p != null && p.name.StartsWith("blackmarble", StringComparison.OrdinalIgnoreCase))
                 .Select(p => p.name)

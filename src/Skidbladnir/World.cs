@@ -378,7 +378,7 @@ internal class SkidWorld : MonoBehaviour
                      && Vector2.Distance(new(q.m_pos.x, q.m_pos.z), new(x, z)) < 30f).ToList())
             Minimap.instance.RemovePin(old);
 
-        _pin = Minimap.instance.AddPin(pos, Minimap.PinType.Icon3, "", false, false, 0L, default(PlatformUserID));
+        _pin = Minimap.instance.AddPin(pos, Minimap.PinType.Icon3, name, false, false, 0L, default(PlatformUserID));
         _pin.m_doubleSize = true;
         MapIcon.Apply(_pin);
     }

@@ -48,8 +48,21 @@ namespace UnityEngine
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get => _isTrigger; set => _isTrigger = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        public Bounds bounds => Renderer.World(transform, Local());
+        private long _shapeAt = -1;
+        private Bounds _local, _shape;
+        public Bounds bounds
+        {
+            get
+            {
+                var local = Local();
+                long moved = transform.LastMoved();
+                if (moved != _shapeAt || !local.Equals(_local)) (_shape, _shapeAt, _local) = (Renderer.World(transform, local), moved, local);
+                return _shape;
+            }
+        }
         internal abstract Bounds Local();
+        /// <summary>World bounds that hold all of its shape.</summary>
+        internal virtual Bounds Reach => bounds;
         /// <summary>The point of the collider nearest to <paramref name="p"/> (p itself when inside).</summary>
         public abstract Vector3 ClosestPoint(Vector3 p);
         /// <summary>Entry distance of a ray (direction normalised), grown by <paramref name="r"/>, or null.</summary>
@@ -166,6 +179,17 @@ namespace UnityEngine
                 prev = len;
             }
             return null;
+        }
+        internal override Bounds Reach
+        {
+            get
+            {
+                var (a, b, r) = Segment();
+                var k = new Bounds(a, Vector3.zero);
+                k.Encapsulate(b);
+                k.Expand(2f * r);
+                return k;
+            }
         }
         internal static float MaxAbs(Vector3 s) => Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
     }
@@ -316,6 +340,7 @@ namespace UnityEngine
             var d = dir.normalized;
             foreach (var c in Live(mask, q))
             {
+                if (c is BoxShaped && !Crosses(c.bounds, o, d, r, max)) continue;
                 var t = c.Ray(o, d, r, out var n);
                 if (t.HasValue && t.Value <= max)
                     hits.Add(new RaycastHit { point = o + d * t.Value - n * r, normal = n, distance = t.Value, collider = c });
@@ -331,6 +356,23 @@ namespace UnityEngine
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
+        }
+
+        /// <summary>Whether a ray passes within r of a box's bounds before max (the quick test before the exact one; a turned box
+        /// grown by r reaches up to r times the square root of 3 further).</summary>
+        private static bool Crosses(Bounds b, Vector3 o, Vector3 d, float r, float max)
+        {
+            b.Expand(3.47f * r + 0.01f);
+            float lo = 0f, hi = max;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-9f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
+                float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
+                lo = Mathf.Max(lo, Mathf.Min(t1, t2));
+                hi = Mathf.Min(hi, Mathf.Max(t1, t2));
+                if (lo > hi) return false;
+            }
+            return true;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -447,14 +489,18 @@ namespace UnityEngine
                         if (!body._touching.Contains(Ground)) entered.Add((Ground, new Vector3(low.x, h, low.z), Vector3.up));
                     }
                 }
+                centre = mine.bounds.center;
+                var near = mine.Reach;
+                near.Expand(0.01f);
                 foreach (var other in _colliders.ToArray())
                 {
                     if (!other.Live || other.isTrigger || own.Contains(other) || _ignored.Contains((mine, other))) continue;
-                    if (other.attachedRigidbody == body) continue;
-                    var p = other.ClosestPoint(mine.bounds.center);
+                    if (other is BoxShaped && !other.bounds.Intersects(near)) continue;
+                    var p = other.ClosestPoint(centre);
                     if ((mine.ClosestPoint(p) - p).sqrMagnitude > 1e-6f) continue;
+                    if (other.attachedRigidbody == body) continue;
                     now.Add(other);
-                    if (!body._touching.Contains(other)) entered.Add((other, p, (mine.bounds.center - p).normalized));
+                    if (!body._touching.Contains(other)) entered.Add((other, p, (centre - p).normalized));
                 }
             }
             var rel = body.linearVelocity;

@@ -27,20 +27,26 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
-        public Vector3 localPosition { get => _lp; set => _lp = value; }
-        public Quaternion localRotation { get => _lr; set => _lr = Quaternion.Normalize(value); }
-        public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
+        /// <summary>When it or its place under its parent last changed, by a world-wide count: world shapes are kept till then.</summary>
+        internal static long s_moves;
+        private long _moved;
+        internal long LastMoved() { long m = 0; for (var t = this; t is not null; t = t._parent) m = System.Math.Max(m, t._moved); return m; }
+        private void Moved() => _moved = ++s_moves;
+
+        public Vector3 localPosition { get => _lp; set { _lp = value; Moved(); } }
+        public Quaternion localRotation { get => _lr; set { _lr = Quaternion.Normalize(value); Moved(); } }
+        public Vector3 localScale { get => _ls; set { _ls = value; Moved(); } }
+        public Vector3 localEulerAngles { get => _lr.eulerAngles; set { _lr = Quaternion.Euler(value); Moved(); } }
 
         public Vector3 position
         {
             get => _parent is null ? _lp : _parent.TransformPoint(_lp);
-            set => _lp = _parent is null ? value : _parent.InverseTransformPoint(value);
+            set { _lp = _parent is null ? value : _parent.InverseTransformPoint(value); Moved(); }
         }
         public Quaternion rotation
         {
             get => _parent is null ? _lr : _parent.rotation * _lr;
-            set => _lr = Quaternion.Normalize(_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value);
+            set { _lr = Quaternion.Normalize(_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value); Moved(); }
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
@@ -58,6 +64,7 @@ namespace UnityEngine
         {
             _lp = position;
             localRotation = rotation;
+            Moved();
         }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -145,6 +152,7 @@ namespace UnityEngine
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
+            Moved();
             if (worldPositionStays)
             {
                 position = wp;
