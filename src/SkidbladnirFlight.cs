@@ -273,11 +273,13 @@ namespace Skidbladnir
                 vy = 0f;
             }
 
-            if (pos.y > SkidbladnirPlugin.MaxAltitude.Value)
+            // The ceiling is counted from the sea.
+            float altitude = pos.y - (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f);
+            if (altitude > SkidbladnirPlugin.MaxAltitude.Value)
             {
                 vy = Mathf.Min(vy, -0.5f);
             }
-            else if (pos.y > SkidbladnirPlugin.MaxAltitude.Value - 1f && vy > 0f)
+            else if (altitude > SkidbladnirPlugin.MaxAltitude.Value - 1f && vy > 0f)
             {
                 vy = 0f;
             }

@@ -405,6 +405,13 @@ public class Player : Humanoid
         m_lookPitch = Mathf.DeltaAngle(0f, e.x);
     }
 
+    /// <summary>The debug flight: no gravity, Jump and Crouch go up and down.</summary>
+    public bool ToggleDebugFly()
+    {
+        m_flying = !m_flying;
+        if (m_body != null) m_body.useGravity = !m_flying;
+        return m_flying;
+    }
     public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
     public bool InGhostMode() => m_ghostMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;
@@ -469,7 +476,8 @@ public class Player : Humanoid
     {
         if (this != m_localPlayer || IsDead()) return;
         foreach (var item in GetInventory().GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
-        var input = new Vector3((ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f), 0f,
+        float up = m_flying ? (ZInput.GetButton("Jump") ? 1f : 0f) - (ZInput.GetButton("Crouch") ? 1f : 0f) : 0f;
+        var input = new Vector3((ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f), up,
             (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f));
         var movedir = m_lookYaw * Vector3.ClampMagnitude(input, 1f);
         bool placing = InPlaceMode();
@@ -477,7 +485,8 @@ public class Player : Humanoid
             ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
             ZInput.GetButton("Crouch"), ZInput.GetButton("Run"), false, ZInput.GetButtonDown("Dodge"));
         UpdateHover();
-        if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        if (ZInput.GetButtonDown("Use") && IsAttached()) AttachStop();
+        else if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         for (int i = 1; i <= 8; i++)
         {
             if (!ZInput.GetButtonDown("Hotbar" + i) || GetInventory().GetItemAt(i - 1, 0) is not ItemDrop.ItemData item) continue;
@@ -545,7 +554,8 @@ public class Player : Humanoid
     public bool SetSelectedPiece(Piece piece)
     {
         var table = GetRightItem()?.m_shared.m_buildPieces;
-        if (piece == null || table == null || !table.m_pieces.Contains(piece.gameObject) || ObjectDB.instance == null || !ObjectDB.instance.BuildPieces().Contains(piece)) return false;
+        if (piece == null || table == null || !table.m_pieces.Contains(piece.gameObject) || ObjectDB.instance == null || !ObjectDB.instance.BuildPieces().Contains(piece)
+            || !HaveRequirements(piece, RequirementMode.IsKnown)) return false;
         m_selectedPiece = piece;
         return true;
     }

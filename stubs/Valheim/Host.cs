@@ -156,6 +156,7 @@ public static class GameHost
             if (p.GetInventory().AddItem(item, n, 1, 0, 0L, "") == null) return false;
             left -= n;
         }
+        Step();
         return true;
     }
 
@@ -165,8 +166,7 @@ public static class GameHost
         var p = Player.m_localPlayer;
         var hammer = p?.GetRightItem()?.m_shared.m_buildPieces;
         var prefab = hammer?.m_pieces.FirstOrDefault(g => g != null && g.name == piece);
-        if (prefab == null) return false;
-        p.SetSelectedPiece(prefab.GetComponent<Piece>());
+        if (prefab == null || !p.SetSelectedPiece(prefab.GetComponent<Piece>())) return false;
         Step();
         return true;
     }

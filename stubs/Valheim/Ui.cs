@@ -66,6 +66,7 @@ public class Terminal : MonoBehaviour
             args.Context.AddString("Dev commands: " + m_cheat);
         });
         new ConsoleCommand("cls", "- clear the console", args => m_chatBuffer.Clear());
+        new ConsoleCommand("fly", "- (cheat) fly: Jump goes up, Crouch down", args => args.Context.AddString("Fly: " + Player.m_localPlayer?.ToggleDebugFly()), isCheat: true);
     }
 
     /// <summary>Cheats are on when devcommands was typed and this game is the server.</summary>
