@@ -272,6 +272,14 @@ namespace Skidbladnir
             }
         }
 
+        /// <summary>[Dev] AdminCheatsOnServers: the server's admins may cheat in their own game, as the host may.</summary>
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.IsCheatsEnabled))]
+        private static class AdminCheatsPatch
+        {
+            private static void Postfix(ref bool __result) => __result |= SkidbladnirPlugin.AdminCheats.Value && Terminal.m_cheat
+                                                                          && ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
+        }
+
         /// <summary>The player's cheat-toggled hold: freezes the AI of anything near and the ticks mid-flight.</summary>
         private static bool _held;
 

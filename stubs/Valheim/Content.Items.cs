@@ -13,7 +13,10 @@ public static partial class Content
                      ("Bilebag", "bilebag"), ("Iron", "iron"), ("Chain", "chain"), ("LinenThread", "linenthread"), ("Carapace", "carapace"),
                      ("Wood", "wood") })
             Item(name, "$item_" + word, ItemType.Material, 50);
-        Item("SpearChitin", "$item_spear_chitin", ItemType.OneHandedWeapon, 1).m_damages.m_pierce = 30f;
+        var spear = Item("SpearChitin", "$item_spear_chitin", ItemType.OneHandedWeapon, 1);
+        spear.m_damages.m_pierce = 30f;
+        spear.m_attack.m_attackProjectile = Prefab("projectile_spear_chitin", "item");
+        spear.m_attack.m_attackProjectile.AddComponent<Projectile>();
         foreach (var (name, tier) in new[] { ("PickaxeAntler", 1), ("PickaxeBronze", 2), ("PickaxeIron", 3), ("PickaxeBlackMetal", 4) })
         {
             var pick = Item(name, "$item_" + name.ToLowerInvariant(), ItemType.TwoHandedWeapon, 1);
@@ -30,6 +33,20 @@ public static partial class Content
 
         var forge = Piece("blackforge", "$piece_blackforge", new Vector3(2f, 2f, 2f), "Iron", 10);
         forge.AddComponent<CraftingStation>().m_name = "$piece_blackforge";
+        Item("ShieldCarapaceBuckler", "$item_shield_carapace_buckler", ItemType.Shield, 1);
+        var buckler = ScriptableObject.CreateInstance<Recipe>();
+        buckler.name = "Recipe_ShieldCarapaceBuckler";
+        buckler.m_item = ObjectDB.m_items[^1].GetComponent<ItemDrop>();
+        buckler.m_craftingStation = forge.GetComponent<CraftingStation>();
+        buckler.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.m_items.Find(i => i.name == "Carapace").GetComponent<ItemDrop>(), m_amount = 10 } };
+        ObjectDB.m_recipes.Add(buckler);
+        // hidden dvergr and Mistlands pieces, on no build tool
+        foreach (var name in new[] { "dvergrtown_secretdoor", "yggdrasil_wood_wall" })
+        {
+            var piece = Piece(name, "$piece_" + name, new Vector3(2f, 2f, 0.5f), onHammer: false).GetComponent<Piece>();
+            piece.m_category = global::Piece.PieceCategory.Furniture;
+            piece.m_canBeRemoved = false;
+        }
         Piece("wood_floor", "$piece_woodfloor", new Vector3(2f, 0.5f, 2f), "Wood", 1);
     }
 

@@ -102,6 +102,24 @@ public static class GameHost
         Step(2);
     }
 
+    /// <summary>Joins the world's server as a client, from the title screen; the server's end of the connection, for the host
+    /// to play the server on.</summary>
+    public static ZRpc JoinServer(string name = DefaultWorld)
+    {
+        if (ZNet.instance != null || FejdStartup.instance == null) return null;
+        ZNet.SetServer(false, false, false, name, "", new World(name, name));
+        SceneManager.LoadScene("main");
+        Step(2);
+        return ZNet.instance.Server;
+    }
+
+    /// <summary>Back to the title screen, as logging out does.</summary>
+    public static void Leave()
+    {
+        SceneManager.LoadScene("start");
+        Step(2);
+    }
+
     /// <summary>The game ends: everything is destroyed.</summary>
     public static void Shutdown()
     {

@@ -247,7 +247,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-/// <summary>The session: this process is the server; connected peers are in-process RPC pairs.</summary>
+/// <summary>The session: this process is the server, or a client of a server the host plays; connections are in-process RPC pairs.</summary>
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance { get; private set; }
@@ -257,6 +257,7 @@ public class ZNet : MonoBehaviour
     /// <summary>Host side: a dedicated server has no local player.</summary>
     public static bool Dedicated { get; set; }
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private readonly HashSet<string> m_adminList = new HashSet<string>();
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
     private double m_startOffset;
@@ -268,7 +269,14 @@ public class ZNet : MonoBehaviour
         m_routedRpc = new ZRoutedRpc();
         m_startOffset = -Time.time;
         if (s_world != null) WorldGenerator.Initialize(s_world);
+        if (s_isServer) return;
+        var (server, client) = ZRpc.Pair();
+        Server = server;
+        OnNewConnection(new ZNetPeer(client));
     }
+
+    /// <summary>Host side, on a client: the server's end of the connection; the host plays the server on it.</summary>
+    public ZRpc Server { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
@@ -304,7 +312,18 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (!IsServer()) peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
     }
+
+    /// <summary>On a client: the server's admins (platform user ids).</summary>
+    private void RPC_AdminList(ZRpc rpc, ZPackage pkg)
+    {
+        m_adminList.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_adminList.Add(pkg.ReadString());
+    }
+
+    public bool LocalPlayerIsAdminOrHost()
+        => IsServer() || m_adminList.Contains(Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID.ToString());
 
     /// <summary>A peer says who it is: its session id, its player's name and where it stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

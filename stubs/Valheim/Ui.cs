@@ -69,6 +69,7 @@ public class Terminal : MonoBehaviour
     }
 
     /// <summary>Cheats are on when devcommands was typed and this game is the server.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsCheatsEnabled() => m_cheat && (ZNet.instance == null || ZNet.instance.IsServer());
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
