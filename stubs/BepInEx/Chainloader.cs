@@ -31,7 +31,8 @@ public static class Chainloader
     public static List<BaseUnityPlugin> LoadPlugins(string assemblyPath)
     {
         if (ManagerObject == null) throw new InvalidOperationException("Chainloader.Initialize has not been called");
-        Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
+        // a session of its own: the plugin's assembly loads afresh, as in a new game process
+        Assembly assembly = new System.Runtime.Loader.AssemblyLoadContext(null).LoadFromAssemblyPath(Path.GetFullPath(assemblyPath));
         var loaded = new List<BaseUnityPlugin>();
         var types = assembly.GetTypes()
             .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null);
