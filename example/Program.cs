@@ -1,10 +1,11 @@
 // The example plays the hosts' part: BepInEx's stand-in loads the plugin from the built Skidbladnir assembly into the
 // game's stand-in, the title screen shows, the world "Example" starts as server (unless the mod's autotest started its
 // own), then each typed line goes to the game's console, or plays the keyboard and mouse:
-//   wait SECONDS | key BUTTON [SECONDS] | build PIECE | look NAME | look X Y Z | give ITEM [AMOUNT]
+//   wait SECONDS | key BUTTON [SECONDS] | build PIECE | look NAME | look X Y Z | give ITEM [AMOUNT] | map
 // The game folder is ./game, or the folder SKID_GAME names.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
@@ -32,6 +33,11 @@ while (!Application.quitRequested && (line = Console.ReadLine()) != null)
         case "wait": GameHost.Run(n); break;
         case "key": GameHost.Key(w.Length > 1 ? w[1] : "", w.Length > 2 ? n : 0f); break;
         case "build": if (!GameHost.Build(w.Length > 1 ? w[1] : "")) Console.WriteLine("The hammer (equipped) offers no " + (w.Length > 1 ? w[1] : "piece")); break;
+        case "map":
+            var map = Minimap.instance;
+            if (map != null) Console.WriteLine($"Map ({map.m_mode}) on ({map.m_mapCenter.x:F0}, {map.m_mapCenter.z:F0}), pins: "
+                                               + string.Join(", ", map.Pins.Select(p => $"{p.m_type} at ({p.m_pos.x:F0}, {p.m_pos.z:F0})")));
+            break;
         case "give": if (!GameHost.Give(w.Length > 1 ? w[1] : "", w.Length > 2 ? (int)n : 1)) Console.WriteLine("No such item: " + (w.Length > 1 ? w[1] : "")); break;
         case "look":
             if (GameHost.TryPoint(w, 1, out var point)) GameHost.Look(point);

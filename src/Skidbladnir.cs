@@ -81,6 +81,7 @@ namespace Skidbladnir
                     args.Context.AddString(SkidWorld.Tower != null
                         ? $"Tower at {SkidWorld.Tower.GetPosition()} (site {SkidWorld.Tower.GetInt("skid_site", 0)})"
                         : "No tower raised yet.");
+                    if (SkidWorld.LockedSite >= 0) args.Context.AddString($"A waymark was read: the tower rises only at site {SkidWorld.LockedSite}.");
                 }, isCheat: true);
 
                 new Terminal.ConsoleCommand("skid_tp", "[site number] - (cheat) teleport to the tower, or near a site (host only)", (Terminal.ConsoleEventArgs args) =>

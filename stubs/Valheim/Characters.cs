@@ -488,6 +488,7 @@ public class Player : Humanoid
         {
             UpdatePlacementGhost(false);
             if (ZInput.GetButtonDown("Attack")) PlacePiece();
+            if (ZInput.GetButtonDown("Remove")) RemovePiece();
         }
         else if (m_placementGhost != null)
         {
@@ -638,6 +639,13 @@ public class Player : Humanoid
         m_placementGhost.name = m_selectedPiece.gameObject.name;
         foreach (var c in m_placementGhost.GetComponentsInChildren<Collider>(true)) c.enabled = false;
         foreach (var b in m_placementGhost.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(b);
+    }
+
+    /// <summary>Takes down the piece looked at, when the piece may be removed and no ward keeps the player out.</summary>
+    private void RemovePiece()
+    {
+        if (PieceRayTest(out _, out _, out var piece, out _, out _, false) && piece != null && piece.m_canBeRemoved
+            && PrivateArea.CheckAccess(piece.transform.position)) Net.Destroy(piece.gameObject);
     }
 
     /// <summary>Builds the selected piece where its ghost stands, paying its resources.</summary>

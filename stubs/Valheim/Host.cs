@@ -50,6 +50,7 @@ public static class GameHost
     {
         new GameObject("_NetSceneRoot").AddComponent<ZNet>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_locations.AddRange(Content.Locations);
+        ZoneSystem.instance.m_locationProxyPrefab = Content.ProxyPrefab;
         new GameObject("_DungeonDB").AddComponent<DungeonDB>().m_rooms.AddRange(Content.Rooms);
         var scene = new GameObject("_ZNetScene");
         scene.SetActive(false);

@@ -66,6 +66,26 @@ public class Terminal : MonoBehaviour
             args.Context.AddString("Dev commands: " + m_cheat);
         });
         new ConsoleCommand("cls", "- clear the console", args => m_chatBuffer.Clear());
+        new ConsoleCommand("goto", "[x z | location] - teleport to a point, or into the nearest location whose name starts so", args =>
+        {
+            var p = Player.m_localPlayer;
+            if (p == null || ZoneSystem.instance == null || args.Length < 2) return;
+            var loc = ZoneSystem.instance.GetLocationList().Where(l => l.m_location.m_prefabName.StartsWith(args[1], StringComparison.OrdinalIgnoreCase))
+                .OrderBy(l => Vector3.Distance(l.m_position, p.transform.position)).FirstOrDefault();
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            Vector3 at;
+            if (loc != null) at = loc.m_position;
+            else if (args.Length > 2 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, inv, out float x)
+                     && float.TryParse(args[2], System.Globalization.NumberStyles.Float, inv, out float z))
+                at = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+            else
+            {
+                args.Context.AddString("No such place: " + args[1]);
+                return;
+            }
+            p.TeleportTo(at + Vector3.up, p.transform.rotation, true);
+            args.Context.AddString($"Teleported to ({at.x:F0}, {at.y:F0}, {at.z:F0})" + (loc != null ? " into a " + loc.m_location.m_prefabName : ""));
+        }, isCheat: true);
     }
 
     /// <summary>Cheats are on when devcommands was typed and this game is the server.</summary>
@@ -194,6 +214,8 @@ public class Minimap : MonoBehaviour
     /// <summary>The point the large map shows in its middle.</summary>
     public Vector3 m_mapCenter;
     private List<PinData> m_pins = new List<PinData>();
+    /// <summary>Host side: the pins the map shows.</summary>
+    public IReadOnlyList<PinData> Pins => m_pins;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
