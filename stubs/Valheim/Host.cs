@@ -50,6 +50,7 @@ public static class GameHost
     {
         new GameObject("_NetSceneRoot").AddComponent<ZNet>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_locations.AddRange(Content.Locations);
+        ZoneSystem.instance.m_locationProxyPrefab = Content.ProxyPrefab;
         new GameObject("_DungeonDB").AddComponent<DungeonDB>().m_rooms.AddRange(Content.Rooms);
         var scene = new GameObject("_ZNetScene");
         scene.SetActive(false);
@@ -99,6 +100,24 @@ public static class GameHost
     {
         if (ZNet.instance != null || FejdStartup.instance == null) return;
         FejdStartup.instance.StartWorld(new World(name, name));
+        Step(2);
+    }
+
+    /// <summary>Joins the world's server as a client, from the title screen; the server's end of the connection, for the host
+    /// to play the server on.</summary>
+    public static ZRpc JoinServer(string name = DefaultWorld)
+    {
+        if (ZNet.instance != null || FejdStartup.instance == null) return null;
+        ZNet.SetServer(false, false, false, name, "", new World(name, name));
+        SceneManager.LoadScene("main");
+        Step(2);
+        return ZNet.instance.Server;
+    }
+
+    /// <summary>Back to the title screen, as logging out does.</summary>
+    public static void Leave()
+    {
+        SceneManager.LoadScene("start");
         Step(2);
     }
 
