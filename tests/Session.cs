@@ -12,7 +12,8 @@ using Xunit;
 namespace Skidbladnir.Tests;
 
 /// <summary>The game as the example starts it: BepInEx's stand-in loads the built plugin, the title screen shows, and
-/// (unless told not to) the world starts as server. Disposing it quits the game.</summary>
+/// (unless told not to) the world starts as server. Disposing it unloads the plugin and the world; the next Session is
+/// the same game process loading the plugin again, so what the game and the plugin keep for the whole process stays.</summary>
 internal sealed class Session : IDisposable
 {
     public readonly string Game;
@@ -45,6 +46,7 @@ internal sealed class Session : IDisposable
     public void Dispose()
     {
         Terminal.Output -= Output.Add;
+        UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
         GameHost.Shutdown();
     }
 }

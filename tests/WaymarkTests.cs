@@ -22,20 +22,22 @@ public class WaymarkTests : IDisposable
     public void Dispose() => Log.LogEvent -= OnLog;
     private void OnLog(BepInEx.Logging.LogLevel level, string source, string message) => _log.Add(message);
 
-    /// <summary>The game in a new folder with these settings (and design); the plugin looks for the waymark's model anew,
-    /// as in a new game process (the plugin's statics outlive a Session here).</summary>
+    /// <summary>The game in a new folder with these settings (and design).</summary>
     private Session Start(string settings = "", string design = null, bool world = true)
     {
         var game = Directory.CreateTempSubdirectory("skid").FullName;
         _config = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config")).FullName;
         File.WriteAllText(Path.Combine(_config, SkidbladnirPlugin.Guid + ".cfg"), settings);
         if (design != null) File.WriteAllText(Path.Combine(_config, "Skidbladnir_waymarks.txt"), design);
-        typeof(SkidbladnirPlugin).Assembly.GetType("Skidbladnir.Waymark")!.GetField("_modelState", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0);
         var s = new Session(game, world);
         s.Console("devcommands");
         if (world) GameHost.Run(4f); // the sites are picked, the waymarks scanned
         return s;
     }
+
+    /// <summary>The plugin looks for the model once a game process: it looks again, as in a new process.</summary>
+    private static void NewProcess() => typeof(SkidbladnirPlugin).Assembly.GetType("Skidbladnir.Waymark")!
+        .GetField("_modelState", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0);
 
     private static Piece[] Waymarks() => UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(p => p.m_name == "$skid_waymark").ToArray();
     private static Vector2 XZ(Vector3 v) => new(v.x, v.z);
@@ -43,6 +45,7 @@ public class WaymarkTests : IDisposable
     [Fact]
     public void ModelIsTheBossEntrancesRuneStoneOrElseADvergrRooms()
     {
+        NewProcess();
         using (var s = Start())
         {
             Assert.Contains("Waymark model from Mistlands_DvergrBossEntrance1: RuneStone", _log);
@@ -52,11 +55,14 @@ public class WaymarkTests : IDisposable
             Assert.Equal(0.5f, model.localScale.x, 3);
             Assert.StartsWith("dvergrrunestone", model.GetComponentInChildren<Renderer>().sharedMaterial.name);
         }
+        NewProcess();
+        var entrance = Content.Locations.Find(l => l.m_prefabName == "Mistlands_DvergrBossEntrance1");
         using (Start(world: false))
         {
-            Content.Locations.RemoveAll(l => l.m_prefabName == "Mistlands_DvergrBossEntrance1");
+            Content.Locations.Remove(entrance);
             GameHost.StartWorld();
             GameHost.Run(5f);
+            Content.Locations.Add(entrance);
             Assert.Contains("Waymark model from room dvergrtown_hall: RuneStone", _log);
         }
     }

@@ -31,8 +31,7 @@ public static class Chainloader
     public static List<BaseUnityPlugin> LoadPlugins(string assemblyPath)
     {
         if (ManagerObject == null) throw new InvalidOperationException("Chainloader.Initialize has not been called");
-        // a session of its own: the plugin's assembly loads afresh, as in a new game process
-        Assembly assembly = new System.Runtime.Loader.AssemblyLoadContext(null).LoadFromAssemblyPath(Path.GetFullPath(assemblyPath));
+        Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
         var loaded = new List<BaseUnityPlugin>();
         var types = assembly.GetTypes()
             .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null);

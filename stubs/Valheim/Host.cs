@@ -121,11 +121,10 @@ public static class GameHost
         Step(2);
     }
 
-    /// <summary>The game ends: everything is destroyed.</summary>
+    /// <summary>The world ends: back to an empty scene (what is kept for the whole game stays, its content too).</summary>
     public static void Shutdown()
     {
         Scene.Shutdown();
-        s_content = null;
     }
 
     // ---------------------------------------------------------------- the player's input ---
