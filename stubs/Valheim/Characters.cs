@@ -412,6 +412,7 @@ public class Player : Humanoid
         if (m_body != null) m_body.useGravity = !m_flying;
         return m_flying;
     }
+
     public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
     public bool InGhostMode() => m_ghostMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;
