@@ -81,6 +81,7 @@ namespace Skidbladnir
                     args.Context.AddString(SkidWorld.Tower != null
                         ? $"Tower at {SkidWorld.Tower.GetPosition()} (site {SkidWorld.Tower.GetInt("skid_site", 0)})"
                         : "No tower raised yet.");
+                    if (SkidWorld.LockedSite >= 0) args.Context.AddString($"A waymark was read: the tower rises only at site {SkidWorld.LockedSite}.");
                 }, isCheat: true);
 
                 new Terminal.ConsoleCommand("skid_tp", "[site number] - (cheat) teleport to the tower, or near a site (host only)", (Terminal.ConsoleEventArgs args) =>
@@ -270,6 +271,14 @@ namespace Skidbladnir
                                          + $"speed {rb.linearVelocity.magnitude:F1} m/s, setting {zep.Ship.GetSpeedSetting()}, operational {zep.Operational}.");
                 });
             }
+        }
+
+        /// <summary>[Dev] AdminCheatsOnServers: the server's admins may cheat in their own game, as the host may.</summary>
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.IsCheatsEnabled))]
+        private static class AdminCheatsPatch
+        {
+            private static void Postfix(ref bool __result) => __result |= SkidbladnirPlugin.AdminCheats.Value && Terminal.m_cheat
+                                                                          && ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
         }
 
         /// <summary>The player's cheat-toggled hold: freezes the AI of anything near and the ticks mid-flight.</summary>

@@ -50,6 +50,7 @@ public static class GameHost
     {
         new GameObject("_NetSceneRoot").AddComponent<ZNet>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_locations.AddRange(Content.Locations);
+        ZoneSystem.instance.m_locationProxyPrefab = Content.ProxyPrefab;
         new GameObject("_DungeonDB").AddComponent<DungeonDB>().m_rooms.AddRange(Content.Rooms);
         var scene = new GameObject("_ZNetScene");
         scene.SetActive(false);
@@ -102,11 +103,28 @@ public static class GameHost
         Step(2);
     }
 
-    /// <summary>The game ends: everything is destroyed.</summary>
+    /// <summary>Joins the world's server as a client, from the title screen; the server's end of the connection, for the host
+    /// to play the server on.</summary>
+    public static ZRpc JoinServer(string name = DefaultWorld)
+    {
+        if (ZNet.instance != null || FejdStartup.instance == null) return null;
+        ZNet.SetServer(false, false, false, name, "", new World(name, name));
+        SceneManager.LoadScene("main");
+        Step(2);
+        return ZNet.instance.Server;
+    }
+
+    /// <summary>Back to the title screen, as logging out does.</summary>
+    public static void Leave()
+    {
+        SceneManager.LoadScene("start");
+        Step(2);
+    }
+
+    /// <summary>The world ends: back to an empty scene (what is kept for the whole game stays, its content too).</summary>
     public static void Shutdown()
     {
         Scene.Shutdown();
-        s_content = null;
     }
 
     // ---------------------------------------------------------------- the player's input ---
@@ -156,6 +174,7 @@ public static class GameHost
             if (p.GetInventory().AddItem(item, n, 1, 0, 0L, "") == null) return false;
             left -= n;
         }
+        Step();
         return true;
     }
 
@@ -165,8 +184,7 @@ public static class GameHost
         var p = Player.m_localPlayer;
         var hammer = p?.GetRightItem()?.m_shared.m_buildPieces;
         var prefab = hammer?.m_pieces.FirstOrDefault(g => g != null && g.name == piece);
-        if (prefab == null) return false;
-        p.SetSelectedPiece(prefab.GetComponent<Piece>());
+        if (prefab == null || !p.SetSelectedPiece(prefab.GetComponent<Piece>())) return false;
         Step();
         return true;
     }
