@@ -1,12 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using HarmonyLib;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,9 +24,6 @@ internal sealed class Session : IDisposable
         Game = game ?? Directory.CreateTempSubdirectory("skid").FullName;
         Terminal.Output += Output.Add;
         Chainloader.Initialize(Game);
-        // the plugin's assembly stays loaded from one session to the next: its caches of the last game's objects go
-        foreach (var (type, field) in new[] { ("TowerPrefab", "Parts"), ("Blueprint", "Templates") })
-            ((IDictionary)AccessTools.Field(typeof(SkidbladnirPlugin).Assembly.GetType("Skidbladnir." + type), field).GetValue(null)).Clear();
         Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Skidbladnir.dll"));
         GameHost.Boot(Path.Combine(Game, "saves"));
         if (!world) return;

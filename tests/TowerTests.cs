@@ -44,9 +44,12 @@ public class TowerTests : IDisposable
     {
         var found = new List<ZDO>();
         int i = 0;
-        ZDOMan.instance.GetAllZDOsWithPrefabIterative("Skidbladnir_Tower", found, ref i);
+        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Skidbladnir_Tower", found, ref i)) { }
         return ZNetScene.instance.FindInstance(found.Single());
     }
+
+    /// <summary>The plugin makes the tower's prefab once a game process: it makes it anew, as in a new process.</summary>
+    private static void NewProcess() => AccessTools.Field(typeof(SkidbladnirPlugin).Assembly.GetType("Skidbladnir.TowerPrefab"), "_prefab").SetValue(null, null);
 
     private static GameObject Spawn(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
@@ -135,7 +138,6 @@ public class TowerTests : IDisposable
     public void UnlockSaveAndClearbuildTurnTheStoneworkIntoPiecesAndBack()
     {
         using var s = Raised();
-        Assert.Contains(_log, l => l.StartsWith("Tower blueprint: 3 pieces added from built in"));
         var geometry = Tower().transform.Find("Geometry");
         Assert.Equal(3, geometry.Cast<Transform>().Count(t => t.name is "blackmarble_floor" or "dvergrprops_lantern" && t.localPosition.y > 40f));
 
@@ -165,12 +167,17 @@ public class TowerTests : IDisposable
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", SkidbladnirPlugin.Guid + ".cfg"), "[Tower]\nUseGeneratedTower = false\n");
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", "Skidbladnir_tower.txt"),
             "# saved\nblackmarble_2x2x2;0;0;0;0;0;0;1\nblackmarble_floor;0;40.5;0;0;0;0;1\nno_such_piece;0;1;0;0;0;0;1\n");
-        using var s = Raised(new Session(game));
-        Assert.Contains(_log, l => l.Contains("generated stonework off, 2 blueprint pieces"));
-        var tower = Tower().transform;
-        Assert.Equal(new[] { "blackmarble_2x2x2", "blackmarble_floor" }, tower.Find("Geometry").Cast<Transform>().Select(t => t.name));
-        Assert.NotNull(tower.Find("Boarding/dvergrprops_hooknchain"));
-        Assert.Contains("Ivaldi on the deck", string.Join("\n", _log));
+        NewProcess();
+        try
+        {
+            using var s = Raised(new Session(game));
+            Assert.Contains(_log, l => l.Contains("generated stonework off, 2 blueprint pieces"));
+            var tower = Tower().transform;
+            Assert.Equal(new[] { "blackmarble_2x2x2", "blackmarble_floor" }, tower.Find("Geometry").Cast<Transform>().Select(t => t.name));
+            Assert.NotNull(tower.Find("Boarding/dvergrprops_hooknchain"));
+            Assert.Contains("Ivaldi on the deck", string.Join("\n", _log));
+        }
+        finally { NewProcess(); }
     }
 
     [Fact]
