@@ -49,6 +49,7 @@ namespace UnityEngine
             }
             if (pos.HasValue) t.position = pos.Value;
             if (rot.HasValue) t.rotation = rot.Value;
+            GameObject.s_hierarchy++;
             foreach (var go in map.Values.OfType<GameObject>()) Scene.Register(go);
             foreach (var c in map.Values.OfType<MonoBehaviour>()) Scene.Added(c, false);
             Scene.AwakeTree(root);

@@ -36,13 +36,29 @@ namespace UnityEngine
         public string tag { get => _tag; set => _tag = value; }
         public bool CompareTag(string t) => _tag == t;
         public bool activeSelf => _active;
-        public bool activeInHierarchy => _active && !_destroyed && (transform._parent is null || transform._parent.gameObject.activeInHierarchy);
+        /// <summary>Bumped whenever an object is activated, deactivated, moved under another parent or destroyed.</summary>
+        internal static int s_hierarchy;
+        private int _activeAt = -1;
+        private bool _activeNow;
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (_activeAt != s_hierarchy)
+                {
+                    _activeNow = _active && !_destroyed && (transform._parent is null || transform._parent.gameObject.activeInHierarchy);
+                    _activeAt = s_hierarchy;
+                }
+                return _activeNow;
+            }
+        }
 
         public void SetActive(bool value)
         {
             if (_active == value) return;
             bool was = activeInHierarchy;
             _active = value;
+            s_hierarchy++;
             Scene.ActiveChanged(this, was);
         }
 
@@ -139,6 +155,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool _awoken, _started;
+        internal int _mask;
         internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Scene.StartCoroutine(this, routine);

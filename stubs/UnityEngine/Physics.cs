@@ -44,19 +44,23 @@ namespace UnityEngine
     {
         [SerializeField] private bool _enabled = true;
         [SerializeField] private bool _isTrigger;
-        protected Collider() => Physics._colliders.Add(this);
+        protected Collider() { Physics._colliders.Add(this); Physics._unbinned.Add(this); }
+        internal (int x0, int y0, int z0, int x1, int y1, int z1) _cells;
+        internal bool _binned;
+        internal int _seen;
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get => _isTrigger; set => _isTrigger = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         private long _shapeAt = -1;
-        private Bounds _local, _shape;
+        private Bounds _shape;
+        /// <summary>The shape changed in its own space: the world bounds are worked out again.</summary>
+        protected void Reshape() => _shapeAt = -1;
         public Bounds bounds
         {
             get
             {
-                var local = Local();
                 long moved = transform.LastMoved();
-                if (moved != _shapeAt || !local.Equals(_local)) (_shape, _shapeAt, _local) = (Renderer.World(transform, local), moved, local);
+                if (moved != _shapeAt) (_shape, _shapeAt) = (Renderer.World(transform, Local()), moved);
                 return _shape;
             }
         }
@@ -67,7 +71,7 @@ namespace UnityEngine
         public abstract Vector3 ClosestPoint(Vector3 p);
         /// <summary>Entry distance of a ray (direction normalised), grown by <paramref name="r"/>, or null.</summary>
         internal abstract float? Ray(Vector3 o, Vector3 d, float r, out Vector3 normal);
-        internal bool Live => !_destroyed && _enabled && gameObject != null && gameObject.activeInHierarchy;
+        internal bool Live => !_destroyed && _enabled && _gameObject is not null && _gameObject.activeInHierarchy;
     }
 
     /// <summary>Shapes that are boxes in their own space: box and mesh colliders.</summary>
@@ -119,15 +123,15 @@ namespace UnityEngine
     {
         [SerializeField] private Vector3 _center;
         [SerializeField] private Vector3 _size = Vector3.one;
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 size { get => _size; set => _size = value; }
+        public Vector3 center { get => _center; set { _center = value; Reshape(); } }
+        public Vector3 size { get => _size; set { _size = value; Reshape(); } }
         internal override Bounds Box() => new Bounds(_center, _size);
     }
 
     public class MeshCollider : BoxShaped
     {
         [SerializeField] private Mesh _mesh;
-        public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
+        public Mesh sharedMesh { get => _mesh; set { _mesh = value; Reshape(); } }
         public bool convex { get; set; }
         internal override Bounds Box() => _mesh != null ? _mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
@@ -198,8 +202,8 @@ namespace UnityEngine
     {
         [SerializeField] private Vector3 _center;
         [SerializeField] private float _radius = 0.5f;
-        public Vector3 center { get => _center; set => _center = value; }
-        public float radius { get => _radius; set => _radius = value; }
+        public Vector3 center { get => _center; set { _center = value; Reshape(); } }
+        public float radius { get => _radius; set { _radius = value; Reshape(); } }
         internal override Bounds Local() => new Bounds(_center, Vector3.one * _radius * 2f);
         internal override (Vector3 a, Vector3 b, float r) Segment()
         {
@@ -214,10 +218,10 @@ namespace UnityEngine
         [SerializeField] private float _radius = 0.5f;
         [SerializeField] private float _height = 2f;
         [SerializeField] private int _direction = 1;
-        public Vector3 center { get => _center; set => _center = value; }
-        public float radius { get => _radius; set => _radius = value; }
-        public float height { get => _height; set => _height = value; }
-        public int direction { get => _direction; set => _direction = value; }
+        public Vector3 center { get => _center; set { _center = value; Reshape(); } }
+        public float radius { get => _radius; set { _radius = value; Reshape(); } }
+        public float height { get => _height; set { _height = value; Reshape(); } }
+        public int direction { get => _direction; set { _direction = value; Reshape(); } }
         internal override Bounds Local()
         {
             var size = Vector3.one * _radius * 2f;
@@ -295,11 +299,87 @@ namespace UnityEngine
 
         static Physics() => Scene.AfterFixedStep += Simulate;
 
-        private static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction q)
+        // The colliders are kept in a grid of square cells by their world bounds; a query looks only in the cells it
+        // reaches. A transform that moved has its colliders put in their cells again before the next query.
+        private const float Cell = 8f;
+        private static readonly Dictionary<(int, int, int), List<Collider>> _grid = new Dictionary<(int, int, int), List<Collider>>();
+        internal static readonly List<Collider> _unbinned = new List<Collider>();
+        internal static readonly List<Transform> _moved = new List<Transform>();
+        private static int _query;
+
+        private static (int, int, int, int, int, int) Cells(Bounds b) => (Mathf.FloorToInt(b.min.x / Cell), Mathf.FloorToInt(b.min.y / Cell),
+            Mathf.FloorToInt(b.min.z / Cell), Mathf.FloorToInt(b.max.x / Cell), Mathf.FloorToInt(b.max.y / Cell), Mathf.FloorToInt(b.max.z / Cell));
+        private static long Count((int x0, int y0, int z0, int x1, int y1, int z1) c) => (long)(c.x1 - c.x0 + 1) * (c.y1 - c.y0 + 1) * (c.z1 - c.z0 + 1);
+
+        private static void Bin(Collider c)
         {
-            _colliders.RemoveAll(c => c._destroyed);
+            if (c._binned)
+                foreach (var list in Lists(c._cells)) list.Remove(c);
+            c._binned = false;
+            if (c._destroyed || c._gameObject is null) return;
+            c._cells = Cells(c.bounds);
+            if (Count(c._cells) > 65536) c._cells = (0, 0, 0, -1, -1, -1); // boundless: nowhere
+            var (x0, y0, z0, x1, y1, z1) = c._cells;
+            for (int x = x0; x <= x1; x++)
+                for (int y = y0; y <= y1; y++)
+                    for (int z = z0; z <= z1; z++)
+                    {
+                        if (!_grid.TryGetValue((x, y, z), out var list)) _grid[(x, y, z)] = list = new List<Collider>();
+                        list.Add(c);
+                    }
+            c._binned = true;
+        }
+
+        private static void Sync()
+        {
+            if (_moved.Count > 0)
+            {
+                var moved = _moved.ToArray();
+                _moved.Clear();
+                foreach (var t in moved)
+                {
+                    t._logged = false;
+                    if (!t._destroyed) _unbinned.AddRange(t.GetComponentsInChildren<Collider>(true));
+                }
+            }
+            if (_unbinned.Count == 0) return;
+            var fresh = _unbinned.ToArray();
+            _unbinned.Clear();
+            foreach (var c in fresh) Bin(c);
+        }
+
+        /// <summary>The live colliders of the layers whose cells a region reaches (each once).</summary>
+        private static List<Collider> Near(Bounds region, int mask, QueryTriggerInteraction q)
+        {
+            Sync();
             bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            return _colliders.Where(c => c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger) && c != Ground).ToArray();
+            var live = new List<Collider>();
+            var cells = Cells(region);
+            _query++;
+            foreach (var list in Count(cells) > _grid.Count ? _grid.Values : Lists(cells))
+                foreach (var c in list)
+                {
+                    if (c._seen == _query) continue;
+                    c._seen = _query;
+                    if ((triggers || !c.isTrigger) && c.Live && (mask & (1 << c._gameObject.layer)) != 0 && !ReferenceEquals(c, Ground)) live.Add(c);
+                }
+            return live;
+        }
+
+        private static IEnumerable<List<Collider>> Lists((int x0, int y0, int z0, int x1, int y1, int z1) c)
+        {
+            for (int x = c.x0; x <= c.x1; x++)
+                for (int y = c.y0; y <= c.y1; y++)
+                    for (int z = c.z0; z <= c.z1; z++)
+                        if (_grid.TryGetValue((x, y, z), out var list)) yield return list;
+        }
+
+        private static Bounds Around(Vector3 a, Vector3 b, float r)
+        {
+            var box = new Bounds(a, Vector3.zero);
+            box.Encapsulate(b);
+            box.Expand(2f * r + 0.02f);
+            return box;
         }
 
         private static bool GroundIn(int mask) => Ground != null && GroundHeight != null && (mask & (1 << Ground.gameObject.layer)) != 0;
@@ -309,6 +389,7 @@ namespace UnityEngine
         /// <summary>Where a ray first meets the ground, lifted by r, within max metres.</summary>
         private static float? GroundRay(Vector3 o, Vector3 d, float max, float r)
         {
+            max = Mathf.Min(max, 4000f);
             float Over(float t) { var p = o + d * t; var h = Terrain(p); return h.HasValue ? p.y - (h.Value + r) : 1f; }
             if (Over(0f) <= 0f) return 0f;
             float step = 0.5f, prev = 0f;
@@ -338,9 +419,9 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             if (dir.sqrMagnitude < 1e-12f) return hits;
             var d = dir.normalized;
-            foreach (var c in Live(mask, q))
+            foreach (var c in Near(Around(o, o + d * Mathf.Min(max, 4000f), 2f * r), mask, q))
             {
-                if (c is BoxShaped && !Crosses(c.bounds, o, d, r, max)) continue;
+                if (!Crosses(c.bounds, o, d, r, max)) continue;
                 var t = c.Ray(o, d, r, out var n);
                 if (t.HasValue && t.Value <= max)
                     hits.Add(new RaycastHit { point = o + d * t.Value - n * r, normal = n, distance = t.Value, collider = c });
@@ -403,14 +484,14 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            var found = Live(layerMask, q).Where(c => (c.ClosestPoint(position) - position).magnitude <= radius).ToList();
+            var found = Near(Around(position, position, radius), layerMask, q).Where(c => (c.ClosestPoint(position) - position).magnitude <= radius).ToList();
             if (GroundIn(layerMask) && Terrain(position) is float h && position.y - radius <= h) found.Add(Ground);
             return found.ToArray();
         }
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            var found = Live(layerMask, q).Where(c =>
+            var found = Near(Around(point0, point1, radius), layerMask, q).Where(c =>
             {
                 var p = c.ClosestPoint(Rounded.OnSegment(point0, point1, c.bounds.center));
                 return (p - Rounded.OnSegment(point0, point1, p)).magnitude <= radius;
@@ -432,7 +513,7 @@ namespace UnityEngine
                 var l = inv * (p - center);
                 return Mathf.Abs(l.x) <= halfExtents.x && Mathf.Abs(l.y) <= halfExtents.y && Mathf.Abs(l.z) <= halfExtents.z;
             }
-            if (Live(layerMask, q).Any(c => Inside(c.ClosestPoint(center)))) return true;
+            if (Near(Around(center, center, halfExtents.magnitude), layerMask, q).Any(c => Inside(c.ClosestPoint(center)))) return true;
             if (!GroundIn(layerMask)) return false;
             for (int i = 0; i < 9; i++)
             {
@@ -452,6 +533,8 @@ namespace UnityEngine
 
         private static void Simulate(float dt)
         {
+            foreach (var c in _colliders) if (c._destroyed && c._binned) Bin(c);
+            _colliders.RemoveAll(c => c._destroyed);
             _bodies.RemoveAll(b => b._destroyed);
             foreach (var body in _bodies.ToArray())
             {
@@ -492,9 +575,9 @@ namespace UnityEngine
                 centre = mine.bounds.center;
                 var near = mine.Reach;
                 near.Expand(0.01f);
-                foreach (var other in _colliders.ToArray())
+                foreach (var other in Near(near, AllLayers, QueryTriggerInteraction.Ignore))
                 {
-                    if (!other.Live || other.isTrigger || own.Contains(other) || _ignored.Contains((mine, other))) continue;
+                    if (own.Contains(other) || _ignored.Contains((mine, other))) continue;
                     if (other is BoxShaped && !other.bounds.Intersects(near)) continue;
                     var p = other.ClosestPoint(centre);
                     if ((mine.ClosestPoint(p) - p).sqrMagnitude > 1e-6f) continue;

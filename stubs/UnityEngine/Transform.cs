@@ -31,7 +31,14 @@ namespace UnityEngine
         internal static long s_moves;
         private long _moved;
         internal long LastMoved() { long m = 0; for (var t = this; t is not null; t = t._parent) m = System.Math.Max(m, t._moved); return m; }
-        private void Moved() => _moved = ++s_moves;
+        internal bool _logged;
+        private void Moved()
+        {
+            _moved = ++s_moves;
+            if (_logged) return;
+            _logged = true;
+            Physics._moved.Add(this);
+        }
 
         public Vector3 localPosition { get => _lp; set { _lp = value; Moved(); } }
         public Quaternion localRotation { get => _lr; set { _lr = Quaternion.Normalize(value); Moved(); } }
@@ -152,6 +159,7 @@ namespace UnityEngine
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
+            GameObject.s_hierarchy++;
             Moved();
             if (worldPositionStays)
             {
