@@ -327,7 +327,125 @@ internal partial class AutoTest : MonoBehaviour
         Finish();
     }
 
-    private IEnumerator Steps(Player player) { yield break; } // the autotest issue writes it
+    /// The quest from end to end at site SiteIndex: the tower rises there and is built on levelled ground, the player
+    /// walks up it, gives Ivaldi the hull, the hooks and the toxin, two elder gjall are caught, the ship flies from the
+    /// helm and bombs; then the waymark steps. With a folder, a screenshot at each step.
+    private IEnumerator Steps(Player player)
+    {
+        yield return WaitFor(() => SkidWorld.SitesReady, 300f);
+        Check("tower sites picked", SkidWorld.Sites.Count > SiteIndex && SiteIndex >= 0, SkidWorld.SiteReport);
+        if (SkidWorld.Sites.Count <= SiteIndex || SiteIndex < 0) yield break;
+        var site = SkidWorld.Sites[SiteIndex];
+
+        yield return Tp(player, site + new Vector3(0f, 5f, -40f), true);
+        yield return WaitFor(() => TowerAnchor.Instances.Count > 0 && TowerAnchor.Instances[0].Built, 90f);
+        var a = TowerAnchor.Instances.FirstOrDefault();
+        Check("the tower raised at the site and built", a != null && a.Built && Vector2.Distance(new Vector2(A0(a).x, A0(a).z), new Vector2(site.x, site.z)) < 1f,
+            a != null ? $"at {A0(a)}, {TowerPrefab.PieceCount} pieces" : "no tower");
+        if (a == null) yield break;
+        if (ShotFolder != null) yield return Shot("1_tower");
+
+        yield return WaitFor(() => Levelled(a), 120f);
+        var tcen = TowerPrefab.TurretCentre;
+        var trees = FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Where(t => TreeInFootprint(a, t)).ToList();
+        var floor = GroundAbove(a, Vector3.zero);
+        Check("the ground levelled and the footprint clear of trees", Levelled(a) && trees.Count == 0 && Mathf.Abs(floor) < 0.5f,
+            $"ground {floor:F2} m at the base, on the ramp {RampGround(a, tcen, 0)}, {RampGround(a, tcen, 4)} m; {trees.Count} trees in the footprint");
+
+        // to the turret's door, round the spiral stair and out onto the deck
+        var path = new List<Vector3> { tcen + TowerPrefab.DoorDir * 2.5f };
+        for (var i = 0; i <= TowerPrefab.SpiralSteps; i++)
+            path.Add(tcen + TowerPrefab.QuadrantDir(i).normalized * 1.2f + Vector3.up * (TowerPrefab.SpiralBase + i));
+        path.Add(TowerPrefab.IvaldiHome + new Vector3(-2.5f, 0f, 0f));
+        var start = a.World(tcen + TowerPrefab.DoorDir * (a.RampEnd - 2f));
+        start.y = ZoneSystem.instance.GetGroundHeight(start) + 0.3f;
+        yield return Tp(player, start);
+        var walked = true;
+        foreach (var p in path)
+        {
+            yield return WalkTo(player, a, p, 15f, ok => walked = ok);
+            if (!walked) break;
+        }
+        var up = a.transform.InverseTransformPoint(player.transform.position).y;
+        Check("walking up onto the tower", walked && up > TowerPrefab.DeckTop - 0.5f, walked ? $"{up:F1} m up" : $"stuck {up:F1} m up: {LastWalkState}");
+        if (!walked) yield return Tp(player, a.World(path[path.Count - 1] + Vector3.up * 0.5f));
+
+        IvaldiNpc ivaldi = null;
+        yield return WaitFor(() => TowerReady(a) && (ivaldi = FindObjectsByType<IvaldiNpc>(FindObjectsSortMode.None).FirstOrDefault()) != null, 30f);
+        Check("Ivaldi there, on the deck", ivaldi != null && Mathf.Abs(a.transform.InverseTransformPoint(ivaldi.transform.position).y - TowerPrefab.DeckTop) < 1f,
+            ivaldi != null ? $"at {a.transform.InverseTransformPoint(ivaldi.transform.position)}" : "none");
+        if (ivaldi == null) yield break;
+        if (ShotFolder != null) yield return Shot("2_ivaldi");
+
+        // what he wants, from the inventory, as the hotbar gives it
+        var inv = player.GetInventory();
+        void Give(string name) => ivaldi.UseItem(player, inv.GetAllItems().FirstOrDefault(i => i.m_shared.m_name == name));
+        foreach (var n in Items.Hull) inv.AddItem(n.Item.name, n.Amount, 1, 0, 0L, "", false, false);
+        Give(Items.Hull[0].Name);
+        yield return WaitFor(() => HasZeppelin(a), 20f);
+        Check("the hull given: spent, stage 1, the ship moored", Items.Hull.All(n => Spent(inv, n)) && a.Stage == 1 && HasZeppelin(a), $"stage {a.Stage}");
+        AddHooks(inv, TowerAnchor.HooksNeeded);
+        Give(Items.QuestHookName);
+        yield return new WaitForSeconds(1f);
+        Check("the hooks given: spent, stage 2", inv.CountItems(Items.QuestHookName) == 0 && a.Stage == 2, $"stage {a.Stage}, {a.Hooks} hooks");
+        foreach (var n in Items.Toxin) inv.AddItem(n.Item.name, n.Amount, 1, 0, 0L, "", false, false);
+        Give(Items.Toxin[0].Name);
+        yield return new WaitForSeconds(1f);
+        Check("the toxin given: spent, stage 3", Items.Toxin.All(n => Spent(inv, n)) && a.Stage == 3, $"stage {a.Stage}");
+        var zep = a.Zeppelin;
+        if (zep == null) yield break;
+        yield return WaitFor(() => Ballistas(zep).All(b => b.gameObject.activeSelf && Armed(b) == true), 10f);
+        Check("the ballistas shown and loaded", Ballistas(zep).Length > 0 && Ballistas(zep).All(b => b.gameObject.activeSelf && Armed(b) == true), BallistaState(zep));
+        if (ShotFolder != null) yield return Shot("3_moored");
+
+        // an elder gjall at each harness, shot and reeled in
+        var capture = zep.GetComponent<ZeppelinCapture>();
+        var caught = ZeppelinCapture.CapturesDone;
+        for (var side = 0; side < 2; side++)
+        {
+            var harness = capture.Harness(side);
+            a.SpawnElder(harness.position + zep.transform.right * (side == 0 ? -12f : 12f) + Vector3.up * 3f);
+            var now = caught + side;
+            yield return WaitFor(() => ZeppelinCapture.CapturesDone > now, 60f);
+        }
+        Check("elder gjall captured on both sides", ZeppelinCapture.CapturesDone - caught == 2, $"{ZeppelinCapture.CapturesDone - caught} captured, stage {a.Stage}");
+        yield return WaitFor(() => zep.Operational && a.Done, 15f);
+        Check("the ship operational and the recipe unlocked", zep.Operational && a.Done && TowerAnchor.RecipeUnlocked,
+            $"stage {a.Stage}, operational {zep.Operational}, quest done {a.Done}, recipe {TowerAnchor.RecipeUnlocked}");
+        if (ShotFolder != null) yield return Shot("4_harnessed");
+
+        // at the helm: full ahead, climbing
+        var ship = zep.Ship;
+        var helm = ship.m_shipControlls;
+        yield return Tp(player, helm.m_attachPoint.position + zep.transform.forward * 1.5f + Vector3.up * 0.4f);
+        helm.Interact(player, false, false);
+        yield return new WaitForSeconds(0.5f);
+        var from = zep.transform.position;
+        ship.Forward();
+        ship.Forward();
+        ship.Forward();
+        LiftOverride = 1f;
+        yield return new WaitForSeconds(10f);
+        LiftOverride = 0f;
+        var climbed = zep.transform.position.y - from.y;
+        var moved = Vector3.ProjectOnPlane(zep.transform.position - from, Vector3.up).magnitude;
+        Check("flight at the helm: climbing and moving", player.IsAttached() && climbed > 10f && moved > 30f,
+            $"climbed {climbed:F1} m, moved {moved:F0} m, {ship.GetSpeedSetting()}");
+        if (ShotFolder != null) yield return Shot("5_flight");
+
+        // both gjall dosed: their ticks fall and burst on what is below
+        int drops = ZeppelinBombing.DropsDone, bursts = ZeppelinBombing.BurstsDone, hits = ZeppelinBombing.HitsDone;
+        var bombs = zep.GetComponent<ZeppelinBombing>();
+        bombs.Request(0, player);
+        bombs.Request(1, player);
+        yield return WaitFor(() => ZeppelinBombing.BurstsDone - bursts >= 2 * SkidbladnirPlugin.BombTicks.Value, 30f);
+        Check("a bombing run: the ticks drop, burst and hit", ZeppelinBombing.DropsDone > drops && ZeppelinBombing.BurstsDone > bursts && ZeppelinBombing.HitsDone > hits,
+            $"{ZeppelinBombing.DropsDone - drops} drops, {ZeppelinBombing.BurstsDone - bursts} bursts, {ZeppelinBombing.HitsDone - hits} hits");
+        LiftOverride = null;
+        player.AttachStop();
+
+        yield return WaymarkSteps(player);
+    }
 
     private IEnumerator Tour(Player player)
     {

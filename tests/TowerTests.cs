@@ -106,7 +106,7 @@ public class TowerTests : IDisposable
         Assert.Equal(0f, Mathf.Repeat(tower.eulerAngles.y, 90f), 0.01f);
         Assert.All(nature, n => Assert.True(n == null));
         Assert.True(far != null);
-        Assert.Contains(_log, l => l.StartsWith("Tower footprint cleared: 5 ("));
+        Assert.Contains(_log, l => l.StartsWith("Tower footprint cleared: ") && int.Parse(l.Split(' ')[3]) >= 5); // the forest's own too
 
         var ivaldi = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Single(v => v.name.StartsWith("Skidbladnir_Ivaldi")).transform;
         Assert.True(Vector3.Distance(ivaldi.position, tower.TransformPoint(new Vector3(7.8f, 40.6f, -10f))) < 7f);

@@ -10,6 +10,8 @@ public static partial class Content
 
     static partial void MakeLocations()
     {
+        foreach (var (name, max) in new[] { ("YggaShoot1", 60), ("rock1_mistlands", 10) })
+            Vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = Prefabs.Find(p => p.name == name), m_biome = Heightmap.Biome.Mistlands, m_max = max });
         ProxyPrefab = Prefab("LocationProxy", null);
         ProxyPrefab.AddComponent<LocationProxy>();
         foreach (var (name, width, height, quantity) in new[]

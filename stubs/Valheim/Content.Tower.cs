@@ -34,6 +34,14 @@ public static partial class Content
         stair.transform.Find("model").localPosition = new Vector3(-1f, 0.5f, 1f);
         foreach (var p in new[] { new Vector3(-0.5f, 0f, 2f), new Vector3(0.5f, 0f, 2f), new Vector3(-2f, 1f, 0.5f), new Vector3(-2f, 1f, -0.5f) })
             Part("_snappoint", stair.transform, p).tag = "snappoint";
+        // its tread climbs round in four steps of a quarter metre, a step above the one before it
+        Object.DestroyImmediate(stair.transform.Find("model").GetComponent<BoxCollider>());
+        for (int k = 0; k < 4; k++)
+        {
+            float at = (101.25f + 22.5f * k) * Mathf.Deg2Rad, top = 0.25f * k - 0.125f;
+            Part("step", stair.transform, new Vector3(Mathf.Cos(at) * 1.1f, (top - 0.5f) / 2f, Mathf.Sin(at) * 1.1f), "piece")
+                .AddComponent<BoxCollider>().size = new Vector3(1f, top + 0.5f, 1f);
+        }
         var demister = Prefab("dverger_demister", "effect");
         demister.AddComponent<Demister>();
         Part("forcefield", demister.transform).AddComponent<ParticleSystemForceField>().endRange = 30f;

@@ -10,6 +10,7 @@ public static partial class Content
     public static readonly List<GameObject> Prefabs = new List<GameObject>();
     public static readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
     public static readonly List<RoomData> Rooms = new List<RoomData>();
+    public static readonly List<ZoneSystem.ZoneVegetation> Vegetation = new List<ZoneSystem.ZoneVegetation>();
     public static ObjectDB ObjectDB { get; private set; }
     private static Transform s_holder;
 
@@ -19,6 +20,7 @@ public static partial class Content
         Prefabs.Clear();
         Locations.Clear();
         Rooms.Clear();
+        Vegetation.Clear();
         var holder = new GameObject("_GameContent");
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);

@@ -49,7 +49,9 @@ public static class GameHost
     private static void BuildMain()
     {
         new GameObject("_NetSceneRoot").AddComponent<ZNet>();
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_locations.AddRange(Content.Locations);
+        var zones = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        zones.m_locations.AddRange(Content.Locations);
+        zones.m_vegetation.AddRange(Content.Vegetation);
         ZoneSystem.instance.m_locationProxyPrefab = Content.ProxyPrefab;
         new GameObject("_DungeonDB").AddComponent<DungeonDB>().m_rooms.AddRange(Content.Rooms);
         var scene = new GameObject("_ZNetScene");

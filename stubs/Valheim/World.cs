@@ -59,6 +59,15 @@ public class ZoneSystem : MonoBehaviour
         public int m_quantity = 1;
     }
 
+    /// <summary>Plants and rocks that grow in a biome: up to m_max in each zone.</summary>
+    [Serializable]
+    public class ZoneVegetation
+    {
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public int m_max = 1;
+    }
+
     public class LocationInstance
     {
         public ZoneLocation m_location;
@@ -72,6 +81,8 @@ public class ZoneSystem : MonoBehaviour
     public GameObject m_locationProxyPrefab;
     /// <summary>Filled by the host with the world's kinds of location before the first frame.</summary>
     internal List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    internal List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
+    private readonly HashSet<Vector2s> m_vegetated = new HashSet<Vector2s>();
     private readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly List<string> m_globalKeys = new List<string>();
     private readonly List<(Vector3 pos, TerrainOp.Settings settings)> m_terrainOps = new List<(Vector3, TerrainOp.Settings)>();
@@ -82,7 +93,7 @@ public class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     private void Start() { if (!LocationsGenerated) GenerateLocations(); }
 
-    /// <summary>Locations within reach of a player come into the world.</summary>
+    /// <summary>Locations, and the plants and rocks of the zones, within reach of a player come into the world.</summary>
     private void Update()
     {
         if ((m_placeTimer -= Time.deltaTime) > 0f) return;
@@ -93,10 +104,34 @@ public class ZoneSystem : MonoBehaviour
         foreach (var l in m_locationInstances.Values)
         {
             if (l.m_placed || !watchers.Any(w => new Vector2(w.x - l.m_position.x, w.z - l.m_position.z).magnitude < 160f)) continue;
-            int seed = WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() + GetZone(l.m_position).GetHashCode() : 0;
+            var zone = GetZone(l.m_position);
+            int seed = WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() + zone.x * 73856093 + zone.y * 19349663 : 0;
             SpawnLocation(l.m_location, seed, l.m_position, Quaternion.Euler(0f, Mathf.Abs(seed % 360), 0f), SpawnMode.Full, new List<GameObject>(), false);
             l.m_placed = true;
         }
+        foreach (var w in watchers)
+            for (int dx = -2; dx <= 2; dx++)
+                for (int dz = -2; dz <= 2; dz++)
+                {
+                    var zone = GetZone(w + new Vector3(dx * ZoneSize, 0f, dz * ZoneSize));
+                    if (m_vegetated.Add(zone)) Vegetate(zone);
+                }
+    }
+
+    /// <summary>A zone's plants and rocks, where the world's seed puts them on dry ground of their biome.</summary>
+    private void Vegetate(Vector2s zone)
+    {
+        var wg = WorldGenerator.instance;
+        if (wg == null) return;
+        var rng = new System.Random(wg.GetSeed() ^ (zone.x * 73856093) ^ (zone.y * 19349663));
+        foreach (var v in m_vegetation)
+            for (int n = rng.Next(v.m_max + 1); n > 0; n--)
+            {
+                var p = new Vector3((zone.x + (float)rng.NextDouble() - 0.5f) * ZoneSize, 0f, (zone.y + (float)rng.NextDouble() - 0.5f) * ZoneSize);
+                p.y = GetGroundHeight(p);
+                if ((wg.GetBiome(p.x, p.z) & v.m_biome) == 0 || p.y < m_waterLevel) continue;
+                Instantiate(v.m_prefab, p, Quaternion.Euler(0f, rng.Next(360), 0f));
+            }
     }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
