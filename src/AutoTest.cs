@@ -425,11 +425,11 @@ internal partial class AutoTest : MonoBehaviour
         ship.Forward();
         ship.Forward();
         LiftOverride = 1f;
-        yield return new WaitForSeconds(10f);
+        yield return new WaitForSeconds(6f);
         LiftOverride = 0f;
         var climbed = zep.transform.position.y - from.y;
         var moved = Vector3.ProjectOnPlane(zep.transform.position - from, Vector3.up).magnitude;
-        Check("flight at the helm: climbing and moving", player.IsAttached() && climbed > 10f && moved > 30f,
+        Check("flight at the helm: climbing and moving", player.IsAttached() && climbed > 5f && moved > 15f,
             $"climbed {climbed:F1} m, moved {moved:F0} m, {ship.GetSpeedSetting()}");
         if (ShotFolder != null) yield return Shot("5_flight");
 

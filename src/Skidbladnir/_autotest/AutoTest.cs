@@ -45,7 +45,7 @@ internal partial class AutoTest : MonoBehaviour
         else
             File.Delete(Waymark.DesignFile);
 
-        ZoneSystem.LocationInstance tower = towers.OrderBy(l => Vector3.Distance(l.m_position, SkidWorld.Sites[0])).First();
+        ZoneSystem.LocationInstance tower = towers.OrderBy(l => Vector3.Distance(l.m_position, SkidWorld.Sites[SiteIndex])).First();
         Vector3 origin = tower.m_position;
         Waymark.ReloadDesign();
         bool hasDesign = Waymark.HasDesignFor(tower.m_location.m_prefabName);
