@@ -1,7 +1,7 @@
 // The example plays the hosts' part: BepInEx's stand-in loads the plugin from the built Skidbladnir assembly into the
 // game's stand-in, the title screen shows, the world "Example" starts as server (unless the mod's autotest started its
 // own), then each typed line goes to the game's console, or plays the keyboard and mouse:
-//   wait SECONDS | key BUTTON [SECONDS] | build PIECE | look NAME | look X Y Z | give ITEM [AMOUNT] | map
+//   wait SECONDS | key BUTTON [SECONDS] | build PIECE | look NAME | look X Y Z | give ITEM [AMOUNT] | map | where
 // The game folder is ./game, or the folder SKID_GAME names.
 using System;
 using System.IO;
@@ -13,6 +13,7 @@ var game = Path.GetFullPath(Environment.GetEnvironmentVariable("SKID_GAME") ?? "
 Terminal.Output += Console.WriteLine;
 Chat.NpcSaid += (who, text) => Console.WriteLine($"{Utils.GetPrefabName(who.name)} says: {text}");
 MessageHud.Shown += (type, text) => Console.WriteLine($"[{type}] {Localization.instance.Localize(text)}");
+Hud.HoverShown += text => Console.WriteLine("(looking at) " + System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "").Replace("\n", " | "));
 
 Chainloader.Initialize(game);
 Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "Skidbladnir.dll"));
@@ -37,6 +38,10 @@ while (!Application.quitRequested && (line = Console.ReadLine()) != null)
             var map = Minimap.instance;
             if (map != null) Console.WriteLine($"Map ({map.m_mode}) on ({map.m_mapCenter.x:F0}, {map.m_mapCenter.z:F0}), pins: "
                                                + string.Join(", ", map.Pins.Select(p => $"{p.m_type} at ({p.m_pos.x:F0}, {p.m_pos.z:F0})")));
+            break;
+        case "where":
+            var me = Player.m_localPlayer;
+            if (me != null) Console.WriteLine($"At {me.transform.position:F1}" + (me.GetStandingOnShip() is Ship ship ? ", on the deck of " + Utils.GetPrefabName(ship.name) : ""));
             break;
         case "give": if (!GameHost.Give(w.Length > 1 ? w[1] : "", w.Length > 2 ? (int)n : 1)) Console.WriteLine("No such item: " + (w.Length > 1 ? w[1] : "")); break;
         case "look":

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Skidbladnir;
@@ -83,6 +84,13 @@ internal class IvaldiNpc : MonoBehaviour, Interactable
             text += $"\n<color=#c0c0c0>{anchor.StageText}</color>";
         }
         return Loc.L(text);
+    }
+
+    // The game shows the hover text of his Character, the first Hoverable on him: his own is shown instead.
+    [HarmonyPatch(typeof(Character), nameof(Character.GetHoverText))]
+    private static class Hover
+    {
+        private static void Postfix(Character __instance, ref string __result) => __result = __instance.GetComponent<IvaldiNpc>()?.HoverText() ?? __result;
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -673,7 +673,20 @@ internal partial class IvaldiLook : MonoBehaviour
         }
     }
 
-    private GameObject MakeSuit(string suitPrefab, bool dropHeadgear, out string how) { how = "not made yet"; return null; } // the Ivaldi issue writes it
+    /// <summary>Copies the suit's skin onto his body; its own hat or hood, on the bones of the head, is
+    /// folded away when asked.</summary>
+    private GameObject MakeSuit(string suitPrefab, bool dropHeadgear, out string how)
+    {
+        var copy = CopySuit(suitPrefab, "ivaldi_suit");
+        if (copy == null)
+        {
+            how = _vis == null || _vis.m_bodyModel == null ? "no body model" : FindPrefab(suitPrefab) == null ? suitPrefab + " not found" : "no attach_skin";
+            return null;
+        }
+        Rebind(copy, dropHeadgear ? HeadBones.Contains : null);
+        how = dropHeadgear ? "its headgear folded away" : "with its own headgear";
+        return copy;
+    }
 
     private GameObject MakeHood(out string how)
     {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Skidbladnir
@@ -34,6 +35,16 @@ namespace Skidbladnir
             if (_nview == null || !_nview.IsValid()) return;
             _nview.ClaimOwnership();
             _nview.GetZDO().Set(KeyCaptured, true);
+        }
+
+        // An elder's hits land harder by [Elder Gjall] DamageMultiplier.
+        [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static class Stronger
+        {
+            private static void Prefix(HitData hit)
+            {
+                if (hit.GetAttacker()?.GetComponent<ElderGjall>() != null) hit.m_damage.Modify(SkidbladnirPlugin.ElderDamage.Value);
+            }
         }
     }
 }

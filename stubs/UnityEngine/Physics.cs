@@ -423,7 +423,8 @@ namespace UnityEngine
             {
                 if (!Crosses(c.bounds, o, d, r, max)) continue;
                 var t = c.Ray(o, d, r, out var n);
-                if (t.HasValue && t.Value <= max)
+                // as in Unity, a ray doesn't see a collider it starts inside
+                if (t.HasValue && t.Value <= max && (r > 0f || t.Value > 0f))
                     hits.Add(new RaycastHit { point = o + d * t.Value - n * r, normal = n, distance = t.Value, collider = c });
             }
             if (GroundIn(mask))

@@ -16,6 +16,11 @@ public class HitData
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         /// <summary>What hurts a creature or a building: everything but the chop and pickaxe damage, which are for trees and rocks.</summary>
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
+            m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+        }
     }
     public DamageTypes m_damage;
     public int m_toolTier;
@@ -96,6 +101,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public static List<Character> GetAllCharacters() => s_characters;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => Localization.instance.Localize(m_name);
     public virtual string GetHoverName() => m_name;
 
@@ -111,6 +117,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     protected virtual bool InGodMode() => false;
 
     /// <summary>Health down by the hit's damage; at none left the character dies and is removed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (IsDead() || InGodMode()) return;
@@ -157,6 +164,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         m_onGround = false;
     }
 
+    /// <summary>Whether the target's centre is within 3 m of this body.</summary>
+    internal bool InReach(Character target)
+    {
+        var p = target.GetCenterPoint();
+        var body = GetComponent<Collider>();
+        return Vector3.Distance(body != null ? body.ClosestPoint(p) : GetCenterPoint(), p) < 3f;
+    }
+
     protected virtual HitData.DamageTypes GetAttackDamage() => new HitData.DamageTypes { m_blunt = 5f };
 
     /// <summary>A swing: the target, or what stands in reach in front, takes the attack's damage.</summary>
@@ -165,7 +180,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         if (IsDead() || Time.time < m_attackEnd) return false;
         m_attackEnd = Time.time + 0.8f;
         var origin = GetCenterPoint();
-        IDestructible victim = target != null && target != this && Vector3.Distance(target.GetCenterPoint(), origin) < 3f ? target : null;
+        IDestructible victim = target != null && target != this && InReach(target) ? target : null;
         victim ??= Physics.OverlapSphere(origin + transform.forward * 1.2f, 1.2f)
             .Where(c => !c.transform.IsChildOf(transform))
             .Select(c => c.GetComponentInParent<IDestructible>()).FirstOrDefault(d => d != null);
@@ -724,11 +739,11 @@ public class BaseAI : MonoBehaviour
         MoveTo(m_randomMoveTarget, 0.5f);
     }
 
-    /// <summary>Walks towards a point; true once within the stop distance.</summary>
+    /// <summary>Walks towards a point, or flies straight at it; true once within the stop distance.</summary>
     protected bool MoveTo(Vector3 target, float stopDistance)
     {
         var d = target - transform.position;
-        d.y = 0f;
+        if (!m_character.m_flying) d.y = 0f;
         if (d.magnitude <= stopDistance)
         {
             m_character.SetMoveDir(Vector3.zero);
@@ -747,8 +762,8 @@ public class MonsterAI : BaseAI
     public bool m_enableHuntPlayer;
     public bool m_sleeping;
 
-    /// <summary>Sleeps until a player comes within its alert range; hunts and hits a player it sees (hostile kinds, or any it angered);
-    /// otherwise wanders.</summary>
+    /// <summary>Sleeps until a player comes within its alert range; hunts and hits a player it sees (hostile kinds, or any it angered),
+    /// a flyer flying its body's centre at the player's and hitting once he is in reach; otherwise wanders.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool UpdateAI(float dt)
     {
@@ -769,7 +784,8 @@ public class MonsterAI : BaseAI
         bool hostile = m_aggravated || f != Character.Faction.Players && f != Character.Faction.AnimalsVeg && f != Character.Faction.Dverger;
         if (player != null && hostile && (dist <= Mathf.Max(m_viewRange, m_hearRange) || m_enableHuntPlayer))
         {
-            if (MoveTo(player.transform.position, 1.5f)) m_character.StartAttack(player, false);
+            var at = m_character.m_flying ? player.GetCenterPoint() - m_character.GetCenterPoint() + me : player.transform.position;
+            if (MoveTo(at, 1.5f) || m_character.m_flying && m_character.InReach(player)) m_character.StartAttack(player, false);
             return true;
         }
         RandomMovement(dt);

@@ -54,12 +54,21 @@ public static partial class Content
             var spine = Part("spine3", hip, new Vector3(0f, 0.35f, 0f)).transform;
             Part("head", Part("neck", spine, new Vector3(0f, 0.2f, 0f)).transform, new Vector3(0f, 0.1f, 0f));
             var vis = go.AddComponent<VisEquipment>();
-            vis.m_rightHand = Part("RightHand", spine, new Vector3(0.35f, -0.3f, 0.15f)).transform;
-            vis.m_leftHand = Part("LeftHand", spine, new Vector3(-0.35f, -0.3f, 0.15f)).transform;
+            // each arm down from the shoulder to the hand and its fingers, the hand holding what is equipped
+            foreach (var (side, x) in new[] { ("r.", 1f), ("l.", -1f) })
+            {
+                var hand = spine;
+                foreach (var (bone, at) in new[] { ("shoulder", new Vector3(x * 0.1f, 0.1f, 0f)), ("upperarm", new Vector3(x * 0.12f, 0f, 0f)),
+                             ("lowerarm", new Vector3(0f, -0.25f, 0f)), ("hand", new Vector3(0f, -0.22f, 0f)) })
+                    hand = Part(side + bone, hand, at).transform;
+                foreach (var (finger, z) in new[] { ("thumb", 0.05f), ("index", 0.03f), ("middle", 0.01f), ("ring", -0.01f), ("little", -0.03f) })
+                    Part(side + finger + "2", Part(side + finger + "1", hand, new Vector3(x * (finger == "thumb" ? 0.03f : 0f), -0.06f, z)).transform, new Vector3(0f, -0.03f, 0f));
+                if (x > 0) vis.m_rightHand = hand; else vis.m_leftHand = hand;
+            }
             var model = Part("body", visual.transform).AddComponent<SkinnedMeshRenderer>();
             model.sharedMesh = Mesh.Box(new Vector3(0.7f, 1.4f, 0.5f), name);
             model.localBounds = new Bounds(new Vector3(0f, 0.7f, 0f), new Vector3(0.7f, 1.4f, 0.5f));
-            model.bones = visual.GetComponentsInChildren<Transform>().Where(t => t != visual.transform && t != model.transform).ToArray();
+            model.bones = visual.GetComponentsInChildren<Transform>(true).Where(t => t != visual.transform && t != model.transform).ToArray();
             model.rootBone = hip;
             vis.m_bodyModel = model;
             var npc = go.AddComponent<Humanoid>();

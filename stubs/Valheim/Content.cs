@@ -27,6 +27,7 @@ public static partial class Content
         MakeItems();
         MakePlayer();
         MakeTower();
+        MakeIvaldi();
         MakeShip();
         MakeLocations();
         return s_holder;
@@ -34,6 +35,7 @@ public static partial class Content
 
     // each part of the set, in its own file
     static partial void MakeTower();
+    static partial void MakeIvaldi();
     static partial void MakeShip();
     static partial void MakeLocations();
     static partial void MakeItems();

@@ -171,6 +171,11 @@ public class Localization
         ["item_pickaxeiron"] = "Iron pickaxe",
         ["item_pickaxeblackmetal"] = "Black metal pickaxe",
         ["piece_woodfloor"] = "Wood floor",
+        ["item_lantern"] = "Lantern",
+        ["item_sledge_demolisher"] = "Demolisher",
+        ["item_sledge_iron"] = "Iron sledge",
+        ["item_helmet_dverger"] = "Dverger circlet",
+        ["item_dvergersuit"] = "Dvergr suit",
     };
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private string m_language = "";
@@ -251,8 +256,20 @@ public class Hud : MonoBehaviour
     public static bool ShowLabel { get; set; }
     public static string Label { get; set; } = "";
     public bool m_userHidden;
+    /// <summary>The hover text of what the local player looks at: the first Hoverable up the hovered object's parents.</summary>
+    public string m_hoverName = "";
+    public static event Action<string> HoverShown;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        var hover = Player.m_localPlayer != null ? Player.m_localPlayer.GetHoverObject() : null;
+        var text = hover != null && hover.GetComponentInParent<Hoverable>() is Hoverable h ? h.GetHoverText() : "";
+        if (text == m_hoverName) return;
+        m_hoverName = text;
+        if (text != "") HoverShown?.Invoke(text);
+    }
 }
 
 /// <summary>Messages to the local player: top left, or in the middle of the screen.</summary>
