@@ -29,6 +29,7 @@ public static partial class Content
         MakeItems();
         MakePlayer();
         MakeTower();
+        MakeIvaldi();
         MakeShip();
         MakeLocations();
         return s_holder;
@@ -36,6 +37,7 @@ public static partial class Content
 
     // each part of the set, in its own file
     static partial void MakeTower();
+    static partial void MakeIvaldi();
     static partial void MakeShip();
     static partial void MakeLocations();
     static partial void MakeItems();
