@@ -352,10 +352,11 @@ internal partial class AutoTest : MonoBehaviour
         Check("the ground levelled and the footprint clear of trees", Levelled(a) && trees.Count == 0 && Mathf.Abs(floor) < 0.5f,
             $"ground {floor:F2} m at the base, on the ramp {RampGround(a, tcen, 0)}, {RampGround(a, tcen, 4)} m; {trees.Count} trees in the footprint");
 
-        // to the turret's door, round the spiral stair and out onto the deck
+        // to the turret's door, round the spiral stair, over its exit's landing and the walkway onto the deck
         var path = new List<Vector3> { tcen + TowerPrefab.DoorDir * 2.5f };
-        for (var i = 0; i <= TowerPrefab.SpiralSteps; i++)
+        for (var i = 0; i < TowerPrefab.SpiralSteps; i++)
             path.Add(tcen + TowerPrefab.QuadrantDir(i).normalized * 1.2f + Vector3.up * (TowerPrefab.SpiralBase + i));
+        path.Add(tcen + TowerPrefab.QuadrantDir(TowerPrefab.SpiralSteps) + Vector3.up * TowerPrefab.DeckTop);
         path.Add(TowerPrefab.IvaldiHome + new Vector3(-2.5f, 0f, 0f));
         var start = a.World(tcen + TowerPrefab.DoorDir * (a.RampEnd - 2f));
         start.y = ZoneSystem.instance.GetGroundHeight(start) + 0.3f;

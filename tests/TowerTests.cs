@@ -139,7 +139,7 @@ public class TowerTests : IDisposable
     {
         using var s = Raised();
         var geometry = Tower().transform.Find("Geometry");
-        Assert.Equal(3, geometry.Cast<Transform>().Count(t => t.name is "blackmarble_floor" or "dvergrprops_lantern" && t.localPosition.y > 40f));
+        Assert.Equal(3, geometry.Cast<Transform>().Count(t => t.name is "dvergrprops_banner" or "dvergrprops_lantern" && t.localPosition.y > 40f));
 
         var n = int.Parse(Regex.Match(s.Console("skid_tower_unlock"), @"Unlocked: (\d+) editable pieces").Groups[1].Value);
         Assert.True(n >= geometry.childCount);

@@ -201,7 +201,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         collider = null;
         float h = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(p) : WorldGenerator.HeightFunc(p.x, p.z);
-        foreach (var hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 3f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        foreach (var hit in Physics.RaycastAll(p + Vector3.up * 0.7f, Vector3.down, 3f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             if (hit.collider != Physics.Ground && !hit.collider.transform.IsChildOf(transform) && hit.point.y > h)
             {
                 h = hit.point.y;

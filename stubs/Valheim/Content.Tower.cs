@@ -19,7 +19,7 @@ public static partial class Content
                      ("blackmarble_head01", 1f, 1f, 1f), ("blackmarble_head02", 1f, 1f, 1f), ("blackmarble_post01", 0.5f, 2f, 0.5f),
                      ("piece_dvergr_metal_wall_2x2", 2f, 2f, 0.2f), ("piece_dvergr_pole", 0.3f, 2f, 0.3f), ("dvergrprops_curtain", 2f, 3f, 0.1f),
                      ("dvergrprops_banner", 1f, 4f, 0.1f), ("dvergrprops_wood_pole", 0.3f, 4f, 0.3f), ("dvergrprops_wood_beam", 4f, 0.3f, 0.3f),
-                     ("dvergrprops_wood_floor", 2f, 0.2f, 2f), ("dvergrtown_wood_crane", 4f, 8f, 4f), ("dvergrtown_wood_support", 1f, 4f, 1f),
+                     ("dvergrprops_wood_floor", 2f, 0.2f, 4f), ("dvergrtown_wood_crane", 4f, 8f, 4f), ("dvergrtown_wood_support", 1f, 4f, 1f),
                      ("dvergrprops_hooknchain", 0.3f, 3f, 0.3f) })
             Stone(name, new Vector3(x, y, z));
         foreach (var name in new[] { "dvergrprops_lantern", "dvergrprops_lantern_standing" })
@@ -29,18 +29,21 @@ public static partial class Content
             light.AddComponent<LightFlicker>();
             light.AddComponent<LightLod>();
         }
-        // a quarter turn of the spiral stair, 1 m up: it starts on its pivot's +z side and ends on its -x side
-        var stair = Stone("piece_dvergr_spiralstair", new Vector3(2f, 1f, 2f));
-        stair.transform.Find("model").localPosition = new Vector3(-1f, 0.5f, 1f);
-        foreach (var p in new[] { new Vector3(-0.5f, 0f, 2f), new Vector3(0.5f, 0f, 2f), new Vector3(-2f, 1f, 0.5f), new Vector3(-2f, 1f, -0.5f) })
+        // a quarter turn of the spiral stair, 1 m up: it starts on its pivot's +z side and ends on its -x side, its tread
+        // climbing round in four steps of a quarter metre, a step above the one before it
+        var stair = Stone("piece_dvergr_spiralstair", new Vector3(4f, 1f, 4f));
+        var treads = stair.transform.Find("model");
+        treads.localPosition = new Vector3(-2f, 0.5f, 2f);
+        Object.DestroyImmediate(treads.GetComponent<BoxCollider>());
+        foreach (var p in new[] { new Vector3(0f, 0f, 4f), new Vector3(-1f, 0f, 4f), new Vector3(-4f, 1f, 0f), new Vector3(-4f, 1f, 1f) })
             Part("_snappoint", stair.transform, p).tag = "snappoint";
-        // its tread climbs round in four steps of a quarter metre, a step above the one before it
-        Object.DestroyImmediate(stair.transform.Find("model").GetComponent<BoxCollider>());
         for (int k = 0; k < 4; k++)
         {
-            float at = (101.25f + 22.5f * k) * Mathf.Deg2Rad, top = 0.25f * k - 0.125f;
-            Part("step", stair.transform, new Vector3(Mathf.Cos(at) * 1.1f, (top - 0.5f) / 2f, Mathf.Sin(at) * 1.1f), "piece")
-                .AddComponent<BoxCollider>().size = new Vector3(1f, top + 0.5f, 1f);
+            var out_ = Quaternion.Euler(0f, -101.25f - 22.5f * k, 0f) * Vector3.right;
+            float top = 0.25f * k - 0.125f;
+            var step = Part("step", stair.transform, out_ * 2f + Vector3.up * (top - 0.5f) / 2f, "piece");
+            step.transform.localRotation = Quaternion.LookRotation(out_);
+            step.AddComponent<BoxCollider>().size = new Vector3(0.75f, top + 0.5f, 3.2f);
         }
         var demister = Prefab("dverger_demister", "effect");
         demister.AddComponent<Demister>();
