@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Skidbladnir.Tests;
@@ -59,4 +60,18 @@ public class AutotestTests
         Assert.Contains("RESULT: FAIL", report);
         Assert.Contains("FAIL  no exceptions during the test", report);
     }
+
+    [Fact]
+    public void TourPhotographsTheTowerAndShipAndNoblueprintBuildsWithoutTheBlueprint()
+    {
+        var (report, game) = Run("tour t1");
+        Assert.Contains("RESULT: PASS", report);
+        Assert.Equal(8, Directory.GetFiles(Path.Combine(game, "Skidbladnir", "test", "t1"), "*.png").Length);
+        Assert.Contains(File.ReadAllLines(Path.Combine(game, "BepInEx", "SkidTowerParts.txt")), l => l.StartsWith("blackmarble_2x2x2: "));
+        var (plain, _) = Run("tour noblueprint");
+        Assert.Contains("RESULT: PASS", plain);
+        Assert.NotEqual(Pieces(report), Pieces(plain));
+    }
+
+    private static string Pieces(string report) => Regex.Match(report, @"tower raised and built  \((\d+) pieces\)").Groups[1].Value;
 }
