@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -458,8 +459,37 @@ internal partial class AutoTest : MonoBehaviour
 
     private IEnumerator Refs(Player player) => new de(0) { ais = this, player = player };
 
-    // the autotest modes issue writes it
-    private static Bounds Compose(ZoneSystem.ZoneLocation location, GameObject prefab, StringBuilder text, string layoutDir) => new Bounds();
+    // Lists a location's parts, each named by the piece it belongs to, with their sizes in the location's space,
+    // writes its layout (a part a line, as the tower's blueprint has them) and returns its bounds in that space.
+    private static Bounds Compose(ZoneSystem.ZoneLocation location, GameObject prefab, StringBuilder text, string layoutDir)
+    {
+        Transform root = prefab.transform;
+        Bounds all = new Bounds();
+        int count = 0;
+        StringBuilder parts = new StringBuilder();
+        List<string> layout = new List<string> { "# " + location.m_prefabName + ": prefab;x;y;z;qx;qy;qz;qw, a part a line in the location's space" };
+        foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
+        {
+            Bounds w = r.bounds;
+            Bounds b = new Bounds(root.InverseTransformPoint(w.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(root.InverseTransformPoint(w.center + Vector3.Scale(w.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            if (count++ == 0)
+                all = b;
+            else
+                all.Encapsulate(b);
+            string owner = Owner(r.transform, root);
+            Vector3 at = root.InverseTransformPoint(r.transform.position);
+            Quaternion turn = Quaternion.Inverse(root.rotation) * r.transform.rotation;
+            string part = Clean(r.name) == owner ? "" : " (" + Clean(r.name) + ")";
+            parts.AppendLine(string.Format("   {0}{1} size {2:F2} at {3:F2}", owner, part, b.size, b.center));
+            layout.Add(string.Format(CultureInfo.InvariantCulture, "{0};{1:F3};{2:F3};{3:F3};{4:F4};{5:F4};{6:F4};{7:F4}", owner, at.x, at.y, at.z, turn.x, turn.y, turn.z, turn.w));
+        }
+        text.AppendLine(string.Format("== {0}: {1} parts, size {2:F1}, centre {3:F1}", location.m_prefabName, count, all.size, all.center));
+        text.Append(parts).AppendLine();
+        File.WriteAllLines(Path.Combine(layoutDir, location.m_prefabName + ".txt"), layout);
+        return all;
+    }
 
     // Dumps the layout of every Mistlands / dvergr location, then spawns the
     // ones to be photographed on flat ground and shoots each from several angles.

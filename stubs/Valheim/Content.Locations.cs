@@ -1,6 +1,6 @@
 // Stand-in of Valheim, written from the mod's calls: the Mistlands locations the mod names, each a small building of
 // plain boxes (the dvergr boss entrance with its rune stone), the location proxy they stand under, the dvergr dungeon
-// rooms and the ward.
+// rooms, the lore stones and the ward.
 using SoftReferenceableAssets;
 using UnityEngine;
 
@@ -30,6 +30,13 @@ public static partial class Content
         foreach (var name in new[] { "dvergrtown_hall", "dvergrtown_stair" })
             Rooms.Add(new RoomData { m_prefab = new SoftReference<GameObject>(Building(name, 10f, 5f)) });
         RuneStone(Rooms[0].m_prefab.Held.transform, new Vector3(0f, 0.6f, 2f));
+        // the standing stones that tell the world's lore, each networked and read as a rune stone
+        foreach (var name in new[] { "RuneStone_Mistlands", "Vegvisir_Mistlands", "LoreStone_Mistlands", "dvergr_text_tablet" })
+        {
+            var stone = Prefab(name, "static_solid");
+            stone.AddComponent<RuneStone>();
+            Box("model", stone.transform, new Vector3(0f, 1.2f, 0f), new Vector3(1.4f, 2.4f, 1f));
+        }
         Piece("guard_stone", "$piece_guardstone", new Vector3(0.6f, 2f, 0.6f), "Wood", 5).AddComponent<PrivateArea>();
     }
 

@@ -15,9 +15,10 @@ public static partial class Content
                      ("blackmarble_base_2", 2f, 1f, 2f), ("blackmarble_slope_1x2", 1f, 2f, 2f), ("stone_wall_2x1", 2f, 1f, 1f),
                      ("stone_wall_1x1", 1f, 1f, 1f), ("stone_floor_2x2", 2f, 0.5f, 2f), ("stone_pillar", 1f, 2f, 1f) })
             Snaps(Stone(name, new Vector3(x, y, z)), new Vector3(x, y, z));
+        // a curtain hangs 1.6 m down from the ring line it is hung on
         foreach (var (name, x, y, z) in new[] {
                      ("blackmarble_head01", 1f, 1f, 1f), ("blackmarble_head02", 1f, 1f, 1f), ("blackmarble_post01", 0.5f, 2f, 0.5f),
-                     ("piece_dvergr_metal_wall_2x2", 2f, 2f, 0.2f), ("piece_dvergr_pole", 0.3f, 2f, 0.3f), ("dvergrprops_curtain", 2f, 3f, 0.1f),
+                     ("piece_dvergr_metal_wall_2x2", 2f, 2f, 0.2f), ("piece_dvergr_pole", 0.3f, 2f, 0.3f), ("dvergrprops_curtain", 2f, 1.6f, 0.1f),
                      ("dvergrprops_banner", 1f, 4f, 0.1f), ("dvergrprops_wood_pole", 0.3f, 4f, 0.3f), ("dvergrprops_wood_beam", 4f, 0.3f, 0.3f),
                      ("dvergrprops_wood_floor", 2f, 0.2f, 4f), ("dvergrtown_wood_crane", 4f, 8f, 4f), ("dvergrtown_wood_support", 1f, 4f, 1f),
                      ("dvergrprops_hooknchain", 0.3f, 3f, 0.3f) })
@@ -58,7 +59,7 @@ public static partial class Content
             var capsule = go.AddComponent<CapsuleCollider>();
             capsule.center = new Vector3(0f, 0.7f, 0f);
             capsule.height = 1.4f;
-            capsule.radius = 0.4f;
+            capsule.radius = 0.35f;   // as wide as his body's box
             Part("EyePos", go.transform, new Vector3(0f, 1.3f, 0f));
             var visual = Part("Visual", go.transform);
             var hip = Part("hip", Part("Armature", visual.transform).transform, new Vector3(0f, 0.7f, 0f)).transform;
