@@ -88,7 +88,11 @@ public static partial class Content
         var visual = Part("Visual", go.transform);
         Box("body", visual.transform, new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.4f), false);
         var vis = go.AddComponent<VisEquipment>();
-        vis.m_rightHand = Part("RightHand", visual.transform, new Vector3(0.35f, 1.0f, 0.2f)).transform;
+        var hips = Part("Hips", visual.transform, new Vector3(0f, 1.0f, 0f)).transform;
+        Part("Head", hips, new Vector3(0f, 0.65f, 0f));
+        var arm = Part("RightForeArm", Part("RightArm", hips, new Vector3(0.25f, 0.45f, 0f)).transform, new Vector3(0.05f, -0.3f, 0.05f));
+        vis.m_rightHand = Part("RightHand", arm.transform, new Vector3(0.05f, -0.15f, 0.15f)).transform;
+        Part("RightHandMiddle1", vis.m_rightHand, new Vector3(0f, -0.08f, 0.03f));
         vis.m_leftHand = Part("LeftHand", visual.transform, new Vector3(-0.35f, 1.0f, 0.2f)).transform;
         var player = go.AddComponent<Player>();
         player.m_name = "Player";

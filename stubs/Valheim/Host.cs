@@ -68,7 +68,11 @@ public static class GameHost
         terrain.AddComponent<Heightmap>();
         Physics.Ground = terrain.AddComponent<BoxCollider>();
         ((BoxCollider)Physics.Ground).size = Vector3.zero;
-        new GameObject("_EnvMan").AddComponent<EnvMan>();
+        var env = new GameObject("_EnvMan").AddComponent<EnvMan>();
+        foreach (var name in new[] { "Clear", "Misty", "Snow", "Twilight_Clear", "Mistlands_clear", "Mistlands_thunder", "Ashlands_SeaStorm", "InfectedMine" })
+            env.m_environments.Add(new EnvSetup { m_name = name });
+        env.m_dirLight = Content.Part("Sun", env.transform).AddComponent<Light>();
+        env.m_dirLight.type = LightType.Directional;
         new GameObject("Minimap").AddComponent<Minimap>();
         new GameObject("Hud").AddComponent<Hud>();
         new GameObject("MessageHud").AddComponent<MessageHud>();

@@ -279,9 +279,11 @@ public class EnvSetup
     public string m_name = "";
 }
 
-/// <summary>Weather and time of day; the wind is steady, as the host sets it.</summary>
+/// <summary>Weather and time of day; the wind is steady, as the host sets it. The sun turns once a day (a day fraction
+/// of 0.25 rises it in the east, 0.5 stands it overhead), or stands at m_debugTime while m_debugTimeOfDay is on.</summary>
 public class EnvMan : MonoBehaviour
 {
+    public const double DayLength = 1800.0;
     public static EnvMan instance { get; private set; }
     public string m_debugEnv = "";
     public float m_debugTime = 0.5f;
@@ -292,6 +294,13 @@ public class EnvMan : MonoBehaviour
     public float m_windIntensity = 0.5f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+    private void Update()
+    {
+        float day = m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time) / DayLength % 1.0);
+        if (m_dirLight == null) return;
+        m_dirLight.transform.rotation = Quaternion.Euler((day - 0.25f) * 360f, -90f, 0f);
+        m_dirLight.intensity = Mathf.Max(0f, Mathf.Sin((day - 0.25f) * 2f * Mathf.PI));
+    }
     public Vector3 GetWindDir() => m_windDir.normalized;
     public float GetWindIntensity() => m_windIntensity;
 }
