@@ -46,6 +46,8 @@ namespace Skidbladnir
             var strikes = new[] { 52.5f, 53.55f, 56.55f, 59.55f };
             var power = new[] { 7f, 5f, 5f, 4f };
             Action<float, float> storm = (k, e) => StormEach(k, e, strikes, power);
+            Func<float, float, Cam> stormCam = (k, e) => e < 52.5f ? StormFrontShot(deck, k) : e < 53.55f ? StormBowShot(deck) : e < 56.55f ? StormUnderShot(deck, k)
+                : e < 57.55f ? SweepShot(player) : e < 58.55f ? StormBroadsideShot(deck, k) : FarewellShot(player, k);
             return new List<TShot>
             {
                 new TShot { Name = "01_mist_sea", From = 0f, To = 4.55f, Setup = () => MistSeaSetup(player),
@@ -90,9 +92,9 @@ namespace Skidbladnir
                     Camera = (k, e) => { var church = _site + new Vector3(30f, 5.2f, 0f) + Quaternion.Euler(0, 0.7f * Mathf.Sin(e*0.8f), 0) * new Vector3(0f, 8f, -24f);
                         return new Cam { Pos = new Vector3(church.x, 34f + k * 2f, church.z), LookAt = church + Vector3.up * 1.5f, OrbitK = 0f }; } },
                 new TShot { Name = "11_sail_south", From = 28.55f, To = 30.55f, Setup = () => SailSetup(player),
-                    Each = (k, e) => { SailStep(); ShowPlayer(player, true); }, Camera = (k, e) => SailCam(k, player) },
+                    Each = (k, e) => { SailStep(); ShowPlayer(player, true); }, Camera = (k, e) => SailShot(player) },
                 new TShot { Name = "12_ash_stride", From = 30.55f, To = 32.55f, Setup = () => AshStrideSetup(player),
-                    Each = (k, e) => { ShowPlayer(player, true); RestPlayer(player, true); }, Camera = FollowShot(player) },
+                    Each = (k, e) => { ShowPlayer(player, true); RestPlayer(player, true); }, Camera = (k, e) => AshStrideShot(player, k) },
                 new TShot { Name = "13_charred", From = 32.55f, To = 34.55f, Setup = () => CharredSetup(player),
                     Each = (k, e) => { cue13(k, e); SailStep(); ShowPlayer(player, true); if (WalkDir == null) { ZNetView.m_forceDisableInterpolation = true; _boltT = 0f; }
                         _boltT += Time.deltaTime;
@@ -120,7 +122,7 @@ namespace Skidbladnir
                         return Jump(1.42f, new Cam { Pos = new Vector3(33 + 8*Mathf.Sin(k*3f), 27f, -8 + 8*Mathf.Cos(k*3f)), LookAt = new Vector3(30, 3f, 0), Fov = 82f }); } },
                 new TShot { Name = "14_sulfur", From = 34.55f, To = 36.55f, Setup = () => SulfurSetup(player),
                     Each = (k, e) => { SailStep(); ShowPlayer(player, true); RestPlayer(player, true); player.transform.rotation = Quaternion.Slerp(player.transform.rotation, Quaternion.LookRotation(TrailerVec.Flat(_ash - player.transform.position)), k); },
-                    Camera = (k, e) => new Cam { Pos = FollowShot(player)(k, e).Pos + new Vector3(0, Mathf.Lerp(0, 34f, (e - 34.55f) / 1.2f), 0), LookAt = player.transform.position + Vector3.up*1.2f, Fov = 70f } },
+                    Camera = (k, e) => new Cam { Pos = AshStrideShot(player, k).Pos + new Vector3(0, Mathf.Lerp(0, 34f, (e - 34.55f) / 1.2f), 0), LookAt = player.transform.position + Vector3.up*1.2f, Fov = 70f } },
                 new TShot { Name = "15_coat_bolts", From = 36.55f, To = 38.55f, Setup = () => BoltsSetup(player),
                     Camera = (k, e) => new Cam { Pos = player.transform.position + TrailerVec.Flat(_site + new Vector3(0,1.5f,0.5f) - player.transform.position)*3f + Vector3.up*0.5f, LookAt = _site + new Vector3(0,1.5f,0.5f) + Vector3.up*0.3f, Fov = 35f } },
                 new TShot { Name = "16_reveal_loaded", From = 38.55f, To = 40.55f, Setup = () => RevealSetup(player, 3), Each = (k,e) => { Aim(1f - k); if (Time.timeScale == 1f) player.transform.rotation = TrailerVec.Flat2(_aimer.transform.forward); },
@@ -138,14 +140,13 @@ namespace Skidbladnir
                             LookAt = c + Vector3.up * 2f + ship.transform.position * 0f, Fov = k < 0.5f ? 50f : 42f, OrbitK = 0f }; }
                         var church = _site + new Vector3(30f, 5.2f, 0f) + Quaternion.Euler(0, 0.7f*Mathf.Sin(e*0.8f), 0) * new Vector3(0f, 8f, -24f);
                         return new Cam { Pos = new Vector3(church.x, 33.6f + 2.6f*Mathf.SmoothStep(0, 1, k), church.z), LookAt = church + Vector3.up * 1.5f, OrbitK = 0f }; } },
-                new TShot { Name = "20_storm_dark", From = 48.55f, To = 52.5f, Setup = () => StormSetup(player), Each = storm, Camera = StormCam },
-                new TShot { Name = "21_reveal", From = 52.5f, To = 53.55f, Each = storm, Camera = StormCam },
-                new TShot { Name = "22_below", From = 53.55f, To = 56.55f, Each = storm, Camera = StormCam },
-                new TShot { Name = "23_helm", From = 56.55f, To = 57.55f, Setup = () => HelmSetup(player), Each = storm, Camera = StormCam },
-                new TShot { Name = "24_sweep", From = 57.55f, To = 58.55f, Each = storm, Camera = StormCam },
-                new TShot { Name = "25_gammeltroll", From = 58.55f, To = 60.5f, Setup = () => GammeltrollSetup(player,
-                        Cues((59f, () => Cue("CUE: dungeon clock")))),
-                    Each = Cues((59f, () => Cue("CUE: bass"))) + ((k, e) => StormEach(k, e, strikes, power)), Camera = StormCam },
+                new TShot { Name = "20_storm_dark", From = 48.55f, To = 52.5f, Setup = () => StormSetup(player), Each = storm, Camera = stormCam },
+                new TShot { Name = "21_reveal", From = 52.5f, To = 53.55f, Each = storm, Camera = stormCam },
+                new TShot { Name = "22_below", From = 53.55f, To = 56.55f, Each = storm, Camera = stormCam },
+                new TShot { Name = "23_helm", From = 56.55f, To = 57.55f, Setup = () => FlightStormSetup(player), Each = storm, Camera = stormCam },
+                new TShot { Name = "24_sweep", From = 57.55f, To = 58.55f, Each = storm, Camera = stormCam },
+                new TShot { Name = "25_gammeltroll", From = 58.55f, To = 60.5f, Setup = () => GammelSetup(player),
+                    Each = Cues((59f, () => Cue("CUE: dungeon clock")), (59f, () => Cue("CUE: bass"))) + ((k, e) => StormEach(k, e, strikes, power)), Camera = stormCam },
             };
         }
 

@@ -1,5 +1,5 @@
 // Stand-in of Valheim, written from the mod's calls: the Ashlands drakkar, the ballista turret, the gjall and its tick,
-// the pickaxes' dig mark, and the effect and sound prefabs the mod names.
+// the pickaxes' dig mark, the effect and sound prefabs the mod names, and a troll for the autotest's trailer.
 using UnityEngine;
 
 public static partial class Content
@@ -49,6 +49,7 @@ public static partial class Content
         // The gjall, a flying beast with its body about the hip, and the tick it carries.
         Creature("Gjall", "$enemy_gjall", 1500f, new Vector3(4f, 3f, 6f), 4f).m_flying = true;
         Creature("Tick", "$enemy_tick", 10f, new Vector3(0.5f, 0.4f, 0.7f), 0.3f);
+        Creature("Troll", "$enemy_troll", 600f, new Vector3(2.5f, 3f, 2.5f), 2.5f);
 
         // A pickaxe that hits the ground digs a small pit.
         var dig = Prefab("pickaxe_dig", "terrain").AddComponent<TerrainOp>();
