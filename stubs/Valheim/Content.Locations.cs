@@ -1,6 +1,6 @@
 // Stand-in of Valheim, written from the mod's calls: the Mistlands locations the mod names, each a small building of
 // plain boxes (the dvergr boss entrance with its rune stone), the location proxy they stand under, the dvergr dungeon
-// rooms, the lore stones and the ward.
+// rooms, the lore stones and the ward; and a charred ruin in the Ashlands.
 using SoftReferenceableAssets;
 using UnityEngine;
 
@@ -27,6 +27,10 @@ public static partial class Content
             Locations.Add(new ZoneSystem.ZoneLocation
                 { m_name = name, m_prefabName = name, m_prefab = new SoftReference<GameObject>(go), m_biome = Heightmap.Biome.Mistlands, m_quantity = quantity });
         }
+        // a charred ruin on the Ashlands shore, for the trailer's voyage south
+        var ruin = new ZoneSystem.ZoneLocation { m_name = "CharredRuins1", m_prefabName = "CharredRuins1", m_biome = Heightmap.Biome.AshLands, m_quantity = 3 };
+        ruin.m_prefab = new SoftReference<GameObject>(Building(ruin.m_name, 10f, 4f));
+        Locations.Add(ruin);
         foreach (var name in new[] { "dvergrtown_hall", "dvergrtown_stair" })
             Rooms.Add(new RoomData { m_prefab = new SoftReference<GameObject>(Building(name, 10f, 5f)) });
         RuneStone(Rooms[0].m_prefab.Held.transform, new Vector3(0f, 0.6f, 2f));

@@ -1,5 +1,6 @@
 // Stand-in of Valheim, written from the mod's calls: the Ashlands drakkar, the ballista turret, the gjall and its tick,
-// the pickaxes' dig mark, the effect and sound prefabs the mod names, and a troll for the autotest's trailer.
+// the pickaxes' dig mark, the effect and sound prefabs the mod names, and for the autotest's trailer a troll, the
+// seekers, a black metal chest and a karve.
 using UnityEngine;
 
 public static partial class Content
@@ -50,6 +51,15 @@ public static partial class Content
         Creature("Gjall", "$enemy_gjall", 1500f, new Vector3(4f, 3f, 6f), 4f).m_flying = true;
         Creature("Tick", "$enemy_tick", 10f, new Vector3(0.5f, 0.4f, 0.7f), 0.3f);
         Creature("Troll", "$enemy_troll", 600f, new Vector3(2.5f, 3f, 2.5f), 2.5f);
+        Creature("Seeker", "$enemy_seeker", 200f, new Vector3(1f, 1f, 1.6f), 1f);
+        Creature("SeekerBrute", "$enemy_seekerbrute", 1500f, new Vector3(2f, 2f, 3f), 1.5f);
+        Piece("piece_chest_blackmetal", "$piece_chestblackmetal", new Vector3(1.6f, 1f, 0.8f), "Iron", 6, false);
+
+        // The karve: a small open boat with a hull 3 m wide and 10 m long.
+        var karve = Prefab("Karve", "vehicle");
+        karve.AddComponent<Rigidbody>().mass = 800f;
+        Box("hull", karve.transform, new Vector3(0f, 0.6f, 0f), new Vector3(3f, 1.2f, 10f));
+        karve.AddComponent<Ship>();
 
         // A pickaxe that hits the ground digs a small pit.
         var dig = Prefab("pickaxe_dig", "terrain").AddComponent<TerrainOp>();

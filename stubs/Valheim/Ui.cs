@@ -74,7 +74,7 @@ public class Terminal : MonoBehaviour
                 .OrderBy(l => Vector3.Distance(l.m_position, p.transform.position)).FirstOrDefault();
             var inv = System.Globalization.CultureInfo.InvariantCulture;
             Vector3 at;
-            if (loc != null) at = loc.m_position;
+            if (loc.m_location != null) at = loc.m_position;
             else if (args.Length > 2 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, inv, out float x)
                      && float.TryParse(args[2], System.Globalization.NumberStyles.Float, inv, out float z))
                 at = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
@@ -84,7 +84,7 @@ public class Terminal : MonoBehaviour
                 return;
             }
             p.TeleportTo(at + Vector3.up, p.transform.rotation, true);
-            args.Context.AddString($"Teleported to ({at.x:F0}, {at.y:F0}, {at.z:F0})" + (loc != null ? " into a " + loc.m_location.m_prefabName : ""));
+            args.Context.AddString($"Teleported to ({at.x:F0}, {at.y:F0}, {at.z:F0})" + (loc.m_location != null ? " into a " + loc.m_location.m_prefabName : ""));
         }, isCheat: true);
         new ConsoleCommand("fly", "- (cheat) fly: Jump goes up, Crouch down", args => args.Context.AddString("Fly: " + Player.m_localPlayer?.ToggleDebugFly()), isCheat: true);
     }

@@ -68,7 +68,7 @@ public class ZoneSystem : MonoBehaviour
         public int m_max = 1;
     }
 
-    public class LocationInstance
+    public struct LocationInstance
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
@@ -101,13 +101,15 @@ public class ZoneSystem : MonoBehaviour
         var watchers = new List<Vector3>();
         if (Player.m_localPlayer != null) watchers.Add(Player.m_localPlayer.transform.position);
         if (ZNet.instance != null) watchers.AddRange(ZNet.instance.GetPeers().Select(p => p.m_refPos));
-        foreach (var l in m_locationInstances.Values)
+        foreach (var key in m_locationInstances.Keys.ToList())
         {
+            var l = m_locationInstances[key];
             if (l.m_placed || !watchers.Any(w => new Vector2(w.x - l.m_position.x, w.z - l.m_position.z).magnitude < 160f)) continue;
             var zone = GetZone(l.m_position);
             int seed = WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() + zone.x * 73856093 + zone.y * 19349663 : 0;
             SpawnLocation(l.m_location, seed, l.m_position, Quaternion.Euler(0f, Mathf.Abs(seed % 360), 0f), SpawnMode.Full, new List<GameObject>(), false);
             l.m_placed = true;
+            m_locationInstances[key] = l;
         }
         foreach (var w in watchers)
             for (int dx = -2; dx <= 2; dx++)
