@@ -298,8 +298,8 @@ public class EnvMan : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     private void Update()
     {
-        float day = m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time) / DayLength % 1.0);
         if (m_dirLight == null) return;
+        float day = m_debugTimeOfDay ? m_debugTime : (float)((ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time) / DayLength % 1.0);
         m_dirLight.transform.rotation = Quaternion.Euler((day - 0.25f) * 360f, -90f, 0f);
         m_dirLight.intensity = Mathf.Max(0f, Mathf.Sin((day - 0.25f) * 2f * Mathf.PI));
     }
