@@ -92,6 +92,7 @@ public class ZeppelinTests
         var ship = Board(s);
         var start = Pos;
         var heading = ship.transform.forward;
+        GameHost.Look(Player.m_localPlayer.GetEyePoint() - heading * 20f); // looking aft: the helm takes the keys in the ship's frame, wherever the view points
         EnvMan.instance.m_windDir = -heading; // a head wind of half strength: 12 m/s x (1 - 0.3 x 0.75)
         for (int i = 0; i < 3; i++) GameHost.Key("Forward");
         GameHost.Run(10f);

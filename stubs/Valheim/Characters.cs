@@ -495,7 +495,8 @@ public class Player : Humanoid
         float up = m_flying ? (ZInput.GetButton("Jump") ? 1f : 0f) - (ZInput.GetButton("Crouch") ? 1f : 0f) : 0f;
         var input = new Vector3((ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f), up,
             (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f));
-        var movedir = m_lookYaw * Vector3.ClampMagnitude(input, 1f);
+        var ship = GetControlledShip();
+        var movedir = (ship != null ? ship.transform.rotation : m_lookYaw) * Vector3.ClampMagnitude(input, 1f);
         bool placing = InPlaceMode();
         SetControls(movedir, !placing && ZInput.GetButtonDown("Attack"), !placing && ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
             ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
