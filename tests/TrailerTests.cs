@@ -15,6 +15,7 @@ public class TrailerTests
     {
         var (report, game) = AutotestTests.Run("trailer v1");
         Assert.Contains("RESULT: PASS", report);
+        Assert.DoesNotMatch(@"shot \S+ frame \d+: ", report);
         var frames = int.Parse(Regex.Match(report, @"PASS  trailer frames rendered  \((\d+) frames").Groups[1].Value);
         var dir = Path.Combine(game, "Skidbladnir", "trailer", "v1");
         Assert.Equal(frames, Directory.GetFiles(Path.Combine(dir, "frames"), "f*.jpg").Length);

@@ -88,7 +88,7 @@ namespace Skidbladnir
                 new TShot { Name = "09_plates", From = 24.55f, To = 26.55f, Setup = () => PlatesSetup(player),
                     Camera = (k, e) => { Vector3 fwd = TrailerVec.Flat(_site + new Vector3(0f, 1f, 25f) - player.transform.position);
                         return new Cam { Pos = _site + new Vector3(0f, 1f, 12f) - fwd * 0.5f + Vector3.up * 1.35f, LookAt = _site + new Vector3(0f, 1f, 12f) + fwd * 3f + Vector3.up * 0.5f }; } },
-                new TShot { Name = "10_reveal_hull", From = 26.55f, To = 28.55f, Setup = () => RevealSetup(player, 0),
+                new TShot { Name = "10_reveal_hull", From = 26.55f, To = 28.55f, Setup = () => RevealSetup(player, 1),
                     Camera = (k, e) => { var church = _site + new Vector3(30f, 5.2f, 0f) + Quaternion.Euler(0, 0.7f * Mathf.Sin(e*0.8f), 0) * new Vector3(0f, 8f, -24f);
                         return new Cam { Pos = new Vector3(church.x, 34f + k * 2f, church.z), LookAt = church + Vector3.up * 1.5f, OrbitK = 0f }; } },
                 new TShot { Name = "11_sail_south", From = 28.55f, To = 30.55f, Setup = () => SailSetup(player),
@@ -189,6 +189,7 @@ namespace Skidbladnir
             _walkDir = TrailerVec.Flat(A.transform.position - player.transform.position);
             player.transform.rotation = Quaternion.LookRotation(_walkDir);
             Look(player, A.transform.position + Vector3.up * 30f);
+            _focus = player.transform;
         }
 
         private System.Collections.IEnumerator StairSetup(Player player)
