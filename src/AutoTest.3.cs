@@ -61,6 +61,7 @@ namespace Skidbladnir
             A.SetStage(5);
             yield return WaitFor(() => A.Zeppelin != null && A.Zeppelin.Operational, 20f);
             _zepFly = A.Zeppelin;
+            if (_zepFly == null) { yield break; }
             SetEnv("Mistlands_thunder", 0f);
             ShowPlayer(player, true);
             Ship zship = _zepFly.Ship;

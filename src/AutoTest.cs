@@ -237,16 +237,17 @@ internal partial class AutoTest : MonoBehaviour
     private IEnumerator Shot(string name)
     {
         yield return new WaitForEndOfFrame();
+        Texture2D tex = null;
         try
         {
-            var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
             tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
             tex.Apply();
             File.WriteAllBytes(Path.Combine(_shotDir, name + ".png"), tex.EncodeToPNG());
-            UnityEngine.Object.Destroy(tex);
             Note("screenshot " + name + ".png");
         }
         catch (Exception e) { Note("screenshot " + name + " failed: " + e.Message); }
+        finally { if (tex != null) UnityEngine.Object.Destroy(tex); }
     }
 
     private static IEnumerator WaitFor(Func<bool> cond, float timeout)

@@ -230,8 +230,7 @@ internal class IvaldiNpc : MonoBehaviour, Interactable
             }
             else
             {
-                Items.Need first = toxin.FirstOrDefault();
-                int have = first != null ? inv.CountItems(first.Name) : 0;
+                int have = toxin.Sum(n => inv.CountItems(n.Name));
                 return give && have != 0
                     ? Loc.Pick("$skid_say_toxin_missing")
                     : Loc.L("$skid_say_toxin");

@@ -192,10 +192,11 @@ namespace Skidbladnir
                     var player = Player.m_localPlayer;
                     if (player == null) return;
                     _held = !_held;
+                    if (_held) _heldAt = player.transform.position;
                     int creatures = 0;
                     foreach (var c in Character.GetAllCharacters())
                     {
-                        if (c == null || c.IsPlayer() || Vector3.Distance(c.transform.position, player.transform.position) > 60f) continue;
+                        if (c == null || c.IsPlayer() || Vector3.Distance(c.transform.position, _heldAt) > 60f) continue;
                         foreach (var ai in c.GetComponents<BaseAI>()) ai.enabled = !_held;
                         creatures++;
                     }
@@ -283,6 +284,8 @@ namespace Skidbladnir
 
         /// <summary>The player's cheat-toggled hold: freezes the AI of anything near and the ticks mid-flight.</summary>
         private static bool _held;
+        /// <summary>Where the hold was put: letting go frees what was held there, wherever the player stands then.</summary>
+        private static Vector3 _heldAt;
 
         private static void SetStage(Terminal.ConsoleEventArgs args, int s)
         {

@@ -117,6 +117,26 @@ public class TowerTests : IDisposable
     }
 
     [Fact]
+    public void ASecondTowerRaisesItsOwnIvaldiAndLeavesTheFirstTowersShipAndIvaldi()
+    {
+        using var s = Raised();
+        s.Console("skid_stage 1");
+        var first = Tower().GetComponent<ZNetView>().GetZDO();
+        var second = Spawn("Skidbladnir_Tower", Sites(s.Console("skid_sites"))[1]).GetComponent<ZNetView>().GetZDO();
+        GameHost.Run(7f);
+        Assert.False(second.GetBool("skid_hull"));
+        Assert.Equal(first.m_uid, ZDOMan.instance.GetZDO(first.GetZDOID("skid_zep")).GetZDOID("skid_tower"));
+
+        // the first tower's Ivaldi goes: it brings him back, and the second tower keeps its own
+        var theirs = second.GetZDOID("skid_ivaldi");
+        ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(first.GetZDOID("skid_ivaldi")));
+        GameHost.Run(2f);
+        Assert.NotNull(ZDOMan.instance.GetZDO(first.GetZDOID("skid_ivaldi")));
+        Assert.NotEqual(theirs, first.GetZDOID("skid_ivaldi"));
+        Assert.Equal(second.m_uid, ZDOMan.instance.GetZDO(theirs).GetZDOID("skid_tower"));
+    }
+
+    [Fact]
     public void ReseatAndAlignAnswerAndTurnTheTowerWithIvaldiAndYourPieces()
     {
         using var s = Raised();

@@ -103,7 +103,7 @@ namespace Skidbladnir
                         Hook(2, 33.55f, 34.55f, k, -Vector3.forward);
                         int hook = k < 0.2941f ? 0 : k < 0.5882f ? 1 : 2;
                         int other = hook == 0 ? 3 : hook == 1 ? 2 : 1;
-                        if (BallistaAt(hook)) BallistaAt(hook).localRotation = Quaternion.Euler(0, Mathf.Lerp(-10f, 10f, A.Zeppelin.RollAngle / 10f + 1f) * (Mathf.Abs(A.Zeppelin.RollAngle) > 10f ? 0f : 1f), 0);
+                        if (BallistaAt(hook)) BallistaAt(hook).localRotation = Quaternion.Euler(0, Mathf.Lerp(-10f, 10f, A.Zeppelin.RollAngle / 20f + 0.5f) * (Mathf.Abs(A.Zeppelin.RollAngle) > 10f ? 0f : 1f), 0);
                         Vector3 eye = player.GetEyePoint(); Vector3 c = BallistaAt(hook).position + Vector3.up + BallistaAt(hook).forward * 4f;
                         Quaternion from = Quaternion.LookRotation(c - eye); Quaternion to = TrailerVec.Flat2(new Vector3(AvatarPuppet.Instance.body.transform.position.x, 0f, AvatarPuppet.Instance.body.transform.position.z) - player.transform.position);
                         ShowPlayer(player, false); player.transform.rotation = Quaternion.Slerp(from, to, 2.45f * Mathf.Clamp01((_boltT - 0.35f) / 0.41f));

@@ -627,7 +627,8 @@ internal class TowerAnchor : MonoBehaviour
     private bool Relink(ZDO tower, string key, string prefab, Func<ZDO, int> progress)
     {
         int hash = prefab.GetStableHashCode();
-        List<ZDO> orphans = ZdosById.Invoke(ZDOMan.instance).Values.Where(o => o != null && o.GetPrefab() == hash).ToList();
+        List<ZDO> orphans = ZdosById.Invoke(ZDOMan.instance).Values.Where(o => o != null && o.GetPrefab() == hash
+            && (o.GetZDOID(KeyTower) == tower.m_uid || ZDOMan.instance.GetZDO(o.GetZDOID(KeyTower)) == null)).ToList();
         if (progress != null) orphans = orphans.Where(o => o.GetVec3("skid_moor_pos", Vector3.zero) != Vector3.zero).ToList();
         if (orphans.Count == 0) return false;
         ZDO keep = progress == null ? orphans[0] : orphans.OrderByDescending(progress).First();

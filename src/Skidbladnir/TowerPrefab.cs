@@ -448,7 +448,7 @@ namespace Skidbladnir
                     else PutPivot(geo, Lantern, new Vector3(x - q * 0.3f, 42.9f, z), q > 0f ? 0f : 180f);
                 }
                 for (int i = 0; i + 1 < posts.Count; i++)
-                    if (!(q > 0f && posts[i] < -12f && posts[i + 1] < -7f))
+                    if (!(q > 0f && posts[i] > -13f && posts[i + 1] < -7f))
                         Rail(geo, new Vector3(x, 41.6f, posts[i]), new Vector3(x, 41.6f, posts[i + 1]), 0.35f);
             }
             foreach (float q in new[] { -1f, 1f })

@@ -209,6 +209,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
                     {
                         prefab.Method("Load").GetValue();
                         tablet = FindStone(prefab.Property("Asset").GetValue<GameObject>());
+                        if (tablet == null) prefab.Method("Release").GetValue();
                     }
                     catch
                     {

@@ -328,6 +328,7 @@ internal class SkidWorld : MonoBehaviour
         if (player == null || Minimap.instance == null)
         {
             _pin = null;
+            if (_hintPin != null && Minimap.instance != null) Minimap.instance.RemovePin(_hintPin);
             _hintPin = null;
             return;
         }
@@ -335,6 +336,7 @@ internal class SkidWorld : MonoBehaviour
         if (_pinFor != player)
         {
             _pin = null;
+            if (_hintPin != null) Minimap.instance.RemovePin(_hintPin);
             _hintPin = null;
             _hintShown = null;
             _pinFor = player;

@@ -150,16 +150,17 @@ internal partial class AutoTest : MonoBehaviour
       }
       catch (Exception ex) { Note($"shot {s.Name} frame {f}: {ex.Message}"); }
       yield return new WaitForEndOfFrame();
+      Texture2D tex = null;
       try
       {
-        Texture2D tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+        tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
         tex.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0);
         tex.Apply();
         File.WriteAllBytes(Path.Combine(_frameDir, $"f{f:D5}.jpg"), tex.EncodeToJPG(95));
-        Destroy(tex);
         _framesSaved++;
       }
       catch (Exception ex) { Note($"frame {f} not saved: {ex.Message}"); }
+      finally { if (tex != null) Destroy(tex); }
       yield return null;
     }
     Time.captureFramerate = 0;
