@@ -35,7 +35,7 @@ internal partial class AutoTest : MonoBehaviour
         var ivaldi = FindObjectsOfType<IvaldiNpc>().FirstOrDefault();
         Check("ship moored, Ivaldi on the deck", anchor.Zeppelin != null && ivaldi != null);
         if (ivaldi == null) yield break;
-        var deckY = 40.5f;
+        var deckY = TowerPrefab.DeckTop;
         yield return Tp(player, anchor.World(new Vector3(-6f, deckY + 0.5f, -14f)), false);
         yield return new WaitForSeconds(3f);
 

@@ -199,7 +199,7 @@ internal partial class AutoTest : MonoBehaviour
         Transform root = go.transform;
         CapsuleCollider capsule = go.GetComponent<CapsuleCollider>();
         sb.AppendLine(string.Format("== {0}  scale {1:F2}, capsule h {2:F2} r {3:F2}, ", go.name, root.localScale.x, capsule != null ? capsule.height : 0f, capsule != null ? capsule.radius : 0f)
-            + string.Format("ai {0}, faction {1}", ((object)go.GetComponent<BaseAI>())?.GetType().Name, go.GetComponent<Character>()?.m_faction));
+            + string.Format("ai {0}, faction {1}", go.GetComponent<BaseAI>()?.GetType().Name, go.GetComponent<Character>()?.m_faction));
         Humanoid humanoid = go.GetComponent<Humanoid>();
         foreach (FieldInfo field in typeof(Humanoid).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {

@@ -16,50 +16,50 @@ internal partial class AutoTest : MonoBehaviour
 {
     // Searches the game prefabs and the dvergr dungeon rooms for lore objects
     // and writes what it finds to lookup.txt.
-    private sealed partial class ct : IEnumerator<object>, IDisposable, IEnumerator
+    private sealed partial class LookupRun : IEnumerator<object>, IDisposable, IEnumerator
     {
         bool IEnumerator.MoveNext()
         {
             try
             {
-                switch (aga)
+                switch (state)
                 {
                     case 0:
-                        aga = -1;
-                        agc.sb = new StringBuilder();
-                        agc.rx = new Regex("runestone|vegvisir|lore|bosshint|dvergr_text|tablet", RegexOptions.IgnoreCase);
-                        foreach (GameObject prefab in ZNetScene.instance.m_prefabs.Where(ab.kb.px))
+                        state = -1;
+                        search.sb = new StringBuilder();
+                        search.rx = new Regex("runestone|vegvisir|lore|bosshint|dvergr_text|tablet", RegexOptions.IgnoreCase);
+                        foreach (GameObject prefab in ZNetScene.instance.m_prefabs.Where(LookupFilter.Instance.Exists))
                         {
-                            if (agc.rx.IsMatch(prefab.name))
-                                hs(prefab, "prefab " + prefab.name, ref agc);
+                            if (search.rx.IsMatch(prefab.name))
+                                FindMatches(prefab, "prefab " + prefab.name, ref search);
                         }
-                        agb = null;
-                        aga = 1;
+                        current = null;
+                        state = 1;
                         return true;
                     case 1:
-                        aga = -1;
+                        state = -1;
                         object dungeonDb = Traverse.Create(typeof(DungeonDB)).Property("instance").GetValue()
                             ?? Traverse.Create(typeof(DungeonDB)).Field("m_instance").GetValue();
-                        age = dungeonDb == null ? null : Traverse.Create(dungeonDb).Field("m_rooms").GetValue() as IEnumerable;
-                        agf = 0;
-                        if (age != null)
+                        rooms = dungeonDb == null ? null : Traverse.Create(dungeonDb).Field("m_rooms").GetValue() as IEnumerable;
+                        searched = 0;
+                        if (rooms != null)
                         {
-                            agg = age.GetEnumerator();
-                            aga = -3;
+                            roomIterator = rooms.GetEnumerator();
+                            state = -3;
                         }
                         break;
                     case 2:
-                        aga = -3;
+                        state = -3;
                         break;
                     default:
                         return false;
                 }
 
-                if (agg != null)
+                if (roomIterator != null)
                 {
-                    while (agg.MoveNext())
+                    while (roomIterator.MoveNext())
                     {
-                        Traverse room = Traverse.Create(agg.Current);
+                        Traverse room = Traverse.Create(roomIterator.Current);
                         string name = room.Field("m_prefab").Property("Name").GetValue<string>()
                             ?? room.Property("m_prefab").GetValue()?.ToString()
                             ?? "?";
@@ -74,28 +74,28 @@ internal partial class AutoTest : MonoBehaviour
                         }
                         catch (Exception ex)
                         {
-                            agc.sb.AppendLine("room " + name + ": load failed " + ex.Message);
+                            search.sb.AppendLine("room " + name + ": load failed " + ex.Message);
                         }
                         if (asset != null)
                         {
-                            hs(asset, "room " + name, ref agc);
-                            agf++;
+                            FindMatches(asset, "room " + name, ref search);
+                            searched++;
                         }
-                        if (agf % 10 == 0)
+                        if (searched % 10 == 0)
                         {
-                            agb = null;
-                            aga = 2;
+                            current = null;
+                            state = 2;
                             return true;
                         }
                     }
-                    agh();
-                    agg = null;
+                    EndRooms();
+                    roomIterator = null;
                 }
 
-                agc.sb.AppendLine(string.Format("{0} dvergr rooms searched (rooms list {1})", agf, age == null ? "missing" : "found"));
-                string path = Path.Combine(agd._shotDir, "lookup.txt");
-                File.WriteAllText(path, agc.sb.ToString());
-                agd.Check("lookup written", true, path);
+                search.sb.AppendLine(string.Format("{0} dvergr rooms searched (rooms list {1})", searched, rooms == null ? "missing" : "found"));
+                string path = Path.Combine(test._shotDir, "lookup.txt");
+                File.WriteAllText(path, search.sb.ToString());
+                test.Check("lookup written", true, path);
                 return false;
             }
             catch
@@ -105,76 +105,76 @@ internal partial class AutoTest : MonoBehaviour
             }
         }
 
-        private void agh()
+        private void EndRooms()
         {
-            aga = -1;
-            if (agg is IDisposable disposable)
+            state = -1;
+            if (roomIterator is IDisposable disposable)
                 disposable.Dispose();
         }
 
-        object IEnumerator<object>.Current => agb;
+        object IEnumerator<object>.Current => current;
 
         void IEnumerator.Reset()
         {
             throw new NotSupportedException();
         }
 
-        object IEnumerator.Current => agb;
+        object IEnumerator.Current => current;
     }
 
-    private IEnumerator Lookup(Player player) => new ct(0) { agd = this };
+    private IEnumerator Lookup(Player player) => new LookupRun(0) { test = this };
 
-    private sealed partial class ct
+    private sealed partial class LookupRun
     {
-        private int aga;
-        private object agb;
-        private bb agc;
-        public AutoTest agd;
-        private IEnumerable age;
-        private int agf;
-        private IEnumerator agg;
+        private int state;
+        private object current;
+        private LookupSearch search;
+        public AutoTest test;
+        private IEnumerable rooms;
+        private int searched;
+        private IEnumerator roomIterator;
 
-        public ct(int state)
+        public LookupRun(int state)
         {
-            aga = state;
+            this.state = state;
         }
 
         void IDisposable.Dispose()
         {
-            if (aga == -3 || aga == 2)
-                agh();
-            agc = default(bb);
-            age = null;
-            agg = null;
-            aga = -2;
+            if (state == -3 || state == 2)
+                EndRooms();
+            search = default(LookupSearch);
+            rooms = null;
+            roomIterator = null;
+            state = -2;
         }
     }
 
     // The lookup's filter on the game's prefabs.
-    private sealed class ab
+    private sealed class LookupFilter
     {
-        public static readonly ab kb = new ab();
+        public static readonly LookupFilter Instance = new LookupFilter();
 
-        internal bool px(GameObject prefab) => prefab != null;
+        internal bool Exists(GameObject prefab) => prefab != null;
     }
 
-    private IEnumerator PoseCompare(Player player, GameObject visual, IvaldiNpc iv, IvaldiLook look, Vector3 home, Vector3 face, float s)
-        => new dc(0) { ahu = this, player = player, visual = visual, iv = iv, look = look, home = home, face = face, s = s };
+    private IEnumerator PoseCompare(Player player, GameObject visual, IvaldiNpc iv, IvaldiLook look, Vector3 home, Vector3 face, float scale)
+        => new PoseCompareRun(0) { test = this, player = player, visual = visual, iv = iv, look = look, home = home, face = face, scale = scale };
 
     // Photographs the player holding the reference weapons beside Ivaldi, then,
     // when the sweep is on, walks Ivaldi through a set of arm poses.
-    private sealed class dc : IEnumerator<object>, IDisposable, IEnumerator
+    private sealed class PoseCompareRun : IEnumerator<object>, IDisposable, IEnumerator
     {
         private int state;
         private object current;
         public Player player;
         public Vector3 face, home;
-        public AutoTest ahu;
+        public AutoTest test;
         public GameObject visual;
-        private bg locals;
+        private PoseSetting locals;
         public IvaldiNpc iv;
         public IvaldiLook look;
-        public float s;
+        public float scale;
 
         private Vector3 start;
         private (string side, float deg)[] referenceViews;
@@ -193,14 +193,14 @@ internal partial class AutoTest : MonoBehaviour
         private Vector3 viewDir;
         private (float back, float inward, float drop)[] poses;
 
-        public dc(int state)
+        public PoseCompareRun(int state)
         {
             this.state = state;
         }
 
         void IDisposable.Dispose()
         {
-            locals = default(bg);
+            locals = default(PoseSetting);
             referenceViews = null;
             weapons = null;
             subject = null;
@@ -226,7 +226,7 @@ internal partial class AutoTest : MonoBehaviour
                     {
                         ItemDrop drop = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>();
                         if (drop != null)
-                            ahu.Note(string.Format("{0}: type {1}, skill {2}, animation {3}", name, drop.m_itemData.m_shared.m_itemType, drop.m_itemData.m_shared.m_skillType, drop.m_itemData.m_shared.m_animationState));
+                            test.Note(string.Format("{0}: type {1}, skill {2}, animation {3}", name, drop.m_itemData.m_shared.m_itemType, drop.m_itemData.m_shared.m_skillType, drop.m_itemData.m_shared.m_animationState));
                     }
                     start = locals.player.transform.position;
                     locals.pbody = locals.player.GetComponent<Rigidbody>();
@@ -243,13 +243,13 @@ internal partial class AutoTest : MonoBehaviour
                     viewDir = Quaternion.AngleAxis(view.deg, Vector3.up) * locals.face;
                     CamPos = spot + viewDir * Mathf.Min(2.2f, clearance) + Vector3.up * 1.1f;
                     CamRot = Quaternion.LookRotation(spot + Vector3.up * 0.95f - CamPos.Value);
-                    ht(spot, ref locals);
+                    PlacePlayer(spot, ref locals);
                     current = new WaitForSeconds(1f);
                     state = 2;
                     return true;
                 case 2:
                     state = -1;
-                    current = ahu.Shot("ref_player_" + key + "_" + view.side);
+                    current = test.Shot("ref_player_" + key + "_" + view.side);
                     state = 3;
                     return true;
                 case 3:
@@ -257,7 +257,7 @@ internal partial class AutoTest : MonoBehaviour
                     state = -1;
                     if (view.side == "front")
                     {
-                        ahu.Note(string.Format("player at rest with {0} (facing {1:F0}° off his line): ", subject, Vector3.Angle(locals.player.transform.forward, locals.face)) + MeasurePlayer(locals.player));
+                        test.Note(string.Format("player at rest with {0} (facing {1:F0}° off his line): ", subject, Vector3.Angle(locals.player.transform.forward, locals.face)) + MeasurePlayer(locals.player));
                         Transform hand = PlayerBone(locals.player, "RightHand");
                         if (hand != null)
                         {
@@ -272,7 +272,7 @@ internal partial class AutoTest : MonoBehaviour
                 }
                 case 4:
                     state = -1;
-                    current = ahu.Shot("ref_player_" + key + "_hand");
+                    current = test.Shot("ref_player_" + key + "_hand");
                     state = 5;
                     return true;
                 case 5:
@@ -280,13 +280,13 @@ internal partial class AutoTest : MonoBehaviour
                     return AfterReference();
                 case 6:
                     state = -1;
-                    current = ahu.Shot("compare_" + view.side);
+                    current = test.Shot("compare_" + view.side);
                     state = 7;
                     return true;
                 case 7:
                     state = -1;
                     if (view.side == "front")
-                        ahu.Note(string.Format("player facing {0:F0}° off his line in compare_front", Vector3.Angle(locals.player.transform.forward, locals.face)));
+                        test.Note(string.Format("player facing {0:F0}° off his line in compare_front", Vector3.Angle(locals.player.transform.forward, locals.face)));
                     view = default((string, float));
                     viewIndex++;
                     return NextView();
@@ -308,7 +308,7 @@ internal partial class AutoTest : MonoBehaviour
                     return NextPoseView();
                 case 10:
                     state = -1;
-                    current = ahu.Shot(subject + "_" + key);
+                    current = test.Shot(subject + "_" + key);
                     state = 11;
                     return true;
                 case 11:
@@ -332,7 +332,7 @@ internal partial class AutoTest : MonoBehaviour
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(subject);
                 if (prefab == null)
                 {
-                    ahu.Note(subject + " not found");
+                    test.Note(subject + " not found");
                     index++;
                     continue;
                 }
@@ -349,12 +349,12 @@ internal partial class AutoTest : MonoBehaviour
             }
 
             weapons = null;
-            ahu.Note("Ivaldi at rest: " + MeasureIvaldi(iv, look));
-            bh arm = default(bh);
+            test.Note("Ivaldi at rest: " + MeasureIvaldi(iv, look));
+            BoneList arm = default(BoneList);
             arm.bones = iv.GetComponent<VisEquipment>().m_bodyModel.bones;
-            ahu.Note("Ivaldi's left arm (mirror source): " + Measure(iv.transform, hv("l.upperarm", ref arm), hv("l.lowerarm", ref arm), hv("l.hand", ref arm), hv("l.hand", ref arm)?.Find("l.middle1"), hv("hip", ref arm), hv("head", ref arm), null, Vector3.zero));
-            ahu.Note("arm: " + IvaldiLook.ArmBones);
-            ht(start, ref locals);
+            test.Note("Ivaldi's left arm (mirror source): " + Measure(iv.transform, FindBone("l.upperarm", ref arm), FindBone("l.lowerarm", ref arm), FindBone("l.hand", ref arm), FindBone("l.hand", ref arm)?.Find("l.middle1"), FindBone("hip", ref arm), FindBone("head", ref arm), null, Vector3.zero));
+            test.Note("arm: " + IvaldiLook.ArmBones);
+            PlacePlayer(start, ref locals);
             if (visual != null)
                 visual.SetActive(false);
             current = new WaitForSeconds(1f);
@@ -367,10 +367,10 @@ internal partial class AutoTest : MonoBehaviour
             if (viewIndex < views.Length)
             {
                 view = views[viewIndex];
-                (Vector3, float) found = hu(view.deg, 3.6f, ref locals);
+                (Vector3, float) found = FindSpot(view.deg, 3.6f, ref locals);
                 spot = found.Item1;
                 clearance = found.Item2;
-                ht(spot, ref locals);
+                PlacePlayer(spot, ref locals);
                 current = new WaitForSeconds(2.5f);
                 state = 1;
                 return true;
@@ -394,7 +394,7 @@ internal partial class AutoTest : MonoBehaviour
                 return NextView();
             }
             Vector3 between = (locals.home + spot) * 0.5f;
-            ht(spot, ref locals);
+            PlacePlayer(spot, ref locals);
             CamPos = between + viewDir * clearance + Vector3.up * 1.1f;
             CamRot = Quaternion.LookRotation(between + Vector3.up * 0.85f - CamPos.Value);
             current = new WaitForSeconds(1f);
@@ -433,15 +433,15 @@ internal partial class AutoTest : MonoBehaviour
                 (string side, float deg) poseView = views[viewIndex];
                 key = poseView.side;
                 Vector3 at = iv.transform.position;
-                CamPos = at + Quaternion.AngleAxis(poseView.deg, Vector3.up) * locals.face * 1.9f * s + Vector3.up * 1f * s;
-                CamRot = Quaternion.LookRotation(at + Vector3.up * 0.8f * s - CamPos.Value);
+                CamPos = at + Quaternion.AngleAxis(poseView.deg, Vector3.up) * locals.face * 1.9f * scale + Vector3.up * 1f * scale;
+                CamRot = Quaternion.LookRotation(at + Vector3.up * 0.8f * scale - CamPos.Value);
                 current = new WaitForSeconds(1f);
                 state = 10;
                 return true;
             }
 
             views = null;
-            ahu.Note(subject + ": " + MeasureIvaldi(iv, look));
+            test.Note(subject + ": " + MeasureIvaldi(iv, look));
             subject = null;
             index++;
             return NextPose();
@@ -457,7 +457,7 @@ internal partial class AutoTest : MonoBehaviour
         object IEnumerator.Current => current;
     }
 
-    private IEnumerator Refs(Player player) => new de(0) { ais = this, player = player };
+    private IEnumerator Refs(Player player) => new RefsRun(0) { test = this, player = player };
 
     // Lists a location's parts, each named by the piece it belongs to, with their sizes in the location's space,
     // writes its layout (a part a line, as the tower's blueprint has them) and returns its bounds in that space.
@@ -493,11 +493,11 @@ internal partial class AutoTest : MonoBehaviour
 
     // Dumps the layout of every Mistlands / dvergr location, then spawns the
     // ones to be photographed on flat ground and shoots each from several angles.
-    private sealed class de : IEnumerator<object>, IDisposable, IEnumerator
+    private sealed class RefsRun : IEnumerator<object>, IDisposable, IEnumerator
     {
         private int state;
         private object current;
-        public AutoTest ais;
+        public AutoTest test;
         public Player player;
 
         private ZoneSystem zones;
@@ -518,7 +518,7 @@ internal partial class AutoTest : MonoBehaviour
         private int viewIndex;
         private string viewName;
 
-        public de(int state)
+        public RefsRun(int state)
         {
             this.state = state;
         }
@@ -552,12 +552,12 @@ internal partial class AutoTest : MonoBehaviour
                         .Select(g => g.First())
                         .OrderBy(l => l.m_prefabName)
                         .ToList();
-                    ais.Check("Mistlands / dvergr locations found", locations.Count > 0, string.Join(", ", locations.Select(l => l.m_prefabName)));
+                    test.Check("Mistlands / dvergr locations found", locations.Count > 0, string.Join(", ", locations.Select(l => l.m_prefabName)));
 
                     StringBuilder text = new StringBuilder();
                     text.AppendLine(string.Format("Mistlands / dvergr locations in this game ({0}), from ZoneSystem.m_locations. Sizes in metres, location space (y up from its origin).", locations.Count));
                     text.AppendLine();
-                    string layoutDir = Path.Combine(ais._shotDir, "layouts");
+                    string layoutDir = Path.Combine(test._shotDir, "layouts");
                     Directory.CreateDirectory(layoutDir);
                     layoutBounds = new Dictionary<string, Bounds>();
                     foreach (ZoneSystem.ZoneLocation candidate in locations)
@@ -583,8 +583,8 @@ internal partial class AutoTest : MonoBehaviour
                             text.AppendLine("   (dump failed: " + ex.Message + ")");
                         }
                     }
-                    File.WriteAllText(Path.Combine(ais._shotDir, "composition.txt"), text.ToString());
-                    ais.Note(string.Format("composition.txt: {0} locations", locations.Count));
+                    File.WriteAllText(Path.Combine(test._shotDir, "composition.txt"), text.ToString());
+                    test.Note(string.Format("composition.txt: {0} locations", locations.Count));
 
                     env = EnvMan.instance;
                     env.m_debugEnv = "Clear";
@@ -598,7 +598,7 @@ internal partial class AutoTest : MonoBehaviour
 
                     photoLocations = locations.Where(l => PhotoNames.Any(n => l.m_prefabName == n)).ToList();
                     spots = FlatSpots(player.transform.position, photoLocations.Count, 260f);
-                    ais.Note(string.Format("{0} flat spots found for {1} locations", spots.Count, locations.Count));
+                    test.Note(string.Format("{0} flat spots found for {1} locations", spots.Count, locations.Count));
                     spawnLocation = AccessTools.Method(typeof(ZoneSystem), "SpawnLocation");
                     spawnMode = AccessTools.Inner(typeof(ZoneSystem), "SpawnMode");
                     mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "terrain", "piece", "vehicle");
@@ -624,7 +624,7 @@ internal partial class AutoTest : MonoBehaviour
                     catch (Exception ex)
                     {
                         spawned = false;
-                        ais.Note(location.m_prefabName + ": spawn failed: " + (ex.InnerException ?? ex).Message);
+                        test.Note(location.m_prefabName + ": spawn failed: " + (ex.InnerException ?? ex).Message);
                     }
                     if (!spawned)
                     {
@@ -658,7 +658,7 @@ internal partial class AutoTest : MonoBehaviour
                 }
                 case 5:
                     state = -1;
-                    current = ais.Shot(location.m_prefabName + "_" + viewName);
+                    current = test.Shot(location.m_prefabName + "_" + viewName);
                     state = 6;
                     return true;
                 case 6:

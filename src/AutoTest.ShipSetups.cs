@@ -14,18 +14,18 @@ namespace Skidbladnir
         {
             if (_aimer != null)
             {
-                foreach (BallistaMount m in A.Zeppelin != null ? A.Zeppelin.GetComponentsInChildren<BallistaMount>(true) : new BallistaMount[0]) { m.Override = null; }
+                foreach (BallistaMount m in Anchor.Zeppelin != null ? Anchor.Zeppelin.GetComponentsInChildren<BallistaMount>(true) : new BallistaMount[0]) { m.Override = null; }
                 UnityEngine.Object.Destroy(_aimer);
                 _aimer = null;
             }
-            if (A.Stage != 3) { A.SetStage(3); }
+            if (Anchor.Stage != 3) { Anchor.SetStage(3); }
             ShowPlayer(player, true);
-            yield return Tp(player, A.World(new Vector3(0f, 40.8f, -15f)), false);
-            _az2 = BestBearing(d => A.transform.position + Vector3.up * 44.5f, new[] { 34f }, new[] { 40.5f }, _az1 + 90f);
+            yield return Tp(player, Anchor.World(new Vector3(0f, 40.8f, -15f)), false);
+            _elderBearing = BestBearing(d => Anchor.transform.position + Vector3.up * 44.5f, new[] { 34f }, new[] { 40.5f }, _towerBearing + 90f);
             SetEnv("Mistlands_clear", 0.6f);
             if (_elder == null)
             {
-                _elder = A.SpawnElder(A.transform.position + Bearing(_az2) * 34f + Vector3.up * 40.5f);
+                _elder = Anchor.SpawnElder(Anchor.transform.position + Bearing(_elderBearing) * 34f + Vector3.up * 40.5f);
                 yield return new WaitForSeconds(1f);
                 if (_elder != null)
                 {
@@ -39,9 +39,9 @@ namespace Skidbladnir
         private IEnumerator FireSetup(Player player)
         {
             if (_elder != null) { ZNetScene.instance.Destroy(_elder.gameObject); _elder = null; }
-            A.SetStage(3);
+            Anchor.SetStage(3);
             yield return new WaitForSeconds(1f);
-            ZeppelinFlight zep = A.Zeppelin;
+            ZeppelinFlight zep = Anchor.Zeppelin;
             if (zep == null) { yield break; }
             Transform bow = BallistaAt(2);
             if (bow != null)
@@ -51,22 +51,22 @@ namespace Skidbladnir
             }
             ZeppelinCapture cap = zep.GetComponent<ZeppelinCapture>();
             Transform hn = cap?.Harness(1);
-            Vector3 ap0 = hn != null ? hn.position + zep.transform.right * 14f + Vector3.up * 3f : zep.transform.position + zep.transform.right * 20f;
-            _elder = A.SpawnElder(ap0);
+            Vector3 elderAt = hn != null ? hn.position + zep.transform.right * 14f + Vector3.up * 3f : zep.transform.position + zep.transform.right * 20f;
+            _elder = Anchor.SpawnElder(elderAt);
         }
 
         private IEnumerator FlightStormSetup(Player player)
         {
             if (_elder != null) { ZNetScene.instance.Destroy(_elder.gameObject); _elder = null; }
-            A.SetStage(5);
-            yield return WaitFor(() => A.Zeppelin != null && A.Zeppelin.Operational, 20f);
-            _zepFly = A.Zeppelin;
+            Anchor.SetStage(5);
+            yield return WaitFor(() => Anchor.Zeppelin != null && Anchor.Zeppelin.Operational, 20f);
+            _zepFly = Anchor.Zeppelin;
             if (_zepFly == null) { yield break; }
             SetEnv("Mistlands_thunder", 0f);
             ShowPlayer(player, true);
             Ship zship = _zepFly.Ship;
-            Vector3 sttp = zship.m_shipControlls.m_attachPoint != null ? zship.m_shipControlls.m_attachPoint.position : zship.m_shipControlls.transform.position;
-            yield return Tp(player, sttp + _zepFly.transform.forward * 1.5f + Vector3.up * 0.4f, false);
+            Vector3 helm = zship.m_shipControlls.m_attachPoint != null ? zship.m_shipControlls.m_attachPoint.position : zship.m_shipControlls.transform.position;
+            yield return Tp(player, helm + _zepFly.transform.forward * 1.5f + Vector3.up * 0.4f, false);
             yield return new WaitForSeconds(1f);
             zship.m_shipControlls.Interact(player, false, false);
             yield return new WaitForSeconds(0.5f);
@@ -182,13 +182,12 @@ namespace Skidbladnir
 
         private class Cam
         {
-            public Vector3 Pos, Look;
+            public Vector3 Pos, LookAt;
             public float Fov;
             public bool Collide;
-            public Cam(Vector3 pos, Vector3 look, float fov = 50f, bool collide = true) { Pos = pos; Look = look; Fov = fov; Collide = collide; }
-            // the trailer's shots set it up by name: LookAt is Look, OrbitK the shot's orbit share
+            public Cam(Vector3 pos, Vector3 look, float fov = 50f, bool collide = true) { Pos = pos; LookAt = look; Fov = fov; Collide = collide; }
+            // the trailer's shots set it up by name; OrbitK is the shot's orbit share
             public Cam() : this(Vector3.zero, Vector3.forward) { }
-            public Vector3 LookAt { get => Look; set => Look = value; }
             public float OrbitK;
         }
         private class TShot
@@ -297,59 +296,59 @@ namespace Skidbladnir
 
         private readonly List<Character> _extras = new List<Character>();
 
-        private struct bb
+        private struct LookupSearch
         {
             public System.Text.StringBuilder sb;
             public System.Text.RegularExpressions.Regex rx;
         }
-        private static void hs(GameObject go, string where, ref bb a)
+        private static void FindMatches(GameObject go, string where, ref LookupSearch search)
         {
             foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
             {
-                if (!a.rx.IsMatch(t.name)) { continue; }
+                if (!search.rx.IsMatch(t.name)) { continue; }
                 string comps = string.Join(",", t.GetComponents<Component>().Where(c => c != null && !(c is Transform)).Select(c => c.GetType().Name));
                 string meshes = string.Join(",", t.GetComponentsInChildren<MeshFilter>(true).Where(f => f.sharedMesh != null).Select(f => f.sharedMesh.name).Distinct());
                 Renderer[] rs = t.GetComponentsInChildren<Renderer>(true);
                 Bounds b = rs.Length > 0 ? rs.Select(r => r.bounds).Aggregate((o, c) => { o.Encapsulate(c); return o; }) : new Bounds();
                 string path = t.name;
                 for (Transform p = t.parent; p != null && p != go.transform.parent; p = p.parent) { path = p.name + "/" + path; }
-                a.sb.AppendLine($"{where}: {path} [{comps}] meshes {meshes} size {b.size:F2} local {t.localPosition:F2}");
+                search.sb.AppendLine($"{where}: {path} [{comps}] meshes {meshes} size {b.size:F2} local {t.localPosition:F2}");
             }
         }
         private string _gear = "";
 
-        private struct bg {
+        private struct PoseSetting {
             public Player player; public Rigidbody pbody; public Vector3 home; public Vector3 face; public int mask;
         }
 
         private static readonly string[] Solid = { "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle" };
-        private static void ht(Vector3 pos, ref bg a)
+        private static void PlacePlayer(Vector3 pos, ref PoseSetting pose)
         {
-            a.player.transform.SetPositionAndRotation(pos, Quaternion.LookRotation(a.face));
-            if (a.pbody != null) { a.pbody.position = pos; a.pbody.rotation = Quaternion.LookRotation(a.face); a.pbody.linearVelocity = Vector3.zero; }
-            a.player.SetLookDir(a.face, 0f);
-            if (LookYaw != null && LookYaw.FieldType == typeof(Quaternion)) { LookYaw.SetValue(a.player, Quaternion.LookRotation(a.face)); }
+            pose.player.transform.SetPositionAndRotation(pos, Quaternion.LookRotation(pose.face));
+            if (pose.pbody != null) { pose.pbody.position = pos; pose.pbody.rotation = Quaternion.LookRotation(pose.face); pose.pbody.linearVelocity = Vector3.zero; }
+            pose.player.SetLookDir(pose.face, 0f);
+            if (LookYaw != null && LookYaw.FieldType == typeof(Quaternion)) { LookYaw.SetValue(pose.player, Quaternion.LookRotation(pose.face)); }
         }
-        private static (Vector3, float) hu(float angle, float want, ref bg a)
+        private static (Vector3, float) FindSpot(float angle, float want, ref PoseSetting pose)
         {
-            Vector3 d = Quaternion.AngleAxis(angle, Vector3.up) * a.face;
+            Vector3 d = Quaternion.AngleAxis(angle, Vector3.up) * pose.face;
             Vector3 side = Vector3.Cross(Vector3.up, d).normalized;
             for (int sign = 1; sign >= -1; sign -= 2)
             {
-                Vector3 camera = a.home + side * sign * 1.35f;
-                if (Physics.CheckCapsule(camera + Vector3.up * 0.55f, camera + Vector3.up * 1.5f, 0.4f, a.mask)) { continue; }
-                float cap = Physics.Raycast((a.home + camera) * 0.5f + Vector3.up * 0.9f, d + Vector3.up * 0.06f, out RaycastHit wall, want, a.mask) ? Mathf.Max(wall.distance - 0.3f, 1.5f) : want;
+                Vector3 camera = pose.home + side * sign * 1.35f;
+                if (Physics.CheckCapsule(camera + Vector3.up * 0.55f, camera + Vector3.up * 1.5f, 0.4f, pose.mask)) { continue; }
+                float cap = Physics.Raycast((pose.home + camera) * 0.5f + Vector3.up * 0.9f, d + Vector3.up * 0.06f, out RaycastHit wall, want, pose.mask) ? Mathf.Max(wall.distance - 0.3f, 1.5f) : want;
                 return (camera, cap);
             }
-            return (a.home - a.face * 1.35f, want);
+            return (pose.home - pose.face * 1.35f, want);
         }
-        private struct bh
+        private struct BoneList
         {
             public Transform[] bones; public string countTAG; public float countS; public bool debug;
         }
-        private static Transform hv(string n, ref bh a)
+        private static Transform FindBone(string n, ref BoneList skeleton)
         {
-            return a.bones.FirstOrDefault(b => b != null && b.name == n);
+            return skeleton.bones.FirstOrDefault(b => b != null && b.name == n);
         }
     }
 }

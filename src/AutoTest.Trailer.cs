@@ -77,7 +77,7 @@ internal partial class AutoTest : MonoBehaviour
 
   static int SolidMask => LayerMask.GetMask(Solid);
 
-  TowerAnchor A => _ta != null ? _ta : (_ta = TowerAnchor.Instances.FirstOrDefault());
+  TowerAnchor Anchor => _anchor != null ? _anchor : (_anchor = TowerAnchor.Instances.FirstOrDefault());
 
   // --- the trailer: everything the camera does, to the second ------------------------------
 
@@ -98,10 +98,10 @@ internal partial class AutoTest : MonoBehaviour
     if (SkidWorld.Sites.Count == 0) { Check("tower sites", false, ""); yield break; }
     _site = SkidWorld.Sites.OrderByDescending(MistShare).First();
     yield return Tp(player, _site + new Vector3(0f, 5f, -40f), true);
-    yield return WaitFor(() => A != null && A.Built, 90f);
-    if (A == null) { Check("tower raised", false, ""); yield break; }
-    yield return WaitFor(() => !A.Leveling, 120f);
-    Check("tower raised and levelled", true, $"at {A.transform.position}");
+    yield return WaitFor(() => Anchor != null && Anchor.Built, 90f);
+    if (Anchor == null) { Check("tower raised", false, ""); yield break; }
+    yield return WaitFor(() => !Anchor.Leveling, 120f);
+    Check("tower raised and levelled", true, $"at {Anchor.transform.position}");
     if (Hud.instance != null) Hud.instance.m_userHidden = true;
     player.SetGodMode(true);
     player.SetGhostMode(true);
@@ -143,9 +143,9 @@ internal partial class AutoTest : MonoBehaviour
         Time.timeScale = s.Slow != null ? Mathf.Clamp(s.Slow(t), 0.05f, 1f) : 1f;
         s.Each?.Invoke(u, t);
         Cam cam = s.Camera(u, t);
-        Vector3 pos = cam.Collide ? Clear(cam.Look, cam.Pos) : cam.Pos;
+        Vector3 pos = cam.Collide ? Clear(cam.LookAt, cam.Pos) : cam.Pos;
         CamPos = pos;
-        CamRot = Quaternion.LookRotation(cam.Look - pos);
+        CamRot = Quaternion.LookRotation(cam.LookAt - pos);
         CamFov = cam.Fov;
       }
       catch (Exception ex) { Note($"shot {s.Name} frame {f}: {ex.Message}"); }
@@ -180,18 +180,18 @@ internal partial class AutoTest : MonoBehaviour
 
   IEnumerator TowerShotSetup(Player player)
   {
-    _az1 = BestBearing(_ => A.transform.position + Vector3.up * 30f, new[] { 100f, 86f, 72f }, new[] { 26f, 42f, 58f }, A.transform.eulerAngles.y + 210f);
-    yield return Setup(player, "Mistlands_clear", 0.38f, false, A.transform.position + Bearing(_az1) * 60f);
-    Note($"tower shot from bearing {_az1:F0}°");
+    _towerBearing = BestBearing(_ => Anchor.transform.position + Vector3.up * 30f, new[] { 100f, 86f, 72f }, new[] { 26f, 42f, 58f }, Anchor.transform.eulerAngles.y + 210f);
+    yield return Setup(player, "Mistlands_clear", 0.38f, false, Anchor.transform.position + Bearing(_towerBearing) * 60f);
+    Note($"tower shot from bearing {_towerBearing:F0}°");
   }
 
   IEnumerator GjallSetup(Player player)
   {
-    _az2 = BestBearing(_ => A.transform.position + Vector3.up * 28f, new[] { 88f }, new[] { 22f }, _az1 + 60f);
-    yield return Setup(player, "Mistlands_clear", 0.42f, false, A.transform.position + Bearing(_az2) * 60f);
+    _elderBearing = BestBearing(_ => Anchor.transform.position + Vector3.up * 28f, new[] { 88f }, new[] { 22f }, _towerBearing + 60f);
+    yield return Setup(player, "Mistlands_clear", 0.42f, false, Anchor.transform.position + Bearing(_elderBearing) * 60f);
     if (_elder == null)
     {
-      _elder = A.SpawnElder(A.transform.position + Bearing(_az2) * 42f + Vector3.up * 30f);
+      _elder = Anchor.SpawnElder(Anchor.transform.position + Bearing(_elderBearing) * 42f + Vector3.up * 30f);
       yield return new WaitForSeconds(1f);
       if (_elder != null)
       {
@@ -200,7 +200,7 @@ internal partial class AutoTest : MonoBehaviour
         if (body != null) body.isKinematic = true;
       }
     }
-    Note($"gjall shot from bearing {_az2:F0}°");
+    Note($"gjall shot from bearing {_elderBearing:F0}°");
   }
 
   void MoveElder(Vector3 at, Vector3 toward)
@@ -222,7 +222,7 @@ internal partial class AutoTest : MonoBehaviour
     }
     SetEnv("Mistlands_clear", 0.45f);
     ShowPlayer(player, true);
-    Vector3 stand = A.World(TowerPrefab.IvaldiHome) + A.transform.rotation * new Vector3(-2.2f, 0.3f, 1.4f);
+    Vector3 stand = Anchor.World(TowerPrefab.IvaldiHome) + Anchor.transform.rotation * new Vector3(-2.2f, 0.3f, 1.4f);
     yield return Tp(player, stand, false);
     IvaldiNpc smith = UnityEngine.Object.FindObjectsByType<IvaldiNpc>(FindObjectsSortMode.None).FirstOrDefault();
     if (smith != null)
@@ -239,7 +239,7 @@ internal partial class AutoTest : MonoBehaviour
 
   IEnumerator MistWalkSetup(Player player)
   {
-    yield return WalkTowards(player, A.transform.position + Bearing(_az1 + 120f) * 55f, 0f, 22f, "Mistlands_clear", 0.4f);
+    yield return WalkTowards(player, Anchor.transform.position + Bearing(_towerBearing + 120f) * 55f, 0f, 22f, "Mistlands_clear", 0.4f);
   }
 
   // walk in on the nearest named location with the cleanest approach, else on any dry ground of the biome
@@ -372,18 +372,18 @@ internal partial class AutoTest : MonoBehaviour
     WalkDir = null;
     ShowPlayer(player, false);
     yield return Tp(player, _site + new Vector3(0f, 5f, -40f), true);
-    yield return WaitFor(() => A != null && A.Built, 60f);
-    if (A == null)
+    yield return WaitFor(() => Anchor != null && Anchor.Built, 60f);
+    if (Anchor == null)
     {
       Note("storm: the tower didn't load");
       yield break;
     }
-    A.SetStage(5);
-    yield return WaitFor(() => A.Zeppelin != null, 20f);
-    _az5 = BestBearing(_ => A.Zeppelin != null ? A.Zeppelin.transform.position : A.transform.position + Vector3.up * 45f,
-      new[] { 80f, 69f, 58f }, new[] { 36.5f, 39.5f, 42.5f }, _az1 - 30f);
-    yield return Setup(player, "Mistlands_thunder", 0f, false, A.transform.position + Bearing(_az5) * 55f);
-    Note($"storm shot from bearing {_az5:F0}°");
+    Anchor.SetStage(5);
+    yield return WaitFor(() => Anchor.Zeppelin != null, 20f);
+    _stormBearing = BestBearing(_ => Anchor.Zeppelin != null ? Anchor.Zeppelin.transform.position : Anchor.transform.position + Vector3.up * 45f,
+      new[] { 80f, 69f, 58f }, new[] { 36.5f, 39.5f, 42.5f }, _towerBearing - 30f);
+    yield return Setup(player, "Mistlands_thunder", 0f, false, Anchor.transform.position + Bearing(_stormBearing) * 55f);
+    Note($"storm shot from bearing {_stormBearing:F0}°");
     if (_flash == null)
     {
       GameObject go = new GameObject("TrailerLightning");
@@ -392,7 +392,7 @@ internal partial class AutoTest : MonoBehaviour
       _flash.color = new Color(0.72f, 0.8f, 1f);
       _flash.shadows = LightShadows.Soft;
       _flash.intensity = 0f;
-      go.transform.rotation = Quaternion.LookRotation(-Bearing(_az5 + 35f) - Vector3.up * 0.9f);
+      go.transform.rotation = Quaternion.LookRotation(-Bearing(_stormBearing + 35f) - Vector3.up * 0.9f);
     }
   }
 
@@ -407,7 +407,7 @@ internal partial class AutoTest : MonoBehaviour
       float cost = Mathf.Abs(Mathf.DeltaAngle(deg, prefer)) * 0.02f;
       for (int i = 0; i < dists.Length; i++)
       {
-        Vector3 eye = A.transform.position + Bearing(deg) * dists[i] + Vector3.up * heights[Mathf.Min(i, heights.Length - 1)];
+        Vector3 eye = Anchor.transform.position + Bearing(deg) * dists[i] + Vector3.up * heights[Mathf.Min(i, heights.Length - 1)];
         float ground = ZoneSystem.instance.GetGroundHeight(eye);
         if (eye.y < ground + 3f)
         {

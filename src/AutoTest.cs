@@ -48,12 +48,12 @@ internal partial class AutoTest : MonoBehaviour
     internal static float? CamFov;
     private const int Fps = 30;
     private string _frameDir;
-    private TowerAnchor _ta;
+    private TowerAnchor _anchor;
     private Vector3 _site;
     private Light _flash;
     private Character _elder;
     private int _framesSaved;
-    private float _az1, _az2, _az5;
+    private float _towerBearing, _elderBearing, _stormBearing;
     private Vector3 _walkDir;
     private float _walkScore;
     private Transform _focus;
@@ -205,7 +205,7 @@ internal partial class AutoTest : MonoBehaviour
         {
             var head = new List<string>
             {
-                $"Skidbladnir autotest {"1.0.2"}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}",
+                $"Skidbladnir autotest {SkidbladnirPlugin.Version}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}",
                 done
                     ? $"RESULT: {(_fail == 0 ? "PASS" : "FAIL")}  ({_pass} passed, {_fail} failed)"
                     : $"RUNNING  ({_pass} passed, {_fail} failed so far)",
@@ -341,8 +341,8 @@ internal partial class AutoTest : MonoBehaviour
         yield return Tp(player, site + new Vector3(0f, 5f, -40f), true);
         yield return WaitFor(() => TowerAnchor.Instances.Count > 0 && TowerAnchor.Instances[0].Built, 90f);
         var a = TowerAnchor.Instances.FirstOrDefault();
-        Check("the tower raised at the site and built", a != null && a.Built && Vector2.Distance(new Vector2(A0(a).x, A0(a).z), new Vector2(site.x, site.z)) < 1f,
-            a != null ? $"at {A0(a)}, {TowerPrefab.PieceCount} pieces" : "no tower");
+        Check("the tower raised at the site and built", a != null && a.Built && Vector2.Distance(new Vector2(Origin(a).x, Origin(a).z), new Vector2(site.x, site.z)) < 1f,
+            a != null ? $"at {Origin(a)}, {TowerPrefab.PieceCount} pieces" : "no tower");
         if (a == null) yield break;
         if (ShotFolder != null) yield return Shot("1_tower");
 
@@ -475,7 +475,7 @@ internal partial class AutoTest : MonoBehaviour
 
         if (TourCatalog)
         {
-            var deck = 40.5f;
+            var deck = TowerPrefab.DeckTop;
             var cat = TowerPrefab.Catalog(anchor.World(new Vector3(-7f, deck, -17f)),
                 anchor.transform.rotation * Quaternion.Euler(0f, -90f, 0f), true);
             yield return Tp(player, anchor.World(new Vector3(0f, deck + 0.5f, 0f)));
@@ -581,7 +581,7 @@ internal partial class AutoTest : MonoBehaviour
         yield return WaymarkSteps(player);
     }
 
-    private static Vector3 A0(TowerAnchor a) => a.transform.position;
+    private static Vector3 Origin(TowerAnchor a) => a.transform.position;
 
     private static IEnumerator WalkTo(Player p, TowerAnchor a, Vector3 local, float timeout, Action<bool> done)
     {

@@ -11,6 +11,6 @@ namespace Skidbladnir
         }
 
         // a yaw-only rotation looking along the flattened vector
-        public static Quaternion Flat2(this Vector3 v) => Quaternion.LookRotation(Flat(v));
+        public static Quaternion FlatRotation(this Vector3 v) => Quaternion.LookRotation(Flat(v));
     }
 }

@@ -11,17 +11,17 @@ namespace Skidbladnir
         // the ship the anchor carries, if there is an anchor at all
         ZeppelinFlight Ship()
         {
-            return A != null ? A.Zeppelin : null;
+            return Anchor != null ? Anchor.Zeppelin : null;
         }
 
         // the elder over the ship, or over the mooring while the ship is not up
         Cam ElderOverShip(float deck, Func<Vector3> moor)
         {
-            Vector3 elder = _elder != null ? _elder.transform.position : (A.Zeppelin != null ? A.Zeppelin.transform.position : moor()) + Vector3.up * 8f;
-            Vector3 ship = A.Zeppelin != null ? A.Zeppelin.transform.position : moor() + Vector3.up * deck;
+            Vector3 elder = _elder != null ? _elder.transform.position : (Anchor.Zeppelin != null ? Anchor.Zeppelin.transform.position : moor()) + Vector3.up * 8f;
+            Vector3 ship = Anchor.Zeppelin != null ? Anchor.Zeppelin.transform.position : moor() + Vector3.up * deck;
             Vector3 toElder = elder - ship;
             toElder.y = 0f;
-            toElder = toElder.sqrMagnitude > 0.1f ? toElder.normalized : Bearing(_az5);
+            toElder = toElder.sqrMagnitude > 0.1f ? toElder.normalized : Bearing(_stormBearing);
             Vector3 side = Vector3.Cross(Vector3.up, toElder);
             return new Cam(ship + toElder * 4f + side * 14f + Vector3.up * 2f, Vector3.Lerp(elder, ship, 0.25f) + Vector3.up * 2f, 48f, false);
         }
@@ -105,17 +105,17 @@ namespace Skidbladnir
         void FlyoverPass(float u)
         {
             if (_flyover == null) return;
-            Vector3 from = CamPos ?? A.transform.position;
-            Vector3 side = Vector3.Cross(Vector3.up, Bearing(_az1));
-            _flyover.transform.position = from - Bearing(_az1) * 6f + Vector3.up * 26f + side * Mathf.Lerp(-70f, 70f, u);
+            Vector3 from = CamPos ?? Anchor.transform.position;
+            Vector3 side = Vector3.Cross(Vector3.up, Bearing(_towerBearing));
+            _flyover.transform.position = from - Bearing(_towerBearing) * 6f + Vector3.up * 26f + side * Mathf.Lerp(-70f, 70f, u);
             _flyover.transform.rotation = Quaternion.LookRotation(side);
         }
 
         Cam MistSeaShot(float u)
         {
             float s = Smooth(u);
-            Vector3 at = A.transform.position;
-            return new Cam(at + Bearing(_az1) * Mathf.Lerp(118f, 100f, s) + Vector3.up * Mathf.Lerp(40f, 44f, s), at + Vector3.up * 38f, 34f, false);
+            Vector3 at = Anchor.transform.position;
+            return new Cam(at + Bearing(_towerBearing) * Mathf.Lerp(118f, 100f, s) + Vector3.up * Mathf.Lerp(40f, 44f, s), at + Vector3.up * 38f, 34f, false);
         }
 
         // stand still for the first beats, then walk
@@ -128,14 +128,14 @@ namespace Skidbladnir
         {
             Vector3 pos = player.transform.position;
             Vector3 side = Vector3.Cross(Vector3.up, _walkDir);
-            return new Cam(pos - _walkDir * Mathf.Lerp(3.2f, 3.6f, u) + side * 0.9f + Vector3.up * 1.9f, A.transform.position + Vector3.up * 30f, 40f, true);
+            return new Cam(pos - _walkDir * Mathf.Lerp(3.2f, 3.6f, u) + side * 0.9f + Vector3.up * 1.9f, Anchor.transform.position + Vector3.up * 30f, 40f, true);
         }
 
         // ── the tower ──
 
         Cam StairShot(Player player)
         {
-            Vector3 turret = A.World(TowerPrefab.TurretCentre);
+            Vector3 turret = Anchor.World(TowerPrefab.TurretCentre);
             Vector3 pos = player.transform.position;
             Vector3 outward = pos - turret;
             outward.y = 0f;
@@ -152,9 +152,9 @@ namespace Skidbladnir
         Cam EmptyDeckShot(float deck, float u)
         {
             float s = Smooth(u);
-            Vector3 moor = A.World(TowerAnchor.MoorLocal) + Vector3.up * 1f;
-            Vector3 start = A.World(new Vector3(-6f, deck + 3.2f, -16f));
-            return new Cam(Vector3.Lerp(start, Vector3.Lerp(start, moor, 0.45f), s), Vector3.Lerp(A.World(TowerPrefab.IvaldiHome) + Vector3.up * 1.3f, moor, s * 0.8f), 46f, true);
+            Vector3 moor = Anchor.World(TowerAnchor.MoorLocal) + Vector3.up * 1f;
+            Vector3 start = Anchor.World(new Vector3(-6f, deck + 3.2f, -16f));
+            return new Cam(Vector3.Lerp(start, Vector3.Lerp(start, moor, 0.45f), s), Vector3.Lerp(Anchor.World(TowerPrefab.IvaldiHome) + Vector3.up * 1.3f, moor, s * 0.8f), 46f, true);
         }
 
         Cam FocusShot(Player player)
@@ -193,7 +193,7 @@ namespace Skidbladnir
         void ReleaseBlockAndStrike(Player player)
         {
             BlockHold = false;
-            ((Character)player).StartAttack((Character)null, false);
+            player.StartAttack(null, false);
         }
 
         Cam SeekerKillShot(Player player, Character victim, float u)
@@ -228,7 +228,7 @@ namespace Skidbladnir
         {
             ZeppelinFlight zep = Ship();
             Vector3 pos = player.transform.position;
-            Vector3 ship = zep != null ? zep.transform.position + Vector3.up * 5f : A.transform.position + Vector3.up * (deck + 5f);
+            Vector3 ship = zep != null ? zep.transform.position + Vector3.up * 5f : Anchor.transform.position + Vector3.up * (deck + 5f);
             Vector3 dir = TrailerVec.Flat(ship - pos);
             return new Cam(pos - dir * Mathf.Lerp(3.4f, 2.6f, Smooth(u)) + Vector3.Cross(Vector3.up, dir) * 1.2f + Vector3.up * 0.35f, ship, 56f, true);
         }
@@ -280,7 +280,7 @@ namespace Skidbladnir
         Cam BallistaShot(float deck)
         {
             Transform ballista = BallistaAt(0);
-            Vector3 at = ballista != null ? ballista.position : A.transform.position + Vector3.up * deck;
+            Vector3 at = ballista != null ? ballista.position : Anchor.transform.position + Vector3.up * deck;
             ZeppelinFlight zep = Ship();
             Vector3 aim = zep != null ? -zep.transform.right : Vector3.forward;
             return new Cam(at - aim * 2.2f + (zep != null ? zep.transform.forward : Vector3.right) * 1.6f + Vector3.up * 0.4f, at + aim * 20f + Vector3.up * 2f, 50f, true);
@@ -288,14 +288,14 @@ namespace Skidbladnir
 
         void RiseElder(float deck, float u)
         {
-            Vector3 at = A.transform.position + Bearing(_az2) * 34f;
-            MoveElder(at + Vector3.up * Mathf.Lerp(deck - 6f, deck + 10f, Smooth(u)) + Vector3.Cross(Vector3.up, Bearing(_az2)) * Mathf.Lerp(-10f, 4f, u), A.transform.position);
+            Vector3 at = Anchor.transform.position + Bearing(_elderBearing) * 34f;
+            MoveElder(at + Vector3.up * Mathf.Lerp(deck - 6f, deck + 10f, Smooth(u)) + Vector3.Cross(Vector3.up, Bearing(_elderBearing)) * Mathf.Lerp(-10f, 4f, u), Anchor.transform.position);
         }
 
         Cam ElderRiseShot(Player player, float deck, float u)
         {
-            Vector3 eye = A.transform.position - Bearing(_az2) * 34f + Vector3.up * (deck + 6f) + Vector3.Cross(Vector3.up, Bearing(_az2)) * 12f;
-            Vector3 elder = _elder != null ? _elder.transform.position : A.transform.position + Bearing(_az2) * 34f + Vector3.up * deck;
+            Vector3 eye = Anchor.transform.position - Bearing(_elderBearing) * 34f + Vector3.up * (deck + 6f) + Vector3.Cross(Vector3.up, Bearing(_elderBearing)) * 12f;
+            Vector3 elder = _elder != null ? _elder.transform.position : Anchor.transform.position + Bearing(_elderBearing) * 34f + Vector3.up * deck;
             return new Cam(eye, Vector3.Lerp(elder, player.transform.position + Vector3.up, 0.25f), Mathf.Lerp(42f, 38f, u), false);
         }
 
@@ -312,7 +312,7 @@ namespace Skidbladnir
         {
             ZeppelinFlight zep = Ship();
             if (zep == null)
-                return new Cam(A.transform.position + Vector3.up * 60f, A.transform.position, 45f, false);
+                return new Cam(Anchor.transform.position + Vector3.up * 60f, Anchor.transform.position, 45f, false);
             Vector3 at = zep.transform.position + Vector3.up * 8f;
             return new Cam(at - zep.transform.forward * 34f + zep.transform.right * 12f + Vector3.up * Mathf.Lerp(-2f, 2f, u), at, 48f, false);
         }
@@ -338,7 +338,7 @@ namespace Skidbladnir
         Vector3 StormShip(float deck)
         {
             if (Ship() == null)
-                return A.transform.position + Vector3.up * (deck + 8f);
+                return Anchor.transform.position + Vector3.up * (deck + 8f);
             return Ship().transform.position + Vector3.up * 5f;
         }
 

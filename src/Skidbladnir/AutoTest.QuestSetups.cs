@@ -33,22 +33,22 @@ partial class AutoTest : MonoBehaviour
     // ============================================================================ setups
 
     private static void Face(Player p, Character c) { if (!c) return; Vector3 d = c.transform.position - p.transform.position; d.y = 0; if (d.sqrMagnitude < 1e-2f) return; p.transform.rotation = Quaternion.LookRotation(d); Look(p, c.transform.position + Vector3.up * 1.2f); }
-    private static void Kill(Player p, Character c) { if (!c || c.IsDead()) return; var nv = c.GetComponent<ZNetView>(); if ((bool)nv && nv.IsValid()) nv.ClaimOwnership(); var hit = new HitData { m_damage = { m_slash = c.GetMaxHealth() * 3f + 500f }, m_point = c.GetCenterPoint(), m_dir = (c.transform.position - p.transform.position).normalized, m_pushForce = 40f }; hit.SetAttacker(p); c.Damage(hit); }
+    private static void Kill(Player p, Character c) { if (!c || c.IsDead()) return; var nv = c.GetComponent<ZNetView>(); if (nv && nv.IsValid()) nv.ClaimOwnership(); var hit = new HitData { m_damage = { m_slash = c.GetMaxHealth() * 3f + 500f }, m_point = c.GetCenterPoint(), m_dir = (c.transform.position - p.transform.position).normalized, m_pushForce = 40f }; hit.SetAttacker(p); c.Damage(hit); }
     private IEnumerator DawnSetup(Player player)
     {
-        _az1 = BestBearing(_ => A.transform.position + Vector3.up * 32f, [95f, 84f, 72f], [6f, 12f, 18f], A.transform.eulerAngles.y + 210f);
-        yield return Setup(player, "Mistlands_clear", 0.33f, false, A.transform.position + Bearing(_az1) * 70f);
-        Note($"dawn shot from bearing {_az1:F0}°");
+        _towerBearing = BestBearing(_ => Anchor.transform.position + Vector3.up * 32f, [95f, 84f, 72f], [6f, 12f, 18f], Anchor.transform.eulerAngles.y + 210f);
+        yield return Setup(player, "Mistlands_clear", 0.33f, false, Anchor.transform.position + Bearing(_towerBearing) * 70f);
+        Note($"dawn shot from bearing {_towerBearing:F0}°");
     }
     private IEnumerator ArriveSetup(Player player)
     {
         DressFor(player, "mist"); SetEnv("Mistlands_clear", 0.30f); ShowPlayer(player, true);
         // 17m outside the door, facing it.
         Vector3 tc = TowerPrefab.TurretCentre;
-        Vector3 start = A.World(tc + TowerPrefab.DoorDir * 17f);
+        Vector3 start = Anchor.World(tc + TowerPrefab.DoorDir * 17f);
         start.y = ZoneSystem.instance.GetGroundHeight(start) + 0.5f;
         yield return Tp(player, start);
-        _walkDir = (A.World(tc) - start); _walkDir.y = 0; _walkDir.Normalize();
+        _walkDir = (Anchor.World(tc) - start); _walkDir.y = 0; _walkDir.Normalize();
         player.transform.rotation = Quaternion.LookRotation(_walkDir);
         Look(player, player.GetEyePoint() + _walkDir);
     }
@@ -57,14 +57,14 @@ partial class AutoTest : MonoBehaviour
     {
         WalkDir = null;
         SetEnv("Mistlands_clear", 0.32f);
-        Vector3 home = A.World(TowerPrefab.IvaldiHome);
-        yield return Tp(player, home + A.transform.rotation * new Vector3(-3.2f, 0.3f, 2.2f));
+        Vector3 home = Anchor.World(TowerPrefab.IvaldiHome);
+        yield return Tp(player, home + Anchor.transform.rotation * new Vector3(-3.2f, 0.3f, 2.2f));
         var iv = Ivaldi();
         if (!iv) yield break;
         Vector3 face = iv.transform.position - player.transform.position; face.y = 0;
         player.transform.rotation = Quaternion.LookRotation(face);
         Look(player, iv.transform.position + Vector3.up * 1.3f);
-        _ivaldiFrom = Quaternion.LookRotation(-A.transform.right);
+        _ivaldiFrom = Quaternion.LookRotation(-Anchor.transform.right);
     }
     // Turns Ivaldi from his starting heading towards the player by k.
     private void TurnIvaldi(Player player, float k)
@@ -81,7 +81,7 @@ partial class AutoTest : MonoBehaviour
     private IEnumerator BeastSetup(Player player)
     {
         ClearExtras();
-        yield return WalkTowards(player, A.transform.position + Bearing(_az1 + 120f) * 55f, 0f, 12f, "Mistlands_clear", 0.36f);
+        yield return WalkTowards(player, Anchor.transform.position + Bearing(_towerBearing + 120f) * 55f, 0f, 12f, "Mistlands_clear", 0.36f);
         WalkDir = null;
         player.SetGhostMode(false);
         foreach (var (pref, off) in new[] { ("Seeker", new Vector3(2.5f, 0f, 4.5f)), ("Seeker", new Vector3(-3f, 0f, 6f)), ("SeekerBrute", new Vector3(0.5f, 0f, 8f)) })
@@ -93,7 +93,7 @@ partial class AutoTest : MonoBehaviour
     private IEnumerator HullSetup(Player player)
     {
         ClearExtras();
-        if (A.Stage < 1) A.SetStage(1);
+        if (Anchor.Stage < 1) Anchor.SetStage(1);
         yield return MeetSetup(player);
         TurnIvaldi(player, 1f);
         player.StartEmote("point", true);
@@ -101,12 +101,12 @@ partial class AutoTest : MonoBehaviour
     private IEnumerator ForgeSetup(Player player)
     {
         Vector3 tc = TowerPrefab.TurretCentre;
-        Vector3 spot = A.World(tc + TowerPrefab.DoorDir * 7f + Vector3.Cross(Vector3.up, TowerPrefab.DoorDir) * 4f);
+        Vector3 spot = Anchor.World(tc + TowerPrefab.DoorDir * 7f + Vector3.Cross(Vector3.up, TowerPrefab.DoorDir) * 4f);
         spot.y = ZoneSystem.instance.GetGroundHeight(spot);
-        var forge = Spawn("blackforge", spot, Quaternion.LookRotation(-(A.transform.rotation * TowerPrefab.DoorDir)), false);
+        var forge = Spawn("blackforge", spot, Quaternion.LookRotation(-(Anchor.transform.rotation * TowerPrefab.DoorDir)), false);
         _focus = forge ? forge.transform : null;
         // 1.8m out from the forge, towards the door.
-        Vector3 at = spot + (A.transform.rotation * TowerPrefab.DoorDir) * 1.8f;
+        Vector3 at = spot + (Anchor.transform.rotation * TowerPrefab.DoorDir) * 1.8f;
         at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.3f;
         SetEnv("Mistlands_clear", 0.50f);
         yield return Tp(player, at);
@@ -201,27 +201,27 @@ partial class AutoTest : MonoBehaviour
         ClearExtras();
         DressFor(player, "mist");
         yield return Tp(player, _site + new Vector3(0f, 5f, -40f), true);
-        yield return WaitFor(() => A && A.Built, 60f);
+        yield return WaitFor(() => Anchor && Anchor.Built, 60f);
         SetEnv("Mistlands_clear", 0.70f); ShowPlayer(player, true);
         Vector3 tc = TowerPrefab.TurretCentre;
-        Vector3 start = A.World(tc + TowerPrefab.DoorDir * 22f);
+        Vector3 start = Anchor.World(tc + TowerPrefab.DoorDir * 22f);
         start.y = ZoneSystem.instance.GetGroundHeight(start) + 0.5f;
         yield return Tp(player, start);
-        _walkDir = A.World(tc) - start; _walkDir.y = 0; _walkDir.Normalize();
+        _walkDir = Anchor.World(tc) - start; _walkDir.y = 0; _walkDir.Normalize();
         player.transform.rotation = Quaternion.LookRotation(_walkDir);
     }
     private IEnumerator ElderSetup(Player player)
     {
         WalkDir = null;          // stop walking before the camera looks at the landing spot
         ShowPlayer(player, false);
-        if (A.Stage < 3) A.SetStage(3);
-        yield return WaitFor(() => A.Zeppelin, 20f);
-        _az2 = BestBearing(_ => A.transform.position + Vector3.up * 48.5f,
-            [62f], [28.5f], _az1 + 50f);
-        yield return Setup(player, "Mistlands_clear", 0.74f, false, A.transform.position + Bearing(_az2) * 50f);
+        if (Anchor.Stage < 3) Anchor.SetStage(3);
+        yield return WaitFor(() => Anchor.Zeppelin, 20f);
+        _elderBearing = BestBearing(_ => Anchor.transform.position + Vector3.up * 48.5f,
+            [62f], [28.5f], _towerBearing + 50f);
+        yield return Setup(player, "Mistlands_clear", 0.74f, false, Anchor.transform.position + Bearing(_elderBearing) * 50f);
         if (!_elder)
         {
-            _elder = A.SpawnElder(A.transform.position + Bearing(_az2) * 30f + Vector3.up * 40.5f);
+            _elder = Anchor.SpawnElder(Anchor.transform.position + Bearing(_elderBearing) * 30f + Vector3.up * 40.5f);
             // Freeze him, so the shot only ever sees where he was put.
             yield return new WaitForSeconds(1f);
             if (_elder)
@@ -230,18 +230,18 @@ partial class AutoTest : MonoBehaviour
                 var rb = _elder.GetComponent<Rigidbody>(); if (rb) rb.isKinematic = true;
             }
         }
-        Note($"elder shot from bearing {_az2:F0}°");
+        Note($"elder shot from bearing {_elderBearing:F0}°");
     }
     // ---- 8: the harness.
     private IEnumerator HarnessSetup(Player player)
     {
         if (_elder) { ZNetScene.instance.Destroy(_elder.gameObject); _elder = null; }
-        var z = A.Zeppelin; if (!z) yield break;
+        var z = Anchor.Zeppelin; if (!z) yield break;
         var capture = z.GetComponent<ZeppelinCapture>();
         Transform h0 = capture ? capture.Harness(0) : null;
         // Up and beside the first harness, or above the zeppelin if it has none.
         Vector3 at = h0 ? h0.position - z.transform.right * 12f + Vector3.up * 4f : z.transform.position + Vector3.up * 10f;
-        _elder = A.SpawnElder(at);
+        _elder = Anchor.SpawnElder(at);
         yield return new WaitForSeconds(0.3f);
     }
 

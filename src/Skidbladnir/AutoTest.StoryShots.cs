@@ -38,7 +38,7 @@ namespace Skidbladnir
         /// </summary>
         private List<TShot> StoryShots(Player player)
         {
-            float deck = 40.5f;
+            float deck = TowerPrefab.DeckTop;
             var cue6 = Cues((18.6f, () => SpawnSeekers(player)), (18.9f, () => Cue("CUE: seeker crack")));
             Character victim = null;
             var cue7 = Cues((20.4f, () => victim = PlantDistress()), (20.6f, () => victim?.Damage(new HitData { m_damage = new HitData.DamageTypes(), m_point = (victim ? victim.transform.position + Vector3.up * 1.2f : Vector3.zero), m_dir = _walkDir })));
@@ -51,11 +51,11 @@ namespace Skidbladnir
             return new List<TShot>
             {
                 new TShot { Name = "01_mist_sea", From = 0f, To = 4.55f, Setup = () => MistSeaSetup(player),
-                    Each = (k, e) => { if (Hud.ShowLabel) Hud.Label = $"T+{e:F1}s owner={OwnerOf(A.Zeppelin)} roll={(A.Zeppelin ? A.Zeppelin.RollAngle : 0):F1}"; ShowPlayer(player, false); },
+                    Each = (k, e) => { if (Hud.ShowLabel) Hud.Label = $"T+{e:F1}s owner={OwnerOf(Anchor.Zeppelin)} roll={(Anchor.Zeppelin ? Anchor.Zeppelin.RollAngle : 0):F1}"; ShowPlayer(player, false); },
                     Camera = (k, e) => {
-                        float r1 = _az1 - 90f + Mathf.Lerp(0f, -25f, k);
-                        return new Cam { Pos = A.World(new Vector3(Mathf.Sin(r1*Mathf.Deg2Rad)*41.5f, 43.2f, Mathf.Cos(r1*Mathf.Deg2Rad)*41.5f)),
-                                         LookAt = A.World(new Vector3(0, 44.3f, 0)) };
+                        float r1 = _towerBearing - 90f + Mathf.Lerp(0f, -25f, k);
+                        return new Cam { Pos = Anchor.World(new Vector3(Mathf.Sin(r1*Mathf.Deg2Rad)*41.5f, 43.2f, Mathf.Cos(r1*Mathf.Deg2Rad)*41.5f)),
+                                         LookAt = Anchor.World(new Vector3(0, 44.3f, 0)) };
                     } },
                 new TShot { Name = "02_ridge", From = 4.55f, To = 8.55f, Setup = () => RidgeSetup(player),
                     Each = Cues((5.5f, () => Cue("CUE: dive"))) + ((k, e) => ShowPlayer(player, false)),
@@ -65,7 +65,7 @@ namespace Skidbladnir
                 new TShot { Name = "03_stair", From = 8.55f, To = 12.55f, Setup = () => StairSetup(player),
                     Each = (k, e) => { Climb(player);
                         ShowPlayer(player, false); },
-                    Camera = (k, e) => new Cam { Pos = A.World(TowerPrefab.TurretCentre + Quaternion.Euler(0, -Mathf.Sign(TowerPrefab.SpiralDelta) * 45f, 0) * TowerPrefab.QuadrantDir(0).normalized * 4f) + Vector3.up * 6f,
+                    Camera = (k, e) => new Cam { Pos = Anchor.World(TowerPrefab.TurretCentre + Quaternion.Euler(0, -Mathf.Sign(TowerPrefab.SpiralDelta) * 45f, 0) * TowerPrefab.QuadrantDir(0).normalized * 4f) + Vector3.up * 6f,
                                                    LookAt = player.transform.position + Vector3.up * 1f } },
                 new TShot { Name = "04_empty_deck", From = 12.55f, To = 16.55f, Setup = () => EmptyDeckSetup(player),
                     Each = (k, e) => ShowPlayer(player, false),
@@ -81,7 +81,7 @@ namespace Skidbladnir
                     Slow = t => t < 20.6f ? Mathf.Lerp(1f, 0.4f, t - 20.55f) : t < 22.29f ? 0.12f : t < 22.39f ? Mathf.Lerp(0.12f, 1f, (t - 22.29f) * 10f) : 1f,
                     Each = (k, e) => { cue7(k, e); ShowPlayer(player, false); player.transform.position = _site + new Vector3(0f, 7f, -0.8f);
                         player.transform.rotation = Quaternion.LookRotation(_walkDir); },
-                    Camera = (k, e) => new Cam { Pos = A.World(new Vector3(-3.2f, 3f, -1.6f)), LookAt = A.World(new Vector3(-5f, 2.7f, 0.2f)), Fov = (e < 20.6f ? Mathf.Lerp(58f, 52f, e - 20.55f) : Mathf.Lerp(50f, 24f, (e - 20.6f) / 1.65f)) } },
+                    Camera = (k, e) => new Cam { Pos = Anchor.World(new Vector3(-3.2f, 3f, -1.6f)), LookAt = Anchor.World(new Vector3(-5f, 2.7f, 0.2f)), Fov = (e < 20.6f ? Mathf.Lerp(58f, 52f, e - 20.55f) : Mathf.Lerp(50f, 24f, (e - 20.6f) / 1.65f)) } },
                 new TShot { Name = "08_hooks", From = 22.55f, To = 24.55f, Setup = () => HooksSetup(player),
                     Each = Cues((23.4f, () => Cue("CUE: impact"))),
                     Camera = (k, e) => _focus == null ? new Cam { Pos = _site, LookAt = _site } : new Cam { Pos = (e < 23.4f ? _focus.position + new Vector3(-6f, 8f, 0f) : Vector3.Lerp(_focus.position + new Vector3(-6f, 8f, 0f), _site + Vector3.up * 4f, (e - 23.4f) / 1.2f)), LookAt = _focus.position + _focus.forward * 3f + Vector3.up * 1f } },
@@ -103,9 +103,9 @@ namespace Skidbladnir
                         Hook(2, 33.55f, 34.55f, k, -Vector3.forward);
                         int hook = k < 0.2941f ? 0 : k < 0.5882f ? 1 : 2;
                         int other = hook == 0 ? 3 : hook == 1 ? 2 : 1;
-                        if (BallistaAt(hook)) BallistaAt(hook).localRotation = Quaternion.Euler(0, Mathf.Lerp(-10f, 10f, A.Zeppelin.RollAngle / 20f + 0.5f) * (Mathf.Abs(A.Zeppelin.RollAngle) > 10f ? 0f : 1f), 0);
+                        if (BallistaAt(hook)) BallistaAt(hook).localRotation = Quaternion.Euler(0, Mathf.Lerp(-10f, 10f, Anchor.Zeppelin.RollAngle / 20f + 0.5f) * (Mathf.Abs(Anchor.Zeppelin.RollAngle) > 10f ? 0f : 1f), 0);
                         Vector3 eye = player.GetEyePoint(); Vector3 c = BallistaAt(hook).position + Vector3.up + BallistaAt(hook).forward * 4f;
-                        Quaternion from = Quaternion.LookRotation(c - eye); Quaternion to = TrailerVec.Flat2(new Vector3(AvatarPuppet.Instance.body.transform.position.x, 0f, AvatarPuppet.Instance.body.transform.position.z) - player.transform.position);
+                        Quaternion from = Quaternion.LookRotation(c - eye); Quaternion to = TrailerVec.FlatRotation(new Vector3(AvatarPuppet.Instance.body.transform.position.x, 0f, AvatarPuppet.Instance.body.transform.position.z) - player.transform.position);
                         ShowPlayer(player, false); player.transform.rotation = Quaternion.Slerp(from, to, 2.45f * Mathf.Clamp01((_boltT - 0.35f) / 0.41f));
                         if (Time.timeScale == 1f) { RestPlayer(player, _boltT > 0.1f); if (_boltT < 0.35f) player.transform.position = Vector3.up * 5000f; }
                         int src = _boltT < 0.2f ? other : hook;
@@ -125,8 +125,8 @@ namespace Skidbladnir
                     Camera = (k, e) => new Cam { Pos = AshStrideShot(player, k).Pos + new Vector3(0, Mathf.Lerp(0, 34f, (e - 34.55f) / 1.2f), 0), LookAt = player.transform.position + Vector3.up*1.2f, Fov = 70f } },
                 new TShot { Name = "15_coat_bolts", From = 36.55f, To = 38.55f, Setup = () => BoltsSetup(player),
                     Camera = (k, e) => new Cam { Pos = player.transform.position + TrailerVec.Flat(_site + new Vector3(0,1.5f,0.5f) - player.transform.position)*3f + Vector3.up*0.5f, LookAt = _site + new Vector3(0,1.5f,0.5f) + Vector3.up*0.3f, Fov = 35f } },
-                new TShot { Name = "16_reveal_loaded", From = 38.55f, To = 40.55f, Setup = () => RevealSetup(player, 3), Each = (k,e) => { Aim(1f - k); if (Time.timeScale == 1f) player.transform.rotation = TrailerVec.Flat2(_aimer.transform.forward); },
-                    Camera = (k, e) => { var ship = A.Zeppelin; Vector3 c = ship.transform.position + ship.transform.forward * (4f + Mathf.Lerp(0f, -20f, k));
+                new TShot { Name = "16_reveal_loaded", From = 38.55f, To = 40.55f, Setup = () => RevealSetup(player, 3), Each = (k,e) => { Aim(1f - k); if (Time.timeScale == 1f) player.transform.rotation = TrailerVec.FlatRotation(_aimer.transform.forward); },
+                    Camera = (k, e) => { var ship = Anchor.Zeppelin; Vector3 c = ship.transform.position + ship.transform.forward * (4f + Mathf.Lerp(0f, -20f, k));
                         return new Cam { Pos = c - ship.transform.up * 2f - ship.transform.right * 2.5f, LookAt = c + ship.transform.forward * 1.8f, OrbitK = 0f }; } },
                 new TShot { Name = "17_elder", From = 40.55f, To = 44.55f, Setup = () => ElderSetup(player), Each = (k, e) => { ShowPlayer(player, true); player.transform.rotation = _elder.transform.rotation; _elder.m_animator.SetFloat("forward", 0); AvatarControl.StrideMetres = 0f; },
                     Camera = (k, e) => new Cam { Pos = Vector3.Lerp(player.transform.position, _elder.transform.position, 0.55f) + TrailerVec.Flat(_site - Vector3.Lerp(player.transform.position, _elder.transform.position, 0.5f))*2.6f + Vector3.up*(1.45f + 0.1f*Mathf.Sin(e*1.7f)), LookAt = Vector3.Lerp(player.transform.position, _elder.transform.position, 0.55f) + Vector3.up*1.4f, Fov = 40f } },
@@ -134,10 +134,10 @@ namespace Skidbladnir
                     Camera = (k, e) => { var latrine = GameObject.Find("latrine(Clone)")?.transform ?? _focus; Vector3 flat = TrailerVec.Flat(latrine.position - player.transform.position);
                         return new Cam { Pos = player.transform.position - flat * (4.5f + k*0.8f) + Vector3.up * 1.55f, LookAt = latrine.position + Vector3.up * 0.75f, Fov = e < 45f ? 68f : 28f }; } },
                 new TShot { Name = "19_reveal_harness", From = 46.55f, To = 48.55f,
-                    Camera = (k, e) => { if (e < 47.55f) { var ship = A.Zeppelin;
+                    Camera = (k, e) => { if (e < 47.55f) { var ship = Anchor.Zeppelin;
                         var c = new Vector3(30f, 0f, 0f);
                         return new Cam { Pos = ship.transform.position + ship.transform.forward * 3f + ship.transform.up + ship.transform.right * 40f,
-                            LookAt = c + Vector3.up * 2f + ship.transform.position * 0f, Fov = k < 0.5f ? 50f : 42f, OrbitK = 0f }; }
+                            LookAt = c + Vector3.up * 2f, Fov = k < 0.5f ? 50f : 42f, OrbitK = 0f }; }
                         var church = _site + new Vector3(30f, 5.2f, 0f) + Quaternion.Euler(0, 0.7f*Mathf.Sin(e*0.8f), 0) * new Vector3(0f, 8f, -24f);
                         return new Cam { Pos = new Vector3(church.x, 33.6f + 2.6f*Mathf.SmoothStep(0, 1, k), church.z), LookAt = church + Vector3.up * 1.5f, OrbitK = 0f }; } },
                 new TShot { Name = "20_storm_dark", From = 48.55f, To = 52.5f, Setup = () => StormSetup(player), Each = storm, Camera = stormCam },
@@ -152,20 +152,20 @@ namespace Skidbladnir
 
         private System.Collections.IEnumerator MistSeaSetup(Player player)
         {
-            if (A.Stage != 0) A.SetStage(0);
-            _az1 = BestBearing(_ => A.transform.position + Vector3.up * 38f, new[] { 118f, 109f, 100f }, new[] { 40f, 42f, 44f }, A.transform.eulerAngles.y + 210f);
-            yield return Setup(player, "Mistlands_clear", 0.38f, false, A.transform.position + Bearing(_az1) * 90f);
+            if (Anchor.Stage != 0) Anchor.SetStage(0);
+            _towerBearing = BestBearing(_ => Anchor.transform.position + Vector3.up * 38f, new[] { 118f, 109f, 100f }, new[] { 40f, 42f, 44f }, Anchor.transform.eulerAngles.y + 210f);
+            yield return Setup(player, "Mistlands_clear", 0.38f, false, Anchor.transform.position + Bearing(_towerBearing) * 90f);
             var prefab = ZeppelinPrefab.Prefab;
             if (prefab != null && _flyover == null)
             {
-                _flyover = UnityEngine.Object.Instantiate(prefab, A.transform.position + Vector3.up * 120f, Quaternion.identity);
+                _flyover = UnityEngine.Object.Instantiate(prefab, Anchor.transform.position + Vector3.up * 120f, Quaternion.identity);
                 var f = _flyover.GetComponent<ZNetView>().GetZDO();
                 f.Set("skid_gjall_p", true);
                 f.Set("skid_gjall_s", true);
                 var rb = _flyover.GetComponent<Rigidbody>();
                 if (rb) rb.isKinematic = true;
             }
-            Note($"mist sea from bearing {_az1:F0}°");
+            Note($"mist sea from bearing {_towerBearing:F0}°");
         }
 
         private System.Collections.IEnumerator RidgeSetup(Player player)
@@ -174,21 +174,21 @@ namespace Skidbladnir
             DressFor(player, "mist");
             // The highest ground 110-150 m out with a clear line of sight up to the hull.
             float hi = float.MinValue;
-            Vector3 pos = A.transform.position + Bearing(_az1) * 120f;
+            Vector3 pos = Anchor.transform.position + Bearing(_towerBearing) * 120f;
             for (float az = 0f; az < 360f; az += 15f)
                 for (float rad = 110f; rad <= 150f; rad += 20f)
                 {
-                    var c = A.transform.position + Bearing(az) * rad;
+                    var c = Anchor.transform.position + Bearing(az) * rad;
                     float g = ZoneSystem.instance.GetGroundHeight(c);
                     var top = new Vector3(c.x, g + 1.8f, c.z);
-                    var toU = A.transform.position + Vector3.up * 30f - top;
+                    var toU = Anchor.transform.position + Vector3.up * 30f - top;
                     bool clear = !Physics.SphereCast(top, 0.5f, toU.normalized, out var cast, toU.magnitude - 20f, SolidMask, QueryTriggerInteraction.Ignore);
                     if (clear && g > hi) { hi = g; pos = new Vector3(c.x, g, c.z); }
                 }
             yield return Setup(player, "Mistlands_clear", 0.44f, true, pos);
-            _walkDir = TrailerVec.Flat(A.transform.position - player.transform.position);
+            _walkDir = TrailerVec.Flat(Anchor.transform.position - player.transform.position);
             player.transform.rotation = Quaternion.LookRotation(_walkDir);
-            Look(player, A.transform.position + Vector3.up * 30f);
+            Look(player, Anchor.transform.position + Vector3.up * 30f);
             _focus = player.transform;
         }
 
@@ -197,13 +197,13 @@ namespace Skidbladnir
             WalkDir = null;
             SetEnv("Mistlands_clear", 0.47f);
             var turret = TowerPrefab.TurretCentre;
-            Vector3 landing = A.World(turret + Quaternion.Euler(0f, -Mathf.Sign(TowerPrefab.SpiralDelta) * 45f, 0f) * TowerPrefab.QuadrantDir(0).normalized * 1.2f + Vector3.up * 0.8f);
+            Vector3 landing = Anchor.World(turret + Quaternion.Euler(0f, -Mathf.Sign(TowerPrefab.SpiralDelta) * 45f, 0f) * TowerPrefab.QuadrantDir(0).normalized * 1.2f + Vector3.up * 0.8f);
             yield return Tp(player, landing, false);
         }
 
         private void Climb(Player player)
         {
-            Vector3 stair = A.World(TowerPrefab.TurretCentre);
+            Vector3 stair = Anchor.World(TowerPrefab.TurretCentre);
             Vector3 rel = player.transform.position - stair; rel.y = 0f;
             Vector3 toTurret = TrailerVec.Flat(rel);
             Vector3 around = TrailerVec.Flat(Quaternion.Euler(0f, Mathf.Sign(TowerPrefab.SpiralDelta) * 90f, 0f) * toTurret + toTurret * Mathf.Clamp((1.2f - rel.magnitude) * 3f, -1f, 1f));
@@ -283,8 +283,8 @@ namespace Skidbladnir
             CrouchHold = false;
             ClearExtras();
             yield return Tp(player, _site + new Vector3(0f, 5f, -40f), true);
-            yield return WaitFor(() => A != null && A.Built, 60f);
-            if (A.Stage != 0) A.SetStage(0);
+            yield return WaitFor(() => Anchor != null && Anchor.Built, 60f);
+            if (Anchor.Stage != 0) Anchor.SetStage(0);
             yield return MeetSetup(player);
             TurnIvaldi(player, 1f);
             SetEnv("Mistlands_clear", 0.5f);
@@ -299,12 +299,12 @@ namespace Skidbladnir
 
         private System.Collections.IEnumerator RevealSetup(Player player, int stage)
         {
-            if (A.Stage != stage) A.SetStage(stage);
-            yield return WaitFor(() => A.Zeppelin != null, 15f);
+            if (Anchor.Stage != stage) Anchor.SetStage(stage);
+            yield return WaitFor(() => Anchor.Zeppelin != null, 15f);
             yield return new WaitForSeconds(1.5f);
-            Vector3 perch = A.World(new Vector3(-6.5f, 40.8f, -14f));
+            Vector3 perch = Anchor.World(new Vector3(-6.5f, 40.8f, -14f));
             yield return Tp(player, perch, false);
-            var ship = A.Zeppelin;
+            var ship = Anchor.Zeppelin;
             if (ship) player.transform.rotation = Quaternion.LookRotation(TrailerVec.Flat(ship.transform.position - player.transform.position));
             if (ship) Look(player, ship.transform.position + Vector3.up * 4f);
             SetEnv("Mistlands_clear", stage == 3 ? 0.60f : 0.52f);
@@ -318,13 +318,13 @@ namespace Skidbladnir
         }
         private void Aim(float k)
         {
-            var zep = A.Zeppelin;
+            var zep = Anchor.Zeppelin;
             if (zep == null || _aimer == null) return;
             _aimer.transform.position = zep.transform.position + Vector3.Lerp(Vector3.up * 40f + zep.transform.forward * 5f, -zep.transform.right * 40f + Vector3.up * 6f, k);
         }
         private Transform BallistaAt(int i)
         {
-            var z = A != null ? A.Zeppelin : null;
+            var z = Anchor != null ? Anchor.Zeppelin : null;
             return z ? z.transform.Find(ZeppelinPrefab.BallistaNames[i]) : null;
         }
 
@@ -336,13 +336,13 @@ namespace Skidbladnir
                 .Where(l => l.m_location != null && l.m_location.m_prefabName != null && l.m_location.m_prefabName.IndexOf("Charred", StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(l => Vector3.Distance(l.m_position, _site)).FirstOrDefault();
             _ash = loc.m_location != null ? loc.m_position : new Vector3(0, 0, -9000);
-            var out_ = TrailerVec.Flat(-_ash);
+            var outward = TrailerVec.Flat(-_ash);
             var ws = WorldGenerator.instance;
-            _seaStart = _ash + out_ * 600f;
+            _seaStart = _ash + outward * 600f;
             // The first span out from the charred location that is deep water.
             for (var span = 200f; span < 2500f; span += 50f)
             {
-                var probe = _ash + out_ * span;
+                var probe = _ash + outward * span;
                 if (ws.GetHeight(probe.x, probe.z) < ZoneSystem.instance.m_waterLevel - 8f) { _seaStart = probe; break; }
             }
             _seaStart.y = ZoneSystem.instance.m_waterLevel; _seaDir = TrailerVec.Flat(_ash - _seaStart);
@@ -376,13 +376,13 @@ namespace Skidbladnir
             ClearExtras();
             DressFor(player, "mist");
             yield return Tp(player, _site + new Vector3(0f, 5f, -40f), true);
-            yield return WaitFor(() => A != null && A.Built, 60f);
-            if (A.Stage != 2) A.SetStage(2);
-            yield return WaitFor(() => A.Zeppelin != null, 15f);
+            yield return WaitFor(() => Anchor != null && Anchor.Built, 60f);
+            if (Anchor.Stage != 2) Anchor.SetStage(2);
+            yield return WaitFor(() => Anchor.Zeppelin != null, 15f);
             yield return new WaitForSeconds(1f);
             SetEnv("Mistlands_clear", 0.58f);
             ShowPlayer(player, false);
-            yield return Tp(player, A.World(new Vector3(-6f, 40.8f, 10f)), false);
+            yield return Tp(player, Anchor.World(new Vector3(-6f, 40.8f, 10f)), false);
             var mount = BallistaAt(2);
             _focus = mount;
             var craftsman = Ivaldi();

@@ -15,7 +15,7 @@ namespace Skidbladnir
         // a jump cut in: the camera brought in along its line of sight to 1/at of its distance
         private Cam Jump(float at, Cam cam)
         {
-            cam.Pos = cam.Look + (cam.Pos - cam.Look) / at;
+            cam.Pos = cam.LookAt + (cam.Pos - cam.LookAt) / at;
             return cam;
         }
 
