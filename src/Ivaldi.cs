@@ -169,7 +169,7 @@ internal class IvaldiNpc : MonoBehaviour, Interactable
                     {
                         inv.RemoveItem(hull[i].Name, amount);
                         player.Message(MessageHud.MessageType.TopLeft, $"$msg_removed {hull[i].Name} x{amount}");
-                        anchor.Deliver(100 + i, amount);
+                        anchor.Deliver(TowerAnchor.HullKind + i, amount);
                         have[i] += amount;
                         delivered += amount;
                     }
@@ -206,7 +206,7 @@ internal class IvaldiNpc : MonoBehaviour, Interactable
             }
             inv.RemoveItem(hookName, amount);
             player.Message(MessageHud.MessageType.TopLeft, $"$msg_removed {hookName} x{amount}");
-            anchor.Deliver(0, amount);
+            anchor.Deliver((int)DeliveryKind.Hooks, amount);
             hooks += amount;
             if (hooks < needed)
             {
@@ -226,7 +226,7 @@ internal class IvaldiNpc : MonoBehaviour, Interactable
                     inv.RemoveItem(need.Name, need.Amount);
                 }
                 player.Message(MessageHud.MessageType.TopLeft, Loc.L("$skid_toxin_taken"));
-                anchor.Deliver(1, 1);
+                anchor.Deliver((int)DeliveryKind.Toxin, 1);
             }
             else
             {

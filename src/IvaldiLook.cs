@@ -121,8 +121,7 @@ internal partial class IvaldiLook : MonoBehaviour
     {
         get
         {
-            float s = ScaleOverride ?? SkidbladnirPlugin.IvaldiScale.Value;
-            return Mathf.Clamp(s, 0.5f, 2.5f);
+            return Mathf.Clamp(ScaleOverride ?? SkidbladnirPlugin.IvaldiScale.Value, 0.5f, 2.5f);
         }
     }
 
@@ -291,12 +290,12 @@ internal partial class IvaldiLook : MonoBehaviour
         // The hand: matched to the mirrored left hand by its middle finger and by the line
         // from its index to its little finger.
         var lM = _lHand.Find("l.middle1"); var lI = _lHand.Find("l.index1"); var lL = _lHand.Find("l.little1");
-        var rM = hand.Find("r.middle1"); var rI = hand.Find("r.index1"); var rB = hand.Find("r.little1");
-        if (lM == null || lI == null || lL == null || rM == null || rI == null || rB == null) return;
+        var rM = hand.Find("r.middle1"); var rI = hand.Find("r.index1"); var rL = hand.Find("r.little1");
+        if (lM == null || lI == null || lL == null || rM == null || rI == null || rL == null) return;
         var refM = liftRot * m(lM.position - _lHand.position);
         var refN = liftRot * m(lL.position - lI.position);
         var currM = rM.position - hand.position;
-        var currN = rB.position - rI.position;
+        var currN = rL.position - rI.position;
         var cap = Quaternion.LookRotation(refM, Vector3.ProjectOnPlane(refN, refM))
             * Quaternion.Inverse(Quaternion.LookRotation(currM, Vector3.ProjectOnPlane(currN, currM)));
         hand.rotation = Quaternion.Slerp(Quaternion.identity, cap, ArmRelax) * hand.rotation;
@@ -309,7 +308,7 @@ internal partial class IvaldiLook : MonoBehaviour
     /// </summary>
     private void LateUpdate()
     {
-        if (_hammerInst == null || !On || _hammerAxes.Item3 <= 0) return;
+        if (_hammerInst == null || !On || _hammerAxes.Length <= 0) return;
         var copy = _hammerInst.transform;
         if (copy.parent == null) return;
         RelaxArm(copy.parent);
@@ -336,7 +335,7 @@ internal partial class IvaldiLook : MonoBehaviour
         var v = Vector3.ProjectOnPlane(transform.forward, along);
         var across = u.sqrMagnitude >= v.sqrMagnitude ? u : v;
         across = Quaternion.AngleAxis(HammerRoll, along) * across.normalized;
-        copy.rotation = Quaternion.LookRotation(along, across) * Quaternion.Inverse(Quaternion.LookRotation(_hammerAxes.Item1, _hammerAxes.Item2));
+        copy.rotation = Quaternion.LookRotation(along, across) * Quaternion.Inverse(Quaternion.LookRotation(_hammerAxes.Along, _hammerAxes.Across));
 
         // The fist centre: the mean of the finger joints, brought onto the plane through the
         // middle of the finger roots.
@@ -359,7 +358,7 @@ internal partial class IvaldiLook : MonoBehaviour
             }
         }
         var axes = _hammerAxes;
-        var point = axes.Item4 + axes.Item1 * axes.Item3 * HammerGrip;
+        var point = axes.Butt + axes.Along * axes.Length * HammerGrip;
         copy.position += mid - copy.TransformPoint(point);
         FistCentre = mid;
 
@@ -464,7 +463,7 @@ internal partial class IvaldiLook : MonoBehaviour
     }
 
     // The hammer's axes, measured when a new instance turns up in his hand.
-    private (Vector3 Item1, Vector3 Item2, float Item3, Vector3 Item4, int Item5) _hammerAxes;
+    private (Vector3 Along, Vector3 Across, float Length, Vector3 Butt, int LongAxis) _hammerAxes;
     /// <summary>The defaults for the hammer's thickness, grip point and roll settings.</summary>
     internal const float DefaultHammerThickness = 2, DefaultHammerGrip = 0.15f, DefaultHammerRoll = 0;
 
@@ -498,17 +497,17 @@ internal partial class IvaldiLook : MonoBehaviour
         // Thicker across than along: the long axis takes the plain scale, the head's long
         // side the square root of the thickness, the rest the whole thickness.
         var s = Vector3.one * (ts / p * HammerThickness);
-        if (_hammerAxes.Item5 >= 0)
-            s[_hammerAxes.Item5] = ts / p;
+        if (_hammerAxes.LongAxis >= 0)
+            s[_hammerAxes.LongAxis] = ts / p;
         for (var i = 0; i < 3; i++)
-            if (Mathf.Abs(_hammerAxes.Item2[i]) > 0.5f)
+            if (Mathf.Abs(_hammerAxes.Across[i]) > 0.5f)
                 s[i] = ts / p * Mathf.Sqrt(HammerThickness);
         if ((inst.transform.localScale - s).sqrMagnitude > 1e-12f)
         {
             inst.transform.localScale = s;
             var hand = parent != null ? parent.name : "?";
-            HammerReport = $"{name} held in {hand}, world scale {ts:F2}, {_hammerAxes.Item3 * ts:F2} m long along its "
-                + $"{"xyz"[Mathf.Max(_hammerAxes.Item5, 0)]} axis, thickness x{HammerThickness:F2}, grip {HammerGrip:F2}, roll {HammerRoll:F0}°";
+            HammerReport = $"{name} held in {hand}, world scale {ts:F2}, {_hammerAxes.Length * ts:F2} m long along its "
+                + $"{"xyz"[Mathf.Max(_hammerAxes.LongAxis, 0)]} axis, thickness x{HammerThickness:F2}, grip {HammerGrip:F2}, roll {HammerRoll:F0}°";
             SkidbladnirPlugin.Log.LogInfo("Ivaldi's hammer: " + HammerReport);
         }
     }
@@ -534,9 +533,9 @@ internal partial class IvaldiLook : MonoBehaviour
                 if (!inv.AddItem(made)) { HammerReport = "no room in his inventory"; return; }
                 _hammer = made;
             }
-            var out_ = HeldRight();
-            if (out_ == _hammer) return;
-            foreach (var h in new[] { out_, HeldLeft() })
+            var heldRight = HeldRight();
+            if (heldRight == _hammer) return;
+            foreach (var h in new[] { heldRight, HeldLeft() })
                 if (h != null && !_stowed.Contains(h)) _stowed.Add(h);
             _humanoid.EquipItem(_hammer, false);
         }
@@ -712,19 +711,19 @@ internal partial class IvaldiLook : MonoBehaviour
         copy.transform.localPosition = Vector3.zero;
         copy.transform.localRotation = Quaternion.identity;
         copy.transform.localScale = Vector3.one;
-        var mine = new List<Vector3>();
+        var corners = new List<Vector3>();
         foreach (var r in copy.GetComponentsInChildren<MeshRenderer>(true))
         {
             var f = r.GetComponent<MeshFilter>();
             if (f == null || f.sharedMesh == null) continue;
             var b = f.sharedMesh.bounds;
             for (var i = 0; i < 8; i++)
-                mine.Add(copy.transform.InverseTransformPoint(r.transform.TransformPoint(b.center
+                corners.Add(copy.transform.InverseTransformPoint(r.transform.TransformPoint(b.center
                     + Vector3.Scale(b.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)))));
         }
-        if (mine.Count == 0) { Object.Destroy(copy); used = used + " (no mesh)"; return null; }
-        var min = mine.Aggregate(Vector3.Min);
-        var max = mine.Aggregate(Vector3.Max);
+        if (corners.Count == 0) { Object.Destroy(copy); used = used + " (no mesh)"; return null; }
+        var min = corners.Aggregate(Vector3.Min);
+        var max = corners.Aggregate(Vector3.Max);
         var size = max - min;
         var centre = (min + max) * 0.5f;
         // The long axis is the object's direction on the body; the next-widest is laid across.
@@ -776,9 +775,9 @@ internal partial class IvaldiLook : MonoBehaviour
         _built = true; _builtKey = Key;
         var bits = new List<string>();
         // The suit he wears, or his robe kept when it will not load.
-        var pieces = MakeSuit(Suit, Head != "Hat", out var suit);
+        var pieces = MakeSuit(Suit, Head != "Hat", out var suitHow);
         _suitOn = pieces != null;
-        if (pieces != null) { _props.Add(pieces); bits.Add("suit = " + Suit + " (" + suit + ")"); }
+        if (pieces != null) { _props.Add(pieces); bits.Add("suit = " + Suit + " (" + suitHow + ")"); }
         else bits.Add("suit = none (" + Suit + " not found; robe kept)");
         if (Head == DefaultHead && _suitOn)
         {

@@ -187,7 +187,7 @@ namespace Skidbladnir
                 "With CustomLook: the dvergr outfit he wears (an item prefab with a skinned suit):"
                 + " DvergerSuitArbalest_Ashlands (worker's leathers), DvergerSuitArbalest (dark leathers and hood),"
                 + " DvergerSuitFire (red and gold), DvergerSuitIce. Applies live.");
-            IvaldiHead = Config.Bind("Ivaldi", "Head", "Hood", new ConfigDescription(
+            IvaldiHead = Config.Bind("Ivaldi", "Head", IvaldiLook.DefaultHead, new ConfigDescription(
                 "With CustomLook: what he wears on his head. Bare = his own hair and beard;"
                 + " Hood = the dark hood of the dvergr arbalest suit; Circlet = the Dverger Circlet"
                 + " (a headlamp band) over his hair; Hat = the suit's own hat (the Ashlands suit's tall"
@@ -198,19 +198,19 @@ namespace Skidbladnir
                 + " hands of a player his size, so it reads as a one-handed smith's hammer. It is only for"
                 + " looks: he never attacks with it and never drops it. Applies live.",
                 new AcceptableValueRange<float>(0.2f, 1.2f)));
-            IvaldiHammerThickness = Config.Bind("Ivaldi", "HammerThickness", 2f, new ConfigDescription(
+            IvaldiHammerThickness = Config.Bind("Ivaldi", "HammerThickness", IvaldiLook.DefaultHammerThickness, new ConfigDescription(
                 "With CustomLook: how much thicker the hammer's handle and head are than HammerScale makes"
                 + " them (its length stays), so the handle fills his fist. Applies live.",
                 new AcceptableValueRange<float>(0.5f, 4f)));
-            IvaldiHammerGrip = Config.Bind("Ivaldi", "HammerGrip", 0.15f, new ConfigDescription(
+            IvaldiHammerGrip = Config.Bind("Ivaldi", "HammerGrip", IvaldiLook.DefaultHammerGrip, new ConfigDescription(
                 "With CustomLook: where his fist closes on the handle, as a fraction of the hammer's length"
                 + " from the butt. Applies live.",
                 new AcceptableValueRange<float>(0f, 0.9f)));
-            IvaldiHammerRoll = Config.Bind("Ivaldi", "HammerRoll", 0f, new ConfigDescription(
+            IvaldiHammerRoll = Config.Bind("Ivaldi", "HammerRoll", IvaldiLook.DefaultHammerRoll, new ConfigDescription(
                 "With CustomLook: the hammer's turn about its handle in degrees; 0 = the head's striking faces"
                 + " point forward and back. Applies live.",
                 new AcceptableValueRange<float>(-180f, 180f)));
-            IvaldiBackTool = Config.Bind("Ivaldi", "BackTool", false,
+            IvaldiBackTool = Config.Bind("Ivaldi", "BackTool", IvaldiLook.DefaultBackTool,
                 "With CustomLook: a black metal pickaxe slung across his back. Applies live.");
 
             UnlockDvergrPieces = Config.Bind("Dev", "UnlockDvergrPieces", false,
