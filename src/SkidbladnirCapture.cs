@@ -123,8 +123,7 @@ namespace Skidbladnir
                     Transform eye = ZeppelinPrefab.FindDeep(m.transform, "SkidRopeEye") ?? m.transform;
                     eyes.Add(eye);
 
-                    EffectList shoot = ShootEffect();
-                    shoot?.Create(eye.position, eye.rotation, null, 1f, -1, default(ZDOID));
+                    ShootEffect()?.Create(eye.position, eye.rotation, null, 1f, -1, default(ZDOID));
                     LineRenderer line = MakeLine();
                     if (line != null)
                     {

@@ -361,12 +361,12 @@ namespace Skidbladnir
                 // Anchor markers fore and aft of the core, moved under the hip
                 // so they follow it.
                 string[] names = { "RopeAnchorFore", "RopeAnchorAft", "RigAnchorFore", "RigAnchorAft" };
-                float[] sides = { 0.2f, -0.2f, 0.4f, -0.4f };
+                float[] offsets = { 0.2f, -0.2f, 0.4f, -0.4f };
                 for (int i = 0; i < names.Length; i++)
                 {
                     Transform anchor = new GameObject(names[i]).transform;
                     anchor.SetParent(go.transform, false);
-                    anchor.localPosition = core + new Vector3(0f, 0f, sides[i] * bounds.size.z);
+                    anchor.localPosition = core + new Vector3(0f, 0f, offsets[i] * bounds.size.z);
                     if (hip != null)
                     {
                         anchor.SetParent(hip, true);

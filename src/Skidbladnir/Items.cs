@@ -58,7 +58,7 @@ namespace Skidbladnir
         internal static GameObject FindVanillaHook(IEnumerable<GameObject> prefabs)
         {
             if (_vanillaHook != null) return _vanillaHook;
-            var Named = prefabs
+            var items = prefabs
                 .Where(p => p != null && p.name != HookPrefab &&
                             p.GetComponent<ItemDrop>() != null)
                 .ToList();
@@ -73,9 +73,9 @@ namespace Skidbladnir
             // first a "grappl" name of a usable type, then anything whose projectile
             // spawns a GrapplingPoint, then any "grappl" name
             _vanillaHook =
-                Named.FirstOrDefault(p => NameMentionsGrapple(p) && CanBeGrapple(p)) ??
-                Named.FirstOrDefault(Grapples) ??
-                Named.FirstOrDefault(NameMentionsGrapple);
+                items.FirstOrDefault(p => NameMentionsGrapple(p) && CanBeGrapple(p)) ??
+                items.FirstOrDefault(Grapples) ??
+                items.FirstOrDefault(NameMentionsGrapple);
             return _vanillaHook;
         }
 
@@ -128,11 +128,11 @@ namespace Skidbladnir
             _logged = true;
 
             // the hook's recipe, if any
-            Recipe vanilla = db.m_recipes.FirstOrDefault(
+            Recipe hookRecipe = db.m_recipes.FirstOrDefault(
                 x => x != null && x.m_item != null && x.m_item.name == HookPrefabName);
-            string wants = vanilla == null ? "no recipe" :
-                $"{(vanilla.m_craftingStation != null ? vanilla.m_craftingStation.name : "no station")} lvl {vanilla.m_minStationLevel}: " +
-                string.Join(", ", vanilla.m_resources.Where(x => x.m_resItem != null)
+            string wants = hookRecipe == null ? "no recipe" :
+                $"{(hookRecipe.m_craftingStation != null ? hookRecipe.m_craftingStation.name : "no station")} lvl {hookRecipe.m_minStationLevel}: " +
+                string.Join(", ", hookRecipe.m_resources.Where(x => x.m_resItem != null)
                     .Select(x => $"{x.m_amount} {x.m_resItem.name}"));
 
             // the config's cost strings, resolved
@@ -203,9 +203,9 @@ namespace Skidbladnir
         {
             var Needs = new List<Need>();
             if (db == null) return Needs;
-            foreach (var Piece in (text ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var entry in (text ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var Parts = Piece.Split(':');
+                var Parts = entry.Split(':');
                 if (Parts.Length != 2 || !int.TryParse(Parts[1].Trim(), out int Amount)) continue;
                 string name = Parts[0].Trim();
                 var Item = db.GetItemPrefab(name)?.GetComponent<ItemDrop>()

@@ -127,9 +127,8 @@ namespace Skidbladnir
 				get
 				{
 					// invariant syntax, so the name doesn't shift with locale
-					string format = "SkidTerrainOp_L{0:0.#}{1}_S{2:0.#}_P{3:0.#}";
 					return string.Format(
-						CultureInfo.InvariantCulture, format,
+						CultureInfo.InvariantCulture, "SkidTerrainOp_L{0:0.#}{1}_S{2:0.#}_P{3:0.#}",
 						Level, Square ? "q" : "c", Smooth, Paint);
 				}
 			}

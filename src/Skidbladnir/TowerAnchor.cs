@@ -103,7 +103,7 @@ internal class TowerAnchor : MonoBehaviour
         }
     }
 
-    public bool ZeppelinOperational => Zdo is { } z && ZDOMan.instance is { } zm && zm.GetZDO(z.GetZDOID(KeyZeppelin)) is { } zz && zz.GetBool("skid_gjall_p") && zz.GetBool("skid_gjall_s");
+    public bool ZeppelinOperational => Zdo is { } z && ZDOMan.instance is { } zm && zm.GetZDO(z.GetZDOID(KeyZeppelin)) is { } zep && zep.GetBool("skid_gjall_p") && zep.GetBool("skid_gjall_s");
 
     public int Stage
         => ZeppelinOperational ? 5
@@ -215,9 +215,9 @@ internal class TowerAnchor : MonoBehaviour
         {
             _lookTick = 0.5f;
             // The tower's own geometry shows only while it isn't unlocked.
-            Transform tank = transform.Find("Geometry");
-            bool pvpOff = !_nview.GetZDO().GetBool(KeyUnlocked);
-            if (tank != null && tank.gameObject.activeSelf != pvpOff) tank.gameObject.SetActive(pvpOff);
+            Transform geometry = transform.Find("Geometry");
+            bool locked = !_nview.GetZDO().GetBool(KeyUnlocked);
+            if (geometry != null && geometry.gameObject.activeSelf != locked) geometry.gameObject.SetActive(locked);
             // The boarding piece is on only while there is a zeppelin.
             Transform board = transform.Find("Boarding");
             bool moored = ZeppelinZdo != null;
@@ -519,13 +519,13 @@ internal class TowerAnchor : MonoBehaviour
             // bounds' nearest point to the tower's or the turret's centre.
             if (!inFoot)
             {
-                Bounds bb = Bulk(go);
-                if (bb.size.sqrMagnitude > 0f && bb.size.x < 80f && bb.size.z < 80f && bb.min.y < transform.position.y + 8f)
+                Bounds bounds = Bulk(go);
+                if (bounds.size.sqrMagnitude > 0f && bounds.size.x < 80f && bounds.size.z < 80f && bounds.min.y < transform.position.y + 8f)
                     foreach (Vector3 ref_ in new[] { Vector3.zero, tc })
                     {
                         Vector3 w = World(ref_);
-                        w.y = bb.center.y;
-                        if (NearCore(transform.InverseTransformPoint(bb.ClosestPoint(w)))) { inFoot = true; break; }
+                        w.y = bounds.center.y;
+                        if (NearCore(transform.InverseTransformPoint(bounds.ClosestPoint(w)))) { inFoot = true; break; }
                     }
             }
             if (!inFoot) continue;

@@ -292,7 +292,7 @@ namespace Skidbladnir
         /// <summary>The centre of cell k on face f of an octagon n cells wide.</summary>
         private static Vector3 Cell8(int n, int f, int k)
         {
-            return Dir(f * 45f) * Apothem(n) + Dir(f * 45f + 90f) * (float)(-n + 1 + 2 * k);
+            return Dir(f * 45f) * Apothem(n) + Dir(f * 45f + 90f) * (-n + 1 + 2 * k);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
     internal const string HintKeyPrefix = "skid_hint_";
 
     // Material name prefix of the game's dvergr rune stone.
-    private const string TabletMesh = "dvergrrunestone";
+    private const string StoneMaterialPrefix = "dvergrrunestone";
 
     /// <summary>Scale of the copied stone as shown on the waymark.</summary>
     public const float ModelScale = 0.5f;
@@ -243,7 +243,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
     // The first renderer with the stone's material, lifted to the nearest parent with a LODGroup or RuneStone.
     private static Transform FindStone(GameObject asset)
     {
-        bool IsStone(Renderer r) => r.sharedMaterials.Any(m => m != null && m.name.StartsWith(TabletMesh, StringComparison.OrdinalIgnoreCase));
+        bool IsStone(Renderer r) => r.sharedMaterials.Any(m => m != null && m.name.StartsWith(StoneMaterialPrefix, StringComparison.OrdinalIgnoreCase));
         Transform mesh = asset != null ? asset.GetComponentsInChildren<Renderer>(true).FirstOrDefault(IsStone)?.transform : null;
         if (mesh == null)
         {
@@ -857,11 +857,11 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
             }
 
             loaded.Add(zone);
-            string lost = l.m_location.m_prefabName;
-            if (!design.TryGetValue(lost, out List<Spot> spots) || spots.Count == 0)
+            string tower = l.m_location.m_prefabName;
+            if (!design.TryGetValue(tower, out List<Spot> spots) || spots.Count == 0)
             {
                 Done.Add(zone);
-                SkidbladnirPlugin.Log.LogInfo($"A {lost} loaded: no waymark spot designed for it");
+                SkidbladnirPlugin.Log.LogInfo($"A {tower} loaded: no waymark spot designed for it");
 
                 continue;
             }
@@ -869,7 +869,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
             if (Roll(l.m_position) >= SkidbladnirPlugin.WaymarkChance.Value)
             {
                 Done.Add(zone);
-                SkidbladnirPlugin.Log.LogInfo($"A {lost} loaded: no waymark in this one");
+                SkidbladnirPlugin.Log.LogInfo($"A {tower} loaded: no waymark in this one");
 
                 continue;
             }
@@ -877,7 +877,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
             if (Placed.Any(p => Vector2.Distance(new Vector2(p.x, p.z), center) < 30f))
             {
                 Done.Add(zone);
-                SkidbladnirPlugin.Log.LogInfo($"A {lost} loaded: its waymark is already there");
+                SkidbladnirPlugin.Log.LogInfo($"A {tower} loaded: its waymark is already there");
 
                 continue;
             }
@@ -894,7 +894,7 @@ internal class Waymark : MonoBehaviour, Hoverable, Interactable
                 UnityEngine.Object.Instantiate(_prefab, at, rot * Quaternion.Euler(0f, spot.Yaw, 0f));
                 Placed.Add(at);
                 Done.Add(zone);
-                SkidbladnirPlugin.Log.LogInfo($"A dvergr waymark was set in the {lost}");
+                SkidbladnirPlugin.Log.LogInfo($"A dvergr waymark was set in the {tower}");
             }
         }
 

@@ -181,8 +181,7 @@ internal class ZeppelinBombing : MonoBehaviour
                 if (t >= next)
                 {
                     next = t + 0.12f;
-                    Vector3 node = OnBounds(b, rng);
-                    Fx.Play(ShockFx, node, Quaternion.identity);
+                    Fx.Play(ShockFx, OnBounds(b, rng), Quaternion.identity);
                     for (int i = 0; i < 3; i++)
                         Arc(arcs, i, OnBounds(b, rng), OnBounds(b, rng), rng);
                 }
