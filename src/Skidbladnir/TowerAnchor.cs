@@ -521,9 +521,9 @@ internal class TowerAnchor : MonoBehaviour
             {
                 Bounds bounds = Bulk(go);
                 if (bounds.size.sqrMagnitude > 0f && bounds.size.x < 80f && bounds.size.z < 80f && bounds.min.y < transform.position.y + 8f)
-                    foreach (Vector3 ref_ in new[] { Vector3.zero, tc })
+                    foreach (Vector3 centre in new[] { Vector3.zero, tc })
                     {
-                        Vector3 w = World(ref_);
+                        Vector3 w = World(centre);
                         w.y = bounds.center.y;
                         if (NearCore(transform.InverseTransformPoint(bounds.ClosestPoint(w)))) { inFoot = true; break; }
                     }
